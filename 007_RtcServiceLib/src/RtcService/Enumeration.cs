@@ -1,5 +1,3 @@
-namespace RtcService
-{
   public enum AnalogInputTriggerSlope : uint
   {
     FALLING_EDGE = 0,
@@ -378,4 +376,3 @@ namespace RtcService
     MEASUREMENT_MODE_2 = 107,
     MEASUREMENT_MODE_3 = 108,
   }
-}

@@ -1,4 +1,3 @@
-namespace RtcServiceLib;
 
 /// <summary>
 /// Each value is a command code sent to the servo board, so it must stay exactly as is. Members are

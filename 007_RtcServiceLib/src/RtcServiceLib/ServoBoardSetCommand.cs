@@ -1,4 +1,3 @@
-namespace RtcServiceLib;
 
 public enum ServoBoardSetCommand : uint
 {

@@ -1,4 +1,3 @@
-namespace RtcServiceLib;
 
 /// <summary>
 /// Values are implicit (DSCB = 0 … NO_TYPE = 6). Inserting a member shifts every later value, and

@@ -1,4 +1,3 @@
-namespace RtcServiceLib;
 
 /// <summary>
 /// Implicit values: default is UNKNOWN (0). EN_ENCODER is 6, after NO_POSTION_DETECTOR, so append

@@ -1,4 +1,3 @@
-namespace RtcServiceLib;
 
 /// <summary>
 /// Implicit values from LASER_ON = 0 to FIRST_PULSE_KILLER = 3. Reordering changes the stored or
