@@ -52,10 +52,10 @@ namespace OBNELIN.UI.Common
 
         public WorkspaceViewModel()
         {
-            // Any add, remove, move, replace or reset in either list raises PropertyChanged, so
-            // bindings refresh even when no scalar property changed.
-            FieldDefinitions.CollectionChanged += (sender, e) => RaisePropertyChanged();
-            PlateDefinitions.CollectionChanged += (sender, e) => RaisePropertyChanged();
+            // Any add, remove, move, replace or reset in either list raises PropertyChanged for that
+            // list, so bindings to it refresh even when no scalar property changed.
+            FieldDefinitions.CollectionChanged += (sender, e) => RaisePropertyChanged(nameof(FieldDefinitions));
+            PlateDefinitions.CollectionChanged += (sender, e) => RaisePropertyChanged(nameof(PlateDefinitions));
         }
 
         public class PlateDefinition
