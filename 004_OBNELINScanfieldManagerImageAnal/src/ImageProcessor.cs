@@ -141,10 +141,10 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
             int width = barcode.PixelSize.Width;
             int height = barcode.PixelSize.Height;
             // The barcode position is taken as its centre, so the rectangle extends half the size
-            // each way. For example, centre 100 and width 40 give left 80. Filling with 0 paints
-            // the area as background.
-            int left = (int)(barcode.ActualImagePosition.X - 0.5 * width);
-            int top = (int)(barcode.ActualImagePosition.Y - 0.5 * height);
+            // each way. For example, centre 100 and width 40 give left 80. Reference is removed
+            // again to get pixels of the opened image. Filling with 0 paints the area as background.
+            int left = (int)(barcode.ActualImagePosition.X - Reference.X - 0.5 * width);
+            int top = (int)(barcode.ActualImagePosition.Y - Reference.Y - 0.5 * height);
             _imageAnalyzer.Fill(new Rectangle(left, top, width, height), 0);
         }
         #endregion
@@ -1612,16 +1612,18 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
             int imageWidth = (int)(ConvertToPixel(width) + 0.5f);
             int imageHeight = (int)(ConvertToPixel(height) + 0.5f);
             // The profile angle is shifted by a quarter turn before it is handed to the analyzer.
-            return _imageAnalyzer.GetProfile(ConvertToPixel(center), angle - 0.5 * Math.PI, imageWidth, imageHeight);
+            // Reference is removed to get pixels of the opened image.
+            PointF pixel = ConvertToPixel(center);
+            return _imageAnalyzer.GetProfile(new PointF(pixel.X - Reference.X, pixel.Y - Reference.Y), angle - 0.5 * Math.PI, imageWidth, imageHeight);
         }
 
         public double[] GetProfile(IEnumerable<FeatureResult> features, double angle, double width, double height)
         {
             int imageWidth = (int)(ConvertToPixel(width) + 0.5f);
             int imageHeight = (int)(ConvertToPixel(height) + 0.5f);
-            // Enumerable.Average throws on an empty sequence. The averaged position is already in
-            // image pixels and is passed on without conversion.
-            PointF averageImagePosition = new PointF(features.Average(n => n.ActualImagePosition.X), features.Average(n => n.ActualImagePosition.Y));
+            // Enumerable.Average throws on an empty sequence. The averaged position is in image
+            // pixels; Reference is removed to get pixels of the opened image.
+            PointF averageImagePosition = new PointF(features.Average(n => n.ActualImagePosition.X) - Reference.X, features.Average(n => n.ActualImagePosition.Y) - Reference.Y);
             return _imageAnalyzer.GetProfile(averageImagePosition, angle - 0.5 * Math.PI, imageWidth, imageHeight);
         }
 

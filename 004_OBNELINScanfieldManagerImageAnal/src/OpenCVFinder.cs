@@ -11,6 +11,7 @@ using Emgu.CV.Structure;
 using Emgu.CV.Util;
 
 using MathNet.Numerics.LinearAlgebra;
+using LinearAlgebra = MathNet.Numerics.LinearAlgebra;
 
 namespace OBNELIN.ScanfieldManager.ImageAnalyzer
 {
@@ -197,7 +198,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
 							CvInvoke.CvtColor(templateColor, template, ColorConversion.Bgr2Gray);
 
 							// find matches
-							using (Image<Gray, float> match = gray.MatchTemplate(template, TemplateMatchingType.Ccoeff))
+							using (Image<Gray, float> match = gray.MatchTemplate(template, TemplateMatchingType.CcoeffNormed))
 							{
 								float threshold = 0.8f;
 								// The scan runs backwards over rows and columns; the clustering
@@ -389,7 +390,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
 							CvInvoke.CvtColor(templateColor, template, ColorConversion.Bgr2Gray);
 
 							// find matches
-							using (Image<Gray, float> match = gray.MatchTemplate(template, TemplateMatchingType.Ccoeff))
+							using (Image<Gray, float> match = gray.MatchTemplate(template, TemplateMatchingType.CcoeffNormed))
 							{
 								float threshold = 0.5f;
 								for (int j = match.Rows; (--j) >= 0; )
@@ -487,7 +488,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
 						// Least-squares fit of value = a + b·x + c·x² through the pseudo-inverse;
 						// the vertex lies at x = -b / (2c), e.g. b = 0.02, c = -0.01 gives +1.0 px
 						// from the peak.
-						Matrix<float> matrix = Matrix<float>.Build.Dense(horizontalCluster.Length, 3);
+						LinearAlgebra.Matrix<float> matrix = LinearAlgebra.Matrix<float>.Build.Dense(horizontalCluster.Length, 3);
 						Vector<float> values = Vector<float>.Build.Dense(horizontalCluster.Length);
 						for (int i = 0; i < horizontalCluster.Length; ++i)
 						{
@@ -502,7 +503,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
 						// The template centre is offset by half its side, 57 px for 114, from the
 						// top-left corner that MatchTemplate indexes.
 						point.X += 0.5f * crossSize;
-						matrix = Matrix<float>.Build.Dense(verticalCluster.Length, 3);
+						matrix = LinearAlgebra.Matrix<float>.Build.Dense(verticalCluster.Length, 3);
 						values = Vector<float>.Build.Dense(verticalCluster.Length);
 						for (int i = 0; i < verticalCluster.Length; ++i)
 						{
@@ -621,7 +622,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
 							CvInvoke.CvtColor(templateColor, template, ColorConversion.Bgr2Gray);
 
 							// find matches
-							using (Image<Gray, float> match = gray.MatchTemplate(template, TemplateMatchingType.Ccoeff))
+							using (Image<Gray, float> match = gray.MatchTemplate(template, TemplateMatchingType.CcoeffNormed))
 							{
 								float threshold = 0.5f;
 								for (int j = match.Rows; (--j) >= 0; )
@@ -710,7 +711,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
 							{ Column = n.Column, Row = n.Row - peakCandidate.Row, Value = n.Value })
 							.Where(n => Math.Abs(n.Row) <= 3).ToArray();
 						PointF point = new PointF();
-						Matrix<float> matrix = Matrix<float>.Build.Dense(horizontalCluster.Length, 3);
+						LinearAlgebra.Matrix<float> matrix = LinearAlgebra.Matrix<float>.Build.Dense(horizontalCluster.Length, 3);
 						Vector<float> values = Vector<float>.Build.Dense(horizontalCluster.Length);
 						for (int i = 0; i < horizontalCluster.Length; ++i)
 						{
@@ -726,7 +727,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
 						// template size is added to give its centre; width and height differ here,
 						// unlike the square cross template.
 						point.X += 0.5f * width;
-						matrix = Matrix<float>.Build.Dense(verticalCluster.Length, 3);
+						matrix = LinearAlgebra.Matrix<float>.Build.Dense(verticalCluster.Length, 3);
 						values = Vector<float>.Build.Dense(verticalCluster.Length);
 						for (int i = 0; i < verticalCluster.Length; ++i)
 						{

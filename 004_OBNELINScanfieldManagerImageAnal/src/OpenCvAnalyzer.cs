@@ -93,7 +93,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                 // use only luminance
                 _inputImage = new Mat();
                 container.Bitmap.ToMat(_inputImage);
-                CvInvoke.CvtColor(_inputImage, _inputImage, ColorConversion.Rgb2Gray, 0);
+                CvInvoke.CvtColor(_inputImage, _inputImage, ColorConversion.Bgr2Gray, 0);
 
                 IsOpen = true;
             }
@@ -194,8 +194,9 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                 case DepthType.Cv8U:
                     return mat.GetRawData(y, x).Single() / 255.0;
                 case DepthType.Cv32F:
-                case DepthType.Cv64F:
                     return BitConverter.ToSingle(mat.GetRawData(y, x), 0);
+                case DepthType.Cv64F:
+                    return BitConverter.ToDouble(mat.GetRawData(y, x), 0);
                 default:
                     throw new InvalidOperationException("Currently the only supported DepthTypes are Cv8U, Cv32F and Cv64F.");
             }
@@ -835,6 +836,38 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                     }
                 } // using debugMat
             } // using imageOfPeaks
+        }
+
+        /// <summary>
+        /// Finds filled, round marks whose diameter in pixels (that of a circle of the contour's
+        /// area) lies within minDiameter and maxDiameter. The position is the contour's centroid.
+        /// </summary>
+        public IEnumerable<TemplateMatch> FindDot(double minDiameter, double maxDiameter)
+        {
+            FindAllContours();
+
+            for (int i = 0; i < _contours.Size; i++)
+            {
+                VectorOfPoint contour = _contours[i];
+                double area = CvInvoke.ContourArea(contour);
+                double diameter = 2.0 * Math.Sqrt(area / Math.PI);
+                // Round: the bounding box is about square and the contour fills about the circle
+                // inscribed in it.
+                Rectangle box = CvInvoke.BoundingRectangle(contour);
+                bool isRound = Math.Abs(box.Width - box.Height) <= 0.2 * Math.Max(box.Width, box.Height)
+                    && area >= 0.75 * 0.25 * Math.PI * box.Width * box.Height;
+                if (diameter < minDiameter || diameter > maxDiameter || !isRound)
+                    continue;
+
+                Emgu.CV.Moments moments = CvInvoke.Moments(contour);
+                yield return new TemplateMatch()
+                {
+                    Position = new PointF((float)(moments.M10 / moments.M00), (float)(moments.M01 / moments.M00)),
+                    Orientation = 0.0,
+                    Scale = 1.0,
+                    Correlation = 1.0
+                };
+            }
         }
 
         private static bool IsContourFilled(VectorOfPoint contour)
