@@ -267,7 +267,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
                 MarkDelay = markSettings.MarkDelay,
                 LaserOnDelay = markSettings.LaserOnDelay,
                 LaserOffDelay = markSettings.LaserOffDelay,
-                SkyWritingMode = SkyWritingMode.CoH,
+                SkyWritingMode = SkyWritingMode.ConstantAngular,
                 SkyWritingMinCoH = 15 / 180.0 * Math.PI,
                 SkyWritingExtensionTime = markSettings.SkywritingExtensionTime,
                 SkyWritingLaserOnDelay = markSettings.SkywritingLaserOnDelay,
@@ -308,7 +308,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
 
             // calculate number of needed horizontal lines to achieve a full qr code
             var lineCount = (int)Math.Ceiling(qrSize / (qrCode.NumberOfRows * 0.8 * markWidth));
-            qrCode.MarkerProfile.MarkingMode = MarkingMode.Filled_Area;
+            qrCode.MarkerProfile.MarkingMode = MarkingMode.Filled;
             qrCode.AddFilling(new CellHatchFillingProfile
             {
                 Lines = lineCount,

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System;
 using System.Data.SqlTypes;
-using OBNELIN.ScanfieldManager.Corrections;
 
 namespace OBNELIN.ScanfieldManager.Calibration
 {
@@ -369,14 +368,17 @@ namespace OBNELIN.ScanfieldManager.Calibration
             }
         }
         /// <summary>
-        /// Plate settings are plain values: value types, strings and arrays of these.
+        /// Plate settings are plain values: value types, strings, this program's own types (the designers
+        /// store setups and position lists) and arrays, lists and dictionaries of these.
         /// </summary>
         private static bool IsStorableType(Type type)
         {
             // Nested and jagged arrays are unwrapped down to their element type.
             while (type.IsArray)
                 type = type.GetElementType();
-            return type.IsValueType || type == typeof(string);
+            if (type.IsGenericType && (type.GetGenericTypeDefinition() == typeof(List<>) || type.GetGenericTypeDefinition() == typeof(Dictionary<,>)))
+                return type.GetGenericArguments().All(IsStorableType);
+            return type.IsValueType || type == typeof(string) || type.Namespace?.StartsWith("OBNELIN.ScanfieldManager") == true;
         }
 
         public void LoadFromJSON(string json)

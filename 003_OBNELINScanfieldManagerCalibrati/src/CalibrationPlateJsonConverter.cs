@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using OBNELIN.ScanfieldManager.Corrections;
 using System;
 
 namespace OBNELIN.ScanfieldManager.Calibration

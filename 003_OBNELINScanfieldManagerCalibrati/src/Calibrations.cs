@@ -52,7 +52,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
                 case OBNELIN.UI.Common.ChartMessage.Severity.Info:
                     MarkerAPI.Logger.Info(message);
                     break;
-                case OBNELIN.UI.Common.ChartMessage.Severity.Warn:
+                case OBNELIN.UI.Common.ChartMessage.Severity.Warning:
                     // This specific warning is dropped so it does not fill the log.
                     if (!message.Contains("Failed to set correct pixel alignment"))
                     {

@@ -305,16 +305,10 @@ namespace OBNELIN.ScanfieldManager.Calibration
 
         private void DeleteJob(string calID)
         {
-            // Plates are deleted before their IDs are read back, so the query that follows finds
-            // none for this CalID and the workflow loop has no rows to visit.
+            // Workflow rows are keyed by the CalID since version 17.
             Delete(_jobs, CalID, calID);
             Delete(_plates, CalID, calID);
-
-            var plateIDs = Select<string>(_plates, $"WHERE {CalID} = {Literal(calID)}", PlateID);
-            foreach (var plateID in plateIDs)
-            {
-                Delete(_workflow, PlateID, plateID);
-            }
+            Delete(_workflow, CalID, calID);
         }
 
         public void DeleteAbortedJobs()
@@ -489,7 +483,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
         {
             var type = provider.GetType();
             Insert(_imageProviders, provider.Label, $"{type}, {Assembly.GetAssembly(type)}", provider.GetConfig());
-            Calibrations.MarkerAPI.Logger.Info($"Inserted Table '{_imageProviders}', Provider '{_imageProviders}'");
+            Calibrations.MarkerAPI.Logger.Info($"Inserted Table '{_imageProviders}', Provider '{provider.Label}'");
         }
 
         internal void InsertImageProvider(params string[] values)

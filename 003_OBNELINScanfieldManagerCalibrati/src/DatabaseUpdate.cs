@@ -9,9 +9,7 @@ using GlmSharp;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using System.Reflection;
-using Calibrations;
 using Newtonsoft.Json;
-using static Calibrations.WorkspaceSetup;
 using OBNELIN.Shared.Json;
 
 namespace OBNELIN.ScanfieldManager.Calibration
@@ -1087,7 +1085,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
 
             transaction.Commit();
 
-            MarkerAPI.Logger.Info($"Version {DatabaseVersion}");
+            Calibrations.MarkerAPI.Logger.Info($"Version {DatabaseVersion}");
         }
 
         /// <summary>

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using GlmSharp;
 
-using OBNELIN.ScanfieldManager.Calibration.Design;
-using OBNELIN.ScanfieldManager.Calibration.Design.Patterns;
 using OBNELIN.MarkerPlugin.JobElements;
 using OBNELIN.Marker.VectorGraphicElement.Barcode;
 
@@ -357,7 +355,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
 		public bool CanBeIncluded(dvec2 position, dvec2 size, ScanControllerSetup scanner = null)
 		{
 			var qrDistance = _plate.ComputeVectorDistanceToQrCode(position, size);
-			var fiducialDistance = _plate.ComputeVectorDistanceToFiducials(position, size).Min;
+			var fiducialDistance = _plate.ComputeVectorDistanceToFiducials(position, size).vec;
 			// Rejects the spot when any axis distance to the QR code, or to the nearest fiducial,
 			// is below the element padding. The QR code and fiducials must already be set on the
 			// plate.
@@ -403,6 +401,12 @@ namespace OBNELIN.ScanfieldManager.Calibration
 				throw new InvalidOperationException("Unable to find a suitable position for the fiducials on the plate.");
 			}
 		}
+
+		/// <summary>
+		/// For the designers of a whole workspace, which lay out their plates in DesignPattern: the grid is
+		/// checked against a default plate of infinite size.
+		/// </summary>
+		public void Design() => Design(new CalibrationPlate());
 
 		public void Design(CalibrationPlate plate)
 		{

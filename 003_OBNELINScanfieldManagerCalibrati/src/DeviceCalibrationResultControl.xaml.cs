@@ -16,7 +16,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
         /// <summary>
         /// Wired to both plots in the XAML; only args reach the log, not which plot sent them.
         /// </summary>
-        private void ChartMessageReceived(object sender, ChartMessage.EventArgs args)
+        private void ChartMessageReceived(object sender, UI.Common.ChartMessage.EventArgs args)
         {
             Calibrations.LogChartMessage(args);
         }

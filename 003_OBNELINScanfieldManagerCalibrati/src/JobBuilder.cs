@@ -80,7 +80,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
                 MarkDelay = MarkSettings.MarkDelay,
                 LaserOnDelay = MarkSettings.LaserOnDelay,
                 LaserOffDelay = MarkSettings.LaserOffDelay,
-                SkyWritingMode = SkyWritingMode.GlobalSkipOffTime,
+                SkyWritingMode = SkyWritingMode.ConstantAngular,
                 SkyWritingMinCoH = MinimumCoH,
                 SkyWritingExtensionTime = MarkSettings.SkywritingExtensionTime,
                 SkyWritingLaserOnDelay = MarkSettings.SkywritingLaserOnDelay,
@@ -125,13 +125,13 @@ namespace OBNELIN.ScanfieldManager.Calibration
 
             // Pen for crosses 2
             MarkerPen penXHeadingStraight = jobDefinition.PenSet[CrossHeadingStraightPenNumber];
-            penXHeadingStraight.SkyWritingMode = SkyWritingMode.Enabled;
+            penXHeadingStraight.SkyWritingMode = SkyWritingMode.ConstantAngular;
             penXHeadingStraight.JumpSpeed = MarkSettings.MarkSpeed;
             penXHeadingStraight.JumpDelay = 0;
             penXHeadingStraight.MarkDelay = 0;
 
             MarkerPen penZCalibrationCrosses = jobDefinition.PenSet[ZCalibrationCrossesPenNumber];
-            penZCalibrationCrosses.SkyWritingMode = SkyWritingMode.GlobalSkipOffTime;
+            penZCalibrationCrosses.SkyWritingMode = SkyWritingMode.ConstantAngular;
             penZCalibrationCrosses.JumpSpeed = MarkSettings.MarkSpeed;
             penZCalibrationCrosses.JumpDelay = 0;
             penZCalibrationCrosses.MarkDelay = 0;

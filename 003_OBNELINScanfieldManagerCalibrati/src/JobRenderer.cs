@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using static Calibrations.MarkerAPI.JobManager;
 
 namespace OBNELIN.ScanfieldManager.Calibration
 {
@@ -69,7 +68,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
         {
             // Pens are set to near-white before rendering on a black background.
             SetPenColor(jobDefinition, new Color { A = 255, R = 254, G = 254, B = 254 });
-            RenderAsBitmapDpi(jobDefinition, filename, 600, markWidth, Colors.Black);
+            Calibrations.MarkerAPI.JobManager.RenderAsBitmapDpi(jobDefinition, filename, 600, markWidth, Colors.Black);
             // The PNG is read back after rendering so DPI and metadata can be added, then written
             // over the same file.
             using (var pngStructure = PngSerializer.Deserialize(filename))
@@ -97,14 +96,14 @@ namespace OBNELIN.ScanfieldManager.Calibration
             JobDefinition phonyJobDefinition = PreparePhonyJobDefinition(calibrationJob);
             // Blocks the calling thread until the dry run finishes; the bitmap is only rendered
             // after it.
-            DryRunAsync(phonyJobDefinition).Wait();
+            Calibrations.MarkerAPI.JobManager.DryRunAsync(phonyJobDefinition).Wait();
             SaveBitmap(phonyJobDefinition, filename, markWidth, imageMetadata);
         }
 
         public static async Task WriteBitmapAsync(MarkingTicket.CalibrationJob calibrationJob, string filename, double markWidth, ImageMetadata imageMetadata = null)
         {
             JobDefinition phonyJobDefinition = PreparePhonyJobDefinition(calibrationJob);
-            await DryRunAsync(phonyJobDefinition);
+            await Calibrations.MarkerAPI.JobManager.DryRunAsync(phonyJobDefinition);
             SaveBitmap(phonyJobDefinition, filename, markWidth, imageMetadata);
         }
 
@@ -128,7 +127,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
             foreach (JobDefinition jobDefinition in markingTicket.Jobs.Select(n => n.PatternTicket.JobDefinition))
             {
                 string filename = ToFilename(idx++, "rg");
-                SaveJob(jobDefinition, filename);
+                Calibrations.MarkerAPI.JobManager.SaveJob(jobDefinition, filename);
             }
         }
 

@@ -237,9 +237,10 @@ namespace OBNELIN.ScanfieldManager.Calibration
 
             var plateids = analysisTicket.AnalysisItems.Select(n => n.Plate.PlateID).ToArray();
 
-            ResultViewModel.SetData(resultItem);
+            // The plates go in first: SetData computes the view, whose alignment plots read them.
             var lfxyResult = ResultViewModel as LargeFieldXYResultViewModel;
             lfxyResult.SetPlateData(plateids, lfa.PlateAlignmentTransforms, lfa.MeasuredPositions);
+            ResultViewModel.SetData(resultItem);
         }
     }
 }

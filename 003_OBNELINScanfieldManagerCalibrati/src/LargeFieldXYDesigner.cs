@@ -152,7 +152,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
             var designPitch = new dvec2(Math.Max(1.5 * CalibrationSettings.CrossLength, CalibrationSettings.MinPitch));
             // The offset is taken modulo the pitch from the rectangle center, so the center falls
             // exactly on a grid point.
-            var offset = dvec2.Modulo(bb.center, designPitch); // we choose a square lattice scheme (is ready for full anamorphic case)
+            var offset = dvec2.Modulo(bb.Position, designPitch); // we choose a square lattice scheme (is ready for full anamorphic case)
             _commonGrid = new Grid(designPitch, offset);
         }
 
@@ -186,7 +186,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
 
             // fill with plates, row first
             var rectangle = GetGridRectangle();
-            var (scangridLB, scangridRT) = _commonGrid.ComputeSubgridContainedInRectangle(rectangle.center, rectangle.size);
+            var (scangridLB, scangridRT) = _commonGrid.ComputeSubgridContainedInRectangle(rectangle.Position, rectangle.Size);
 
             // gather plate attributes
             int scangridColumns = scangridRT.Column - scangridLB.Column + 1;

@@ -22,7 +22,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
             AddHandler(Keyboard.PreviewKeyDownEvent, new KeyEventHandler(ControlKeyDownEvent));
         }
 
-        private void ChartMessageReceived(object sender, ChartMessage.EventArgs args)
+        private void ChartMessageReceived(object sender, UI.Common.ChartMessage.EventArgs args)
         {
             Calibrations.LogChartMessage(args);
         }

@@ -1,6 +1,5 @@
 using OBNELIN.Marker.Common;
 using OBNELIN.Marker.GUI.Common.AttachedMouseControls;
-using SimpleValidator.ComponentModel;
 using System.Globalization;
 using System.Xml.Schema;
 using System.Windows;

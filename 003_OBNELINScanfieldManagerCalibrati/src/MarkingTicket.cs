@@ -6,7 +6,6 @@ using System.Security.RightsManagement;
 using System.Windows.Controls.Primitives;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.VectorGraphicElement;
-using OBNELIN.ScanfieldManager.Calibration.QRCodeInfo;
 
 namespace OBNELIN.ScanfieldManager.Calibration
 {

@@ -1,10 +1,8 @@
 using GlmSharp;
 using MahApps.Metro.IconPacks;
-using OBNELIN.ImageAnalyzer;
 using OBNELIN.Marker.Configuration.Definitions;
 using OBNELIN.Marker.GUI.Common.StagePositionsViewControls;
 using OBNELIN.Marker.Job;
-using OBNELIN.ScanfieldManager.Calibration.Properties;
 using OBNELIN.ScanfieldManager.ImageAnalyzer;
 using OBNELIN.Shared;
 using System;

@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using GlmSharp;
 using OBNELIN.ScanfieldManager.ImageAnalyzer;
-using static Calibrations.MarkerAPI;
 using static OBNELIN.ScanfieldManager.Calibration.MultiFieldXYPlateDesigner;
 
 namespace OBNELIN.ScanfieldManager.Calibration
 {
     public class MultiFieldXYPlateAnalyzer : PlateAnalyzer
     {
+        private static slf4net.ILogger Logger => Calibrations.MarkerAPI.Logger;
         public string PrimaryScanner { get; private set; }
         public int PrimaryScannerID { get; private set; }
 

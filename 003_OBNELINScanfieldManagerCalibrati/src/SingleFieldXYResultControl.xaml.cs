@@ -30,7 +30,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
 			}
 		}
 
-		private void ChartMessageReceived(object sender, ChartMessage.EventArgs args)
+		private void ChartMessageReceived(object sender, UI.Common.ChartMessage.EventArgs args)
 		{
 			Calibrations.LogChartMessage(args);
 		}

@@ -549,11 +549,11 @@ namespace OBNELIN.ScanfieldManager.Calibration
 
                 // The maximum limit is checked first. The average is checked only if the maximum
                 // is within limits.
-                calibrationResult.State = worstFocusPosition < passCriteria.MaximumErrorInRayleighs ? CalibrationState.WithinLimits : CalibrationState.OutOfLimits;
+                calibrationResult.State = worstFocusPosition < passCriteria.MaximumErrorInRayleighs ? CalibrationState.WithinLimits : CalibrationState.OutsideLimits;
 
                 if (calibrationResult.State == CalibrationState.WithinLimits)
                 {
-                    calibrationResult.State = averageFocusPosition < passCriteria.AverageErrorInRayleighs ? CalibrationState.WithinLimits : CalibrationState.OutOfLimits;
+                    calibrationResult.State = averageFocusPosition < passCriteria.AverageErrorInRayleighs ? CalibrationState.WithinLimits : CalibrationState.OutsideLimits;
                 }
             }
             else

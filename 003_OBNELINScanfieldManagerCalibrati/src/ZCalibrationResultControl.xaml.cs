@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
-using OBNELIN.ScanfieldManager.Calibration.ChartSeries;
 
 namespace OBNELIN.ScanfieldManager.Calibration
 {

@@ -1,0 +1,10 @@
+namespace OBNELIN.ScanfieldManager.Calibration
+{
+    public enum JobStatus
+    {
+        None,
+        Marking,
+        Marked,
+        Aborted
+    }
+}

@@ -1,0 +1,9 @@
+namespace OBNELIN.ScanfieldManager.Calibration
+{
+    public enum Workflow
+    {
+        Mark,
+        Measure,
+        Apply
+    }
+}
