@@ -49,7 +49,7 @@ namespace OBNELIN.Marker.RtcPlugin
 
 				if (newPen.LaserFrequency != null || newPen.LmWidth != null)
 				{
-					double newFreq = newPen.LaserFrequency ?? (double) 0.0;
+					double newFreq = newPen.LaserFrequency ?? prevPen.LaserFrequency ?? (double) 0.0;
 					double newLmWidth = newPen.LmWidth ?? (double) 0.0;
 					rtcInst.listSetLaserPulses(Utilities.ConvertRGFeqToSLHalfPeriod(newFreq),
 						Utilities.ConvertRGToSLTime(newLmWidth));
@@ -61,14 +61,13 @@ namespace OBNELIN.Marker.RtcPlugin
 				}
 
 				if (newPen.MarkDelay != null || newPen.JumpDelay != null ||
-				    newPen.VariablePolyDelay != null)
+				    newPen.PolyDelay != null)
 				{
 					double newMDelay = newPen.MarkDelay ?? (double) 0.0;
 					double newJDelay = newPen.JumpDelay ?? (double) 0.0;
-					// The check tests VariablePolyDelay, but the value sent is PolyDelay, which
-					// falls back to 0 when unset.
+					// PolyDelay falls back to 0 when unset.
 					double newVPDelay = newPen.PolyDelay ?? (double) 0.0;
-					rtcInst.listSetScannerDelays(Utilities.ConvertRGToSLTime(newMDelay), Utilities.ConvertRGToSLTime(newJDelay),
+					rtcInst.listSetScannerDelays(Utilities.ConvertRGToSLTime(newJDelay), Utilities.ConvertRGToSLTime(newMDelay),
 						Utilities.ConvertRGToSLTime(newVPDelay));
 				}
 
@@ -91,7 +90,7 @@ namespace OBNELIN.Marker.RtcPlugin
 					{
 						rtcInst.listSetSkyWritingLimit(newSWCoshLimit);
 						rtcInst.listSetSkyWritingPara(newSWAccTime, newSWRotTime, newSWRiseTime, newSWFallTime);
-						rtcInst.listSetSkyWritingMode(SkyWritingModes.Mode3ConstAngSpeed);
+						rtcInst.listSetSkyWritingMode(SkyWritingModes.MODE_3);
 					}
 					else if (newPen.SkyWritingMode == SkyWritingMode.SinusEmulation)
 					{
@@ -99,14 +98,14 @@ namespace OBNELIN.Marker.RtcPlugin
 						rtcInst.listSetSkyWritingPara(newSWAccTime, newSWRotTime, newSWRiseTime, newSWFallTime);
 						// Sinus emulation sends the same limit, parameters and card mode as
 						// constant angular.
-						rtcInst.listSetSkyWritingMode(SkyWritingModes.Mode3ConstAngSpeed);
+						rtcInst.listSetSkyWritingMode(SkyWritingModes.MODE_3);
 					}
 					else
 					{
 						// An unset or other mode switches sky writing off, even when only the
 						// global delays brought the code into this block.
 						rtcInst.listSetSkyWritingPara(0.0, 0.0, 0.0, 0.0);
-						rtcInst.listSetSkyWritingMode(SkyWritingModes.ModeOff);
+						rtcInst.listSetSkyWritingMode(SkyWritingModes.OFF);
 					}
 				}
 			};

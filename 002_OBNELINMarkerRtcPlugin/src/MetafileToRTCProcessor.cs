@@ -200,8 +200,8 @@ namespace OBNELIN.Marker.RtcPlugin
 				JumpToStartPoint( trafo, cmd );
 				var trafoCenter = Utilities.ConvertTrafoPosToSLUnits( trafo, cmd.CenterPoint );
 				// The distance from start point to center sets one ellipse axis and the other is
-				// that distance times AxesRatio. This distance uses the raw points, not trafo.
-				var xSize = Utilities.GetDistInSLUnits( cmd.SegmentEndPointPair.Item1, cmd.CenterPoint );
+				// that distance times AxesRatio, both points transformed by trafo.
+				var xSize = Utilities.GetDistInSLUnits( (trafo * new dvec4( cmd.SegmentEndPointPair.Item1, 1.0 )).xyz, (trafo * new dvec4( cmd.CenterPoint, 1.0 )).xyz );
 				_rtcInst.listSetEllipse( xSize * cmd.AxesRatio, xSize,
 					90.0, Utilities.ConvertRadiansToDegrees( -cmd.SweepAngle ) );
 				_rtcInst.listMarkEllipseAbs( trafoCenter[0], trafoCenter[1],

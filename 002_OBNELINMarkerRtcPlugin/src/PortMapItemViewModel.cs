@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using OBNELIN.Marker.Device;
+using OBNELIN.Marker.Device.IOController;
+using IOController = OBNELIN.Marker.Device.IOController;
 
 namespace OBNELIN.Marker.RtcPlugin;
 

@@ -11,7 +11,6 @@ using OBNELIN.Shared.GUI;
 using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.LaserController;
 using OBNELIN.Marker.Device.ScanHead;
-using OBNELIN.Marker.RtcPlugin.Configuration;
 using OBNELIN.Shared;
 using slf4net;
 using System.Windows.Input;

@@ -160,8 +160,8 @@ namespace OBNELIN.Marker.RtcPlugin
         {
             signalType = null;
             // Same X-before-Y priority as the axis mapping; no axis leaves the result null.
-            if ((axes & Axes.X) != 0) signalType = SignalType.Axis1;
-            else if ((axes & Axes.Y) != 0) signalType = SignalType.Axis2;
+            if ((axes & Axes.X) != 0) signalType = SignalType.STATUS_AX;
+            else if ((axes & Axes.Y) != 0) signalType = SignalType.STATUS_AY;
             return signalType != null;
         }
 

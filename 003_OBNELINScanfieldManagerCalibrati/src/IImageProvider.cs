@@ -8,6 +8,8 @@ namespace OBNELIN.ScanfieldManager.Calibration
     {
         string Label { get; }
 
+        void Init();
+
         string GetConfig();
         void SetConfig(string configuration);
 

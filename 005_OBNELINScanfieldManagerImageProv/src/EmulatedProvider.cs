@@ -53,19 +53,35 @@ namespace OBNELIN.ScanfieldManager.ImageProvider
         }
 
         /// <summary>
-        /// Acquired is raised before the throw, so subscribers are notified even though no image is
-        /// ever returned.
+        /// Emulates a scanner with an empty bed: a white scan of the requested area at the requested
+        /// dpi, with the device calibration stored under this provider's Label.
         /// </summary>
         public ImageContainer Acquire(AcquisitionConfig config)
         {
+            var image = new Bitmap((int)Math.Round(config.SizeX / 25400.0 * config.Dpi), (int)Math.Round(config.SizeY / 25400.0 * config.Dpi));
+            using (var graphics = Graphics.FromImage(image))
+                graphics.Clear(Color.White);
+            image.SetResolution(config.Dpi, config.Dpi);
             Acquired?.Invoke(this, EventArgs.Empty);
-            throw new NotImplementedException();
+
+            var metadata = new ImageMetadata()
+            {
+                DpiX = config.Dpi,
+                DpiY = config.Dpi,
+                PositionX = config.StartX,
+                PositionY = config.StartY,
+                Author = "Emulated",
+                Comment = "",
+                Source = Name,
+            };
+            return new ImageContainer(image, RetrieveDeviceCalibration(), metadata, saveImage: true);
         }
 
+        /// <summary>
+        /// Acquire finishes before it returns, so there is nothing to cancel.
+        /// </summary>
         public void Cancel()
-        {
-            throw new NotImplementedException();
-        }
+        { }
     }
 
     #endregion Provider

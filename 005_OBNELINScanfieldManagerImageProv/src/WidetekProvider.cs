@@ -240,6 +240,7 @@ namespace OBNELIN.ScanfieldManager.ImageProvider
                     var outpixfmt = PixelFormat.Format8bppIndexed;
                     var outimage = new System.Drawing.Bitmap(image.Width, image.Height,
                         outpixfmt);
+                    outimage.SetResolution(config.Dpi, config.Dpi);
                     var outimagedat = outimage.LockBits(new System.Drawing.Rectangle(0, 0, image.Width, image.Height),
                         System.Drawing.Imaging.ImageLockMode.WriteOnly,
                         outpixfmt);
@@ -308,9 +309,12 @@ namespace OBNELIN.ScanfieldManager.ImageProvider
             }
         }
 
+        /// <summary>
+        /// Closes the ongoing session, so the scanner refuses the acquisition's next step.
+        /// </summary>
         public void Cancel()
         {
-            throw new NotImplementedException();
+            CloseSession();
         }
 
         /// <summary>

@@ -153,6 +153,7 @@ namespace ScanfieldSuite.Tests.Calibration
         {
             public string Label { get; set; }
             public string Hostname { get; set; }
+            public void Init() { }
             public string GetConfig() => JsonConvert.SerializeObject(new { Label, Hostname });
             public void SetConfig(string configuration) => JsonConvert.PopulateObject(configuration, this);
             public ImageContainer Acquire(AcquisitionConfig config) => throw new NotSupportedException();

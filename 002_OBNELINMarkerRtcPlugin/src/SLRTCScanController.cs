@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Controls;
+using GlmSharp;
+using OBNELIN.Marker.Common;
+using OBNELIN.Marker.Device.IOController;
+using OBNELIN.Marker.Device.ScanController;
+using OBNELIN.Marker.Plugin.GUI;
+using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
+using OBNELIN.Shared;
+
+namespace OBNELIN.Marker.RtcPlugin
+{
+	/// <summary>
+	/// Scan controller for an RTC board: connects the selected card, and writes jobs into RTC lists and runs them.
+	/// </summary>
+	public class SLRTCScanController : BaseScanController
+	{
+		/// <summary>Sub routine that holds the job being marked.</summary>
+		private const int JobSubId = 0;
+
+		private IRTC _rtcInst;
+		private ListManager _listManager;
+		private MetafileToRTCProcessor _processor;
+
+		/// <summary>The card to connect; discovery offers the found cards and the emulator.</summary>
+		public RTCConfig SelectedCard { get; set; }
+
+		public bool AutoConnect { get; set; }
+
+		public RTCIOController IOController { get; } = new RTCIOController();
+
+		public override void Connect()
+		{
+			if (SelectedCard == null)
+				throw new ApplicationException("No RTC card selected");
+			var boardProvider = RtcBoardProvider.Instance.GetBoardProvider(Logger, SelectedCard.Type);
+			// The emulator is the first board the provider offers; real cards are taken by IP or by serial number.
+			_rtcInst = (SelectedCard.IsEmulator() ? boardProvider.getDevAccessOfFirst()
+				: SelectedCard.Connection == ConnectionType.IpAddress ? boardProvider.getDevAccessByIpAddress(SelectedCard.IpAddress)
+				: boardProvider.getDevAccessBySerialNumber(SelectedCard.SerialNumber))
+				?? throw new ApplicationException($"RTC card {SelectedCard} not found");
+			Logger?.Info($"RTC connected: {SelectedCard}");
+			IOController.Logger = Logger;
+			IOController.SetRTCInstance(_rtcInst);
+			IOController.Connect();
+			IsConnected = true;
+			InvokeConnected();
+		}
+
+		public override void Initialize()
+		{
+			IOController.Initialize();
+			_listManager?.Dispose();
+			_listManager = new ListManager(_rtcInst);
+			_processor = new MetafileToRTCProcessor(_rtcInst);
+			UpdateScanHeadConfiguration();
+		}
+
+		/// <summary>Loads the correction file of each assigned scan head into the card's table for that head (1, 2).</summary>
+		public override void UpdateScanHeadConfiguration()
+		{
+			for (int i = 0; i < ScanHeads.Count; i++)
+				if (ScanHeads[i]?.CorrectionFile != null)
+					_rtcInst.loadCorrectionFile(ScanHeads[i].CorrectionFile, (uint) i + 1, 2);
+		}
+
+		/// <summary>Switches the board library's log, written to <see cref="BaseScanController.LogPath"/>.</summary>
+		public override bool EnableLogging
+		{
+			get => base.EnableLogging;
+			set
+			{
+				base.EnableLogging = value;
+				if (value)
+					RtcService.enableLogging(LogPath);
+				else
+					RtcService.disableLogging();
+			}
+		}
+
+		public override void Disconnect()
+		{
+			_listManager?.ReleaseAll();
+			_listManager?.Dispose();
+			_listManager = null;
+			_processor = null;
+			IOController.Disconnect();
+			_rtcInst = null;
+			IsConnected = false;
+			InvokeDisconnected();
+		}
+
+		/// <summary>
+		/// Writes the commands, with the pens they select, into one RTC list and runs it; a configured arm-laser pin is on while it runs.
+		/// </summary>
+		public override void ExecuteMetafile(PenSet penSet, dmat4 trafo, IList<BaseMetafileCommand> commands)
+		{
+			_processor.UsedPenSet = penSet;
+			_processor.CurrentPenIndex = 0;
+			var list = _listManager.AddList();
+			foreach (var cmd in commands)
+				list.AddStartAction(_processor.ProcessCommand(trafo, cmd));
+			_listManager.LoadListToRtc(list.Id, JobSubId, true);
+
+			var armLaser = IOController.SpecialFunctions.ArmLaser;
+			armLaser.GetPortPin(out _, out _, out var armed);
+			if (armed)
+				IOController.SwitchLaserPin(LaserDigitalPin.LaserArm, armLaser, true);
+			try
+			{
+				_rtcInst.executeAtPointer(_listManager.GetStartPos(JobSubId));
+				_rtcInst.waitForRTCIdle();
+			}
+			finally
+			{
+				if (armed)
+					IOController.SwitchLaserPin(LaserDigitalPin.LaserArm, armLaser, false);
+			}
+		}
+
+		protected override Control DoShowUI(string id)
+		{
+			var view = new RTCSettingsView
+			{
+				RtcScanController = this,
+				Logger = Logger,
+				AutoConnect = AutoConnect,
+				EnableLogging = EnableLogging,
+				IsConnected = IsConnected,
+			};
+			if (SelectedCard != null)
+				view.Card = SelectedCard;
+			if (LaserController != null)
+				view.Lasers.Add(LaserController);
+			view.Laser = LaserController;
+			view.ScanHeads.AddRange(ScanHeads.Where(n => n != null));
+			view.ScanHead0 = ScanHeads.Count > 0 ? ScanHeads[0] : null;
+			view.ScanHead1 = ScanHeads.Count > 1 ? ScanHeads[1] : null;
+			view.IOController = IOController;
+			return view;
+		}
+
+		protected override void DoShowUICallback(PluginSettingsView settingsView)
+		{
+			if (settingsView.CustomSettingsView is RTCSettingsView view)
+			{
+				SelectedCard = view.Card;
+				LaserController = view.Laser;
+				AssignScanHead(view.ScanHead0, 0);
+				AssignScanHead(view.ScanHead1, 1);
+				AutoConnect = view.AutoConnect;
+				EnableLogging = view.EnableLogging;
+				view.UpdateIOConfig();
+			}
+		}
+	}
+}
