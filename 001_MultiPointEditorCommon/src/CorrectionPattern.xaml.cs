@@ -118,7 +118,7 @@ namespace MultiPointEditor.Common
                 // Each assignment adds a subscription to the newly set controller.
                 Controller.ScanControllerError += Controller_ScanControllerError;
                 usrMarkingSettings.Controller = _controller;
-                usrMarkingSettings.LmVis = _controller.LaserController?.LaserProfile.LmWidthMode == LmWidthMode.Strokewidth ? Visibility.Visible : Visibility.Collapsed;
+                usrMarkingSettings.LmVis = _controller.LaserController?.LaserProfile.LmWidthMode == OBNELIN.Marker.Profile.Model.LmWidthDefinition.Strokewidth ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 

@@ -130,9 +130,9 @@ namespace MultiPointEditor.Common
             // square viewport of the smaller canvas side.
             windowOrgX = -Measurements.FieldParameter.FieldSizeX / 2 - DistanceToBorder;
             windowOrgY = Measurements.FieldParameter.FieldSizeY / 2 + DistanceToBorder;
-            windowWidth = Measurements.FieldParameter.FieldSizeX + DistanceToBorder;
+            windowWidth = Measurements.FieldParameter.FieldSizeX + 2 * DistanceToBorder;
             // A negative height flips the Y axis in the scale transform below.
-            windowHeight = -Measurements.FieldParameter.FieldSizeY + DistanceToBorder;
+            windowHeight = -(Measurements.FieldParameter.FieldSizeY + 2 * DistanceToBorder);
 
             dc.PushTransform(new TranslateTransform(viewportOrgX, viewportOrgY));
             dc.PushTransform(new ScaleTransform(viewportWidth / windowWidth, viewportHeight / windowHeight));

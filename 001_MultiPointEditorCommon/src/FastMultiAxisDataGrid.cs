@@ -237,7 +237,7 @@ namespace MultiPointEditor.Common
                 _rowCount = _dataRowCount;
                 _columnCount = _dataColumnCount;
             }
-            if (SelectedAxis > _data.GetLength(0)) SelectedAxis = 0;
+            if (SelectedAxis >= _data.GetLength(0)) SelectedAxis = 0;
             NotifyRefresh();
         }
 

@@ -6,7 +6,7 @@ using System.Windows;
 using Microsoft.Win32;
 using System.Text.RegularExpressions;
 using OBNELIN.Marker.Corrections;
-using OBNELIN.Marker.Corrections.FocusShifterCorrection;
+using OBNELIN.SPICE3;
 
 namespace MultiPointEditor.Common
 {

@@ -24,7 +24,7 @@ namespace MultiPointEditor.Common
          // Stored sizes are in micrometres and shown in millimetres, e.g. 300000 becomes 300.
          tbFieldSizeX.Text = (fieldParameter.FieldSizeX / 1000).ToString();
          tbFieldSizeY.Text = (fieldParameter.FieldSizeY / 1000).ToString();
-         tbFieldSizeY.Text = (fieldParameter.FieldSizeY / 1000).ToString();
+         tbFieldSizeZ.Text = (fieldParameter.FieldSizeZ / 1000).ToString();
          _fieldParameter = fieldParameter;
       }
 
@@ -34,8 +34,7 @@ namespace MultiPointEditor.Common
          var columns = cmbColumns.PointCount;
          var layers = cmbLayers.PointCount;
 
-         // Failed parses leave the size at 0 instead of throwing; the Z box has no default, so Z
-         // is 0 unless the user types one.
+         // Failed parses leave the size at 0 instead of throwing.
          double.TryParse(tbFieldSizeX.Text, out var fieldSizeX);
          double.TryParse(tbFieldSizeY.Text, out var fieldSizeY);
          double.TryParse(tbFieldSizeZ.Text, out var fieldSizeZ);

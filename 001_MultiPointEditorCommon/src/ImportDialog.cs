@@ -103,7 +103,7 @@ namespace MultiPointEditor.Common
             }
 
             var notFoundParameters = "";
-            if (!maxLensTravelFound) notFoundParameters += "Max Lens Travel not found in configfile (Default value: 22.5).\n";
+            if (!maxLensTravelFound) notFoundParameters += "Max Lens Travel not found in configfile (Default value: 11).\n";
             if (!maxGalvoAngleFound) notFoundParameters += "Max Galvo Angle not found in configfile.\n";
             if (notFoundParameters != "")
                 MessageBox.Show(notFoundParameters, "Value not found");

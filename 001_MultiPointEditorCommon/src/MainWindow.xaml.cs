@@ -951,6 +951,8 @@ namespace MultiPointEditor.Common
 
         public void OpenFile(string fileName)
         {
+            if (!WarnAndSaveIfDirty())
+                return;
             bool infoFile = false;
             CorrectionType type;
             // Opening by extension, used for recent files and drag and drop. .txz and .rmx go
@@ -1267,6 +1269,7 @@ namespace MultiPointEditor.Common
                 return;
 
             FieldCorrection.ConvertTo2D(dlg.SelectedLayer);
+            IsDirty = true;
             UpdateMainView();
         }
 
@@ -1855,7 +1858,7 @@ namespace MultiPointEditor.Common
                     // side.
                     var deltaZ = usrCorrectionPattern.Lines / 2;
 
-                    if (_validateLineRange && max > deltaZ || min < -deltaZ)
+                    if (_validateLineRange && (max > deltaZ || min < -deltaZ))
                         MessageBox.Show($"Provided line index (min: {min}, max: {max}) exceeds configured maximum ({deltaZ}).", "INFO", MessageBoxButton.OK,
                         MessageBoxImage.Information);
 

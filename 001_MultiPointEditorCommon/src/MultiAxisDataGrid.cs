@@ -255,7 +255,7 @@ namespace MultiPointEditor.Common {
             _Data = data;
             // Only an index greater than the axis count is reset here; an index equal to it is
             // still left unchanged.
-            if(SelectedAxis > _Data.GetLength(0))
+            if(SelectedAxis >= _Data.GetLength(0))
                 SelectedAxis = 0;
             AutoGenerateColumns = false;
             createHeader();

@@ -92,6 +92,12 @@ namespace OBNELIN.SPICE3
         public double MaxMagnification { get; set; } = 1;
         public double Wavelength { get; set; } = double.NaN;
 
-        public OpticalParameters Clone() => (OpticalParameters)MemberwiseClone();
+        public OpticalParameters Clone()
+        {
+            var clone = (OpticalParameters)MemberwiseClone();
+            clone.FieldSize = new Point3D(FieldSize.X, FieldSize.Y, FieldSize.Z);
+            clone.FieldOffset = new Point3D(FieldOffset.X, FieldOffset.Y, FieldOffset.Z);
+            return clone;
+        }
     }
 }
