@@ -722,7 +722,7 @@ namespace MultiPointEditor.Common
                 while (File.Exists(backupPath))
                 {
                     string fileName = Path.GetFileNameWithoutExtension(backupPath);
-                    if (fileName.Contains("_"))
+                    if (fileName.Contains("_") && int.TryParse(fileName.Split('_').Last(), out _))
                     {
                         var parts = fileName.Split('_');
                         int.TryParse(parts.Last(), out int number);

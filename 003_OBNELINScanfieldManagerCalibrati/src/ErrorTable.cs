@@ -6,6 +6,7 @@ using OBNELIN.Marker.Corrections;
 using OBNELIN.SPICE3.Utils;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -802,7 +803,8 @@ namespace OBNELIN.ScanfieldManager.Calibration
         /// <summary>
         /// The first line holds the workspace rectangle, pitch, scanner center, the 2x2 matrix, the
         /// offset and the axis count. Then one line per table row follows, looping over axis,
-        /// magnification and layer in that order. Null cells are written as empty fields.
+        /// magnification and layer in that order. Numbers are written in the invariant culture, and null
+        /// cells as empty fields.
         /// </summary>
         public void Save(string filepath)
         {
@@ -810,7 +812,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
             {
                 sw.WriteLine(string.Join(",", new double[] { WorkspaceLeftBottom.x, WorkspaceLeftBottom.y, WorkspaceRightTop.x, WorkspaceRightTop.y, WorkspacePitch.x, WorkspacePitch.y, ScannerCenter.x, ScannerCenter.y,
                                                              Field2Scanner[0,0], Field2Scanner[0,1], Field2Scanner[1,0], Field2Scanner[1,1], Field2Scanner[0], Field2Scanner[1],
-                                                             Axes }));
+                                                             Axes }.Select(n => n.ToString("R", CultureInfo.InvariantCulture))));
                 for (int a = 0; a < Axes; ++a)
                 {
                     for (int mag = 0; mag < Magnifications; ++mag)
@@ -818,7 +820,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
                         for (int l = 0; l < Layers; ++l)
                         {
                             for (int r = 0; r < Rows; ++r)
-                                sw.WriteLine(string.Join<Nullable<double>>(",", Enumerable.Range(0, Columns).Select(column => Table[a, mag, l, r, column])));
+                                sw.WriteLine(string.Join(",", Enumerable.Range(0, Columns).Select(column => Table[a, mag, l, r, column]?.ToString("R", CultureInfo.InvariantCulture))));
                         }
                     }
                 }
@@ -843,7 +845,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
                         {
                             for (var row = 0; row < Rows; ++row)
                             {
-                                var values = sw.ReadLine().Split(new char[] { ',' }).Select(n => double.Parse(n)).ToArray();
+                                var values = sw.ReadLine().Split(new char[] { ',' }).Select(n => n.Length == 0 ? (double?)null : double.Parse(n, CultureInfo.InvariantCulture)).ToArray();
                                 for (var col = 0; col < Columns; ++col)
                                     _table[a, mag, l, row, col] = values[col];
                             }

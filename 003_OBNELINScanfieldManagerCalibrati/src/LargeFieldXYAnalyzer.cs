@@ -406,7 +406,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
             CalibrationResult calibrationResult = new CalibrationResult();
             calibrationResult.State = ErrorStatistics.Maximum < passCriteria.MaximumErrorLargeFieldXY ? CalibrationState.Calibrated_Passed :
                                                                                                         CalibrationState.Calibrated_Failed;
-            if (calibrationResult.State == CalibrationState.WithinLimits)
+            if (calibrationResult.State == CalibrationState.Calibrated_Passed)
             {
                 calibrationResult.State = ErrorStatistics.Average < passCriteria.AverageErrorLargeFieldXY ? CalibrationState.Calibrated_Passed :
                                                                                                              CalibrationState.Calibrated_Failed;

@@ -38,7 +38,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
             var expectedPositions = _plate.DesignParameters.AllGridPositions.Select(n => _plate.DesignParameters.ToPosition(n.x, n.y)).ToArray();
             // A detected cross is only assigned to a design position within half a pitch of it,
             // which is the most that can be allowed without two positions overlapping.
-            FeatureMapper.MapAndAssignExpectedWorkspacePositions(Features, expectedPositions, 0.5 * _plate.DesignParameters.Pitch);
+            Features = FeatureMapper.MapAndAssignExpectedWorkspacePositions(Features, expectedPositions, 0.5 * _plate.DesignParameters.Pitch).AssignedFeatures;
             return Features.ToArray();
         }
 

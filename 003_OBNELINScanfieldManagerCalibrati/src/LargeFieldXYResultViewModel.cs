@@ -87,9 +87,9 @@ namespace OBNELIN.ScanfieldManager.Calibration
             }
             ErrorResultRows = new ObservableCollection<ErrorItemRow>
             {
-                new ErrorItemRow("", "Average [μm]", statsx.Average, statsy.Average, statsvec.Average, SelectedResultItem.PassCriteria.AverageErrorMultiFieldXY),
+                new ErrorItemRow("", "Average [μm]", statsx.Average, statsy.Average, statsvec.Average, SelectedResultItem.PassCriteria.AverageErrorLargeFieldXY),
                 new ErrorItemRow("", "Deviation [μm]", statsx.Deviation, statsy.Deviation, statsvec.Deviation),
-                new ErrorItemRow("", "Maximum [μm]", statsx.Maximum, statsy.Maximum, statsvec.Maximum, SelectedResultItem.PassCriteria.MaximumErrorMultiFieldXY),
+                new ErrorItemRow("", "Maximum [μm]", statsx.Maximum, statsy.Maximum, statsvec.Maximum, SelectedResultItem.PassCriteria.MaximumErrorLargeFieldXY),
             };
         }
 

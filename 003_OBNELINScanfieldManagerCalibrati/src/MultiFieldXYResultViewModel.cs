@@ -418,7 +418,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
             else if (TabIndex == (int)Tabs.ErrorsPostAlignment && VectorPlotViewModel == null)
                 VectorPlotViewModel = ProduceVectorPlotViewModel(_vectorPlotData, "X [mm]", "Y [mm]", IsExpertViewEnabled);
             else if (TabIndex == error_map_index && ErrorTableVectorPlotViewModel == null)
-                ErrorTableVectorPlotViewModel = VectorPlotViewModel = ProduceVectorPlotViewModel(_errorTableVectorPlotData, _errorTableVectorScaling, _errorTableVectorViewrect, "X [mm]", "Y [mm]", IsExpertViewEnabled);
+                ErrorTableVectorPlotViewModel = ProduceVectorPlotViewModel(_errorTableVectorPlotData, _errorTableVectorScaling, _errorTableVectorViewrect, "X [mm]", "Y [mm]", IsExpertViewEnabled);
         }
 
         #endregion

@@ -42,7 +42,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
             double minThreshold = 0.90;
             double maxThreshold = 1.10;
 
-            var fiducials = _processor.FindFiducials(_plate.DesignParameters.FiducialDiameter, minThreshold, maxThreshold, _plate.MarkSettings.MarkWidth).ToArray();
+            var fiducials = _processor.FindFiducials(_plate.DesignParameters.FiducialDiameter, _plate.MarkSettings.MarkWidth, minThreshold, maxThreshold).ToArray();
             if (fiducials.Length > 0)
             {
                 var scale = fiducials.Average(n => n.Scale);

@@ -133,9 +133,8 @@ namespace OBNELIN.ScanfieldManager.Calibration
 
             StringBuilder sb = new StringBuilder();
             int? columnIndex = null;
-            // The ThenByDescending on the same key adds no order, so cells within a row keep the
-            // order the selection returned.
-            foreach (var cell in selectedCells.Where(x => x.Row.HasValue && x.Column.HasValue).OrderBy(x => x.Row).ThenByDescending(x => x.Row))
+            // Rows top to bottom, and the cells of a row left to right.
+            foreach (var cell in selectedCells.Where(x => x.Row.HasValue && x.Column.HasValue).OrderBy(x => x.Row).ThenBy(x => x.Column))
             {
                 // Display row flipped to data row, matching the bottom-up layout. Example: height
                 // 5, display row 0 gives data row 4.
@@ -181,7 +180,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
 
                 StringBuilder sb = new StringBuilder();
                 int? columnIndex = null;
-                foreach (var cell in selectedCells.Where(x => x.Row.HasValue && x.Column.HasValue).OrderBy(x => x.Row).ThenByDescending(x => x.Row))
+                foreach (var cell in selectedCells.Where(x => x.Row.HasValue && x.Column.HasValue).OrderBy(x => x.Row).ThenBy(x => x.Column))
                 {
                     var row = height - 1 - cell.Row.Value;
                     var column = cell.Column.Value;

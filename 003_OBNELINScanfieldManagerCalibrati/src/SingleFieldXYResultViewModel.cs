@@ -205,6 +205,8 @@ namespace OBNELIN.ScanfieldManager.Calibration
 			{
 				for (int j = 0; j < errorTable.Table.GetLength(3); j++)
 				{
+					// Cells outside the measured area, and the scale part of a single-layer table, hold no value.
+					if (!errorTable.Table[0, 0, this._layerSelected, j, i].HasValue || !errorTable.ScaleErrorsTable[0, 0, this._layerSelected, j, i].HasValue) continue;
 					dvec2 dvec = transform2D.Transform(errorTable.ScannerLeftBottom + new dvec2((double)i, (double)j) * errorTable.ScannerPitch);
 					// Table entries are indexed as [component, 0, layer, row, column], where
 					// component 0 is X and component 1 is Y.
@@ -230,6 +232,8 @@ namespace OBNELIN.ScanfieldManager.Calibration
 					});
 				}
 			}
+			// Cleared so that UpdatePlot rebuilds both plots from the new data when their tab is shown.
+			this.ScaledErrorVectorPlotViewModel = this.ResidualErrorVectorPlotViewModel = null;
 		}
 
 		protected override void UpdatePlot()
@@ -245,7 +249,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
 				base.VectorPlotViewModel = base.ProduceVectorPlotViewModel(this._vectorPlotData, "X [mm]", "Y [mm]", base.IsExpertViewEnabled);
 				return;
 			}
-			if (base.TabIndex == num && base.VectorPlotViewModel == null)
+			if (base.TabIndex == num && this.ResidualErrorVectorPlotViewModel == null)
 			{
 				this.ResidualErrorVectorPlotViewModel = base.ProduceVectorPlotViewModel(this._residualErrorVectorPlotData, "X [mm]", "Y [mm]", base.IsExpertViewEnabled);
 				this.ScaledErrorVectorPlotViewModel = base.ProduceVectorPlotViewModel(this._scaledErrorVectorPlotData, "X [mm]", "Y [mm]", base.IsExpertViewEnabled);

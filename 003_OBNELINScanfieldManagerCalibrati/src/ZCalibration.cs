@@ -134,8 +134,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
                     throw new System.InvalidOperationException("The scanhead orientation provided is not recognized.");
             }
 
-            // This reads the first head slot rather than the non-null head chosen above.
-            var correctionFile = scanController.ScanHeads.First().CorrectionFile;
+            var correctionFile = scanHead.CorrectionFile;
 
             // Pen 5 must exist in the pen set. It must also stay equal to PenNumber below, because
             // the skywriting extension is taken from it.
