@@ -253,8 +253,7 @@ namespace MultiPointEditor.Common {
         public void SetData(FieldParameter fieldParameter, double[][,] data) {
             _FieldParameter = fieldParameter;
             _Data = data;
-            // Only an index greater than the axis count is reset here; an index equal to it is
-            // still left unchanged.
+            // An index past the last axis is reset to the first axis.
             if(SelectedAxis >= _Data.GetLength(0))
                 SelectedAxis = 0;
             AutoGenerateColumns = false;

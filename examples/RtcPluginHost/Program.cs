@@ -7,6 +7,7 @@ using OBNELIN.Marker;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.RtcPlugin;
 using OBNELIN.MarkerPlugin.JobElements;
+using ScanfieldSuite.Tests;
 
 namespace RtcPluginHost
 {

@@ -21,7 +21,6 @@ namespace OBNELIN.Marker.Common
         public double? JumpDelay { get; set; }
         public double? MarkDelay { get; set; }
         public double? PolyDelay { get; set; }
-        public double? VariablePolyDelay { get; set; }
         public double? LaserOnDelay { get; set; }
         public double? LaserOffDelay { get; set; }
         public double? LaserFrequency { get; set; }
@@ -46,7 +45,6 @@ namespace OBNELIN.Marker.Common
             JumpDelay = JumpDelay ?? pen.JumpDelay;
             MarkDelay = MarkDelay ?? pen.MarkDelay;
             PolyDelay = PolyDelay ?? pen.PolyDelay;
-            VariablePolyDelay = VariablePolyDelay ?? pen.VariablePolyDelay;
             LaserOnDelay = LaserOnDelay ?? pen.LaserOnDelay;
             LaserOffDelay = LaserOffDelay ?? pen.LaserOffDelay;
             LaserFrequency = LaserFrequency ?? pen.LaserFrequency;

@@ -57,13 +57,11 @@ namespace OBNELIN.Marker.Device.LaserController
 
         public LaserProfile LaserProfile { get; } = new LaserProfile();
 
-        public bool PointerEnabled { get; private set; }
-
         public bool GetLaserArmed() => _armed;
 
         public virtual void ArmLaser(bool arm) => _armed = arm;
 
-        public virtual void EnablePointer(bool enable) => PointerEnabled = enable;
+        public virtual void EnablePointer(bool enable) { }
     }
 
     /// <summary>A CO2 laser source: it is armed and its pointer switched as asked.</summary>
@@ -158,6 +156,5 @@ namespace OBNELIN.Marker.Device.ScanController
                 UpdateScanHeadConfiguration();
         }
 
-        protected void InvokeScanControllerError(string message) => ScanControllerError?.Invoke(this, new ScannerErrorEventArgs(message));
     }
 }
