@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace OBNELIN.ScanfieldManager
+{
+    public partial class App : Application
+    {
+    }
+}

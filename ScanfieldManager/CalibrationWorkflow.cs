@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using OBNELIN.Marker.Configuration;
+using OBNELIN.Marker.Corrections;
+using OBNELIN.Marker.Device.ScanController;
+using OBNELIN.ScanfieldManager.Calibration;
+using OBNELIN.ScanfieldManager.ImageAnalyzer;
+
+namespace OBNELIN.ScanfieldManager
+{
+    /// <summary>
+    /// The steps the Scanfield Manager's buttons run for one calibration: mark the pattern, acquire the marked plate,
+    /// analyze it and apply the result to the scan controllers' correction files. Each step records its rows in the
+    /// database that <see cref="DatabaseAccess.Instance"/> has open.
+    /// </summary>
+    public class CalibrationWorkflow
+    {
+        private static DatabaseAccess Database => DatabaseAccess.Instance;
+
+        public ICalibration Calibration { get; }
+        public WorkspaceSetup WorkspaceSetup { get; }
+        public MarkSettings MarkSettings { get; }
+        public string CalID { get; private set; }
+        public MarkingTicket MarkingTicket { get; private set; }
+        public AnalysisTicket AnalysisTicket { get; private set; }
+        public PassCriteria PassCriteria { get; private set; }
+        public Analyzer Analyzer { get; private set; }
+
+        public CalibrationWorkflow(ICalibration calibration, WorkspaceSetup workspaceSetup, MarkSettings markSettings)
+        {
+            Calibration = calibration;
+            WorkspaceSetup = workspaceSetup;
+            MarkSettings = markSettings;
+        }
+
+        /// <summary>
+        /// The calibrations of the calibration assembly that the host's licence manager allows; expert calibrations
+        /// only in expert mode.
+        /// </summary>
+        public static IEnumerable<ICalibration> GetAvailableCalibrations(bool expertMode)
+        {
+            return Calibrations.GetAvailableCalibrations(typeof(ICalibration).Assembly)
+                .Select(n => (ICalibration)Activator.CreateInstance(n))
+                .Where(n => Calibrations.MarkerAPI.LicenseManager.IsFeatureEnabled(n.RequiredLicense) && (expertMode || !n.IsExpertCalibration))
+                .ToList();
+        }
+
+        /// <summary>The workspace a calibration works on; one that operates on a single controller takes the first enabled one.</summary>
+        public static WorkspaceSetup CreateWorkspaceSetup(ICalibration calibration, WorkspaceConfiguration workspaceConfiguration)
+        {
+            var scanControllerName = calibration.OperatesOnSingleScanController
+                ? workspaceConfiguration.ScanControllers.FirstOrDefault(n => n.IsEnabled)?.Name
+                : null;
+            return CalibrationBase.ToWorkspaceSetupWithoutCorrection(workspaceConfiguration, scanControllerName);
+        }
+
+        /// <summary>
+        /// Designs the pattern, records the job, its plates, the correction files marked with and the Mark workflow,
+        /// then has the host mark the QR code, fiducials and pattern of each plate on the workspace's scan controllers.
+        /// A marking that fails leaves the job aborted.
+        /// </summary>
+        public async Task MarkAsync()
+        {
+            MarkingTicket = Calibration.PreparePattern(WorkspaceSetup, MarkSettings);
+            CalID = Guid.NewGuid().ToString();
+            AnalysisTicket = null;
+            var date = DateTime.Now;
+            Database.InsertJob(new Job
+            {
+                CalID = CalID,
+                User = Environment.UserName,
+                CreationDate = date,
+                CalibrationType = Calibration.Name,
+                WorkspaceSetup = WorkspaceSetup,
+                Parameters = Calibration.GetConfig(),
+                Status = JobStatus.Marking,
+            });
+            // The QR code carries the QR ticket's plate ID, so that is the ID an acquired plate is found by.
+            foreach (var calibrationJob in Jobs(MarkingTicket))
+                Database.InsertPlate(new Plate { PlateID = calibrationJob.QRTicket.PlateID, CalID = CalID, DesignParameters = calibrationJob.QRTicket.CalibrationPlate, MarkSettings = MarkSettings });
+            Database.InsertWorkflow(CalID, Workflow.Mark, date);
+            var workflowID = Database.GetWorkflowID(CalID, Workflow.Mark);
+            foreach (var scanController in WorkspaceSetup.ScanControllers)
+            {
+                var path = CorrectionFile(scanController.Name);
+                Database.InsertCorrectionFile(path);
+                Database.UpdateCalibrationHistory(workflowID, scanController.Name, new Correction(path).GetHash());
+            }
+
+            try
+            {
+                foreach (var calibrationJob in Jobs(MarkingTicket))
+                    foreach (var jobTicket in new[] { calibrationJob.QRTicket, calibrationJob.FiducialsTicket, calibrationJob.PatternTicket })
+                        await Calibrations.MarkerAPI.JobManager.RunAsync(jobTicket.JobDefinition);
+            }
+            catch
+            {
+                Database.SetJobStatus(CalID, JobStatus.Aborted);
+                throw;
+            }
+            Database.SetJobStatus(CalID, JobStatus.Marked);
+        }
+
+        /// <summary>
+        /// Scans a marked plate (the scanner's maximum area, or one the size of the workspace) and finds it by its QR
+        /// code. The plate joins the analysis ticket of its job; a plate of another job starts a new ticket.
+        /// </summary>
+        public void Acquire(IImageProvider imageProvider)
+        {
+            var imageContainer = imageProvider.Acquire(new AcquisitionConfig { UseMaximumArea = true, SizeX = WorkspaceSetup.Size.x, SizeY = WorkspaceSetup.Size.y });
+            string plateID;
+            using (var processor = new ImageProcessor())
+            {
+                processor.Open(imageContainer);
+                plateID = processor.FindQRCode().Text;
+            }
+            var plate = Database.LoadPlate(plateID);
+            if (AnalysisTicket == null || plate.CalID != CalID)
+            {
+                CalID = plate.CalID;
+                AnalysisTicket = new AnalysisTicket { WorkspaceSetup = Database.LoadJob(CalID).WorkspaceSetup };
+            }
+            AnalysisTicket.AnalysisItems.Add(new AnalysisItem { Plate = plate, ImageContainer = imageContainer });
+        }
+
+        /// <summary>
+        /// Analyzes the acquired plates against the database's pass criteria and records the Measure workflow with its
+        /// outcome. The window then shows the result through the calibration's UpdateResultControl (WPF).
+        /// </summary>
+        public void Analyze()
+        {
+            PassCriteria = Database.LoadPassCriteria();
+            try
+            {
+                Analyzer = Calibration.Analyze(AnalysisTicket, PassCriteria);
+            }
+            catch (Exception e)
+            {
+                Database.InsertWorkflow(CalID, Workflow.Measure, DateTime.Now, e.Message, false);
+                throw;
+            }
+            Database.InsertWorkflow(CalID, Workflow.Measure, DateTime.Now, Analyzer.CalibrationResult.ToString());
+        }
+
+        /// <summary>
+        /// Rewrites the scan controllers' correction files with the analysis, stores each new file and records an
+        /// Apply workflow holding its hash.
+        /// </summary>
+        public void Apply()
+        {
+            Calibration.ApplyResults(AnalysisTicket, Analyzer);
+            foreach (var scanController in AnalysisTicket.WorkspaceSetup.ScanControllers)
+            {
+                var path = CorrectionFile(scanController.Name);
+                Database.InsertCorrectionFile(path, Calibration.GetType().Assembly.Location);
+                var hash = new Correction(path).GetHash();
+                Database.InsertWorkflow(CalID, Workflow.Apply, DateTime.Now, hash);
+                Database.UpdateCalibrationHistory(Database.GetWorkflowID(CalID, Workflow.Apply), scanController.Name, hash);
+            }
+        }
+
+        /// <summary>The correction file of the controller's first scan head, the one ApplyResults rewrites.</summary>
+        private static string CorrectionFile(string scanControllerName)
+        {
+            var scanController = (BaseScanController)Calibrations.MarkerAPI.DeviceManager.GetDevice(typeof(BaseScanController), scanControllerName);
+            return scanController.ScanHeads.First().CorrectionFile;
+        }
+
+        // MarkingTicket.Jobs is internal to the calibration assembly.
+        private static IList<MarkingTicket.CalibrationJob> Jobs(MarkingTicket markingTicket) =>
+            (IList<MarkingTicket.CalibrationJob>)typeof(MarkingTicket).GetProperty("Jobs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(markingTicket);
+    }
+}
