@@ -49,7 +49,7 @@ static void raise_error(int code, const char *format, ...)
 
 /* Logging */
 
-void enableLogging(const char *path) { free(log_path); log_path = strdup(path); }
+void enableLogging(const char *path) { free(log_path); log_path = path ? strdup(path) : NULL; }
 void disableLogging(void) { free(log_path); log_path = NULL; }
 int isLogging(void) { return log_path != NULL; }
 /* A returned string is freed by the marshaller. */
@@ -204,6 +204,14 @@ void IRTC_waitForRTCIdle(IRTC *self)
 void IRTC_setLaserControl(IRTC *self, int ctrl) { COMMAND(self, "setLaserControl", ctrl); }
 void IRTC_enableLaser(IRTC *self) { COMMAND(self, "enableLaser"); }
 void IRTC_disableLaser(IRTC *self) { COMMAND(self, "disableLaser"); }
+/* The board takes the correction table from the file; the table number and dimension are logged. */
+void IRTC_loadCorrectionFile(IRTC *self, const char *file, unsigned no, unsigned dim)
+{
+  struct stat st;
+  if (self && stat(file, &st) != 0) { raise_error(INVALID_INPUT, "Correction file %s not found", file); return; }
+  COMMAND(self, "loadCorrectionFile", no, dim);
+}
+
 void IRTC_setLaserPinOut__SWIG_1(IRTC *self, unsigned pins) { COMMAND(self, "setLaserPinOut", pins); }
 void IRTC_writeIOPortMask(IRTC *self, unsigned value, unsigned mask) { COMMAND(self, "writeIOPortMask", value, mask); }
 void IRTC_write8bitPort(IRTC *self, unsigned value) { COMMAND(self, "write8bitPort", value); }

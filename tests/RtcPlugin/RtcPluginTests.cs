@@ -67,11 +67,14 @@ namespace ScanfieldSuite.Tests
         [Fact]
         public void ConnectInitializeAndDisconnect()
         {
+            var correctionFile = Path.GetTempFileName();
+            _scanController.AssignScanHead(new OBNELIN.Marker.Device.ScanHead.BaseScanHead { CorrectionFile = correctionFile });
             ConnectBoard();
+            File.Delete(correctionFile);
 
             Assert.True(_scanController.IsConnected);
             Assert.True(_scanController.IOController.IsConnected);
-            Assert.Equal(new[] { "setLaserControl 0", "setLaserPinOut 0", "configList 2000 0", "setStartList 1" }, BoardLog());
+            Assert.Equal(new[] { "setLaserControl 0", "setLaserPinOut 0", "configList 2000 0", "setStartList 1", "loadCorrectionFile 1 2" }, BoardLog());
 
             _scanController.Disconnect();
             Assert.False(_scanController.IsConnected);
