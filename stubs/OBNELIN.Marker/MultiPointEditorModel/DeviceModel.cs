@@ -12,11 +12,11 @@ using OBNELIN.Marker.Profile.Model;
 
 namespace OBNELIN.Marker.Profile.Model
 {
-    /// <summary>How a laser's modulation width is given.</summary>
+    /// <summary>How a laser's modulation width is given. The program names the stroke-width mode both ways.</summary>
     public enum LmWidthDefinition
     {
         Strokewidth,
-        LmWidth2,
+        LmWidth2 = Strokewidth,
     }
 
     public class LaserProfile
