@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Corrections;
@@ -79,7 +78,7 @@ namespace OBNELIN.ScanfieldManager
                 Status = JobStatus.Marking,
             });
             // The QR code carries the QR ticket's plate ID, so that is the ID an acquired plate is found by.
-            foreach (var calibrationJob in Jobs(MarkingTicket))
+            foreach (var calibrationJob in MarkingTicket.Jobs)
                 Database.InsertPlate(new Plate { PlateID = calibrationJob.QRTicket.PlateID, CalID = CalID, DesignParameters = calibrationJob.QRTicket.CalibrationPlate, MarkSettings = MarkSettings });
             Database.InsertWorkflow(CalID, Workflow.Mark, date);
             var workflowID = Database.GetWorkflowID(CalID, Workflow.Mark);
@@ -92,7 +91,7 @@ namespace OBNELIN.ScanfieldManager
 
             try
             {
-                foreach (var calibrationJob in Jobs(MarkingTicket))
+                foreach (var calibrationJob in MarkingTicket.Jobs)
                     foreach (var jobTicket in new[] { calibrationJob.QRTicket, calibrationJob.FiducialsTicket, calibrationJob.PatternTicket })
                         await Calibrations.MarkerAPI.JobManager.RunAsync(jobTicket.JobDefinition);
             }
@@ -168,9 +167,5 @@ namespace OBNELIN.ScanfieldManager
             var scanController = (BaseScanController)Calibrations.MarkerAPI.DeviceManager.GetDevice(typeof(BaseScanController), scanControllerName);
             return scanController.ScanHeads.First().CorrectionFile;
         }
-
-        // MarkingTicket.Jobs is internal to the calibration assembly.
-        private static IList<MarkingTicket.CalibrationJob> Jobs(MarkingTicket markingTicket) =>
-            (IList<MarkingTicket.CalibrationJob>)typeof(MarkingTicket).GetProperty("Jobs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(markingTicket);
     }
 }
