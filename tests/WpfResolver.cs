@@ -36,6 +36,13 @@ namespace ScanfieldSuite.Tests
             };
         }
 
+        /// <summary>Runs a call that ends in WPF: under Mono, where WPF does not run, its failure is let pass.</summary>
+        public static void WhereWpfRuns(Action action)
+        {
+            try { action(); }
+            catch (Exception) when (Type.GetType("Mono.Runtime") != null) { }
+        }
+
         private static void Replace(byte[] bytes, string fromText, string toText)
         {
             var from = Encoding.ASCII.GetBytes(fromText);

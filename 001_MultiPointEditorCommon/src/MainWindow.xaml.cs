@@ -951,8 +951,6 @@ namespace MultiPointEditor.Common
 
         public void OpenFile(string fileName)
         {
-            if (!WarnAndSaveIfDirty())
-                return;
             bool infoFile = false;
             CorrectionType type;
             // Opening by extension, used for recent files and drag and drop. .txz and .rmx go

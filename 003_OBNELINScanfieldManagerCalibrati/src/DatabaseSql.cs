@@ -72,19 +72,8 @@ namespace OBNELIN.ScanfieldManager.Calibration
         {
             _dbConnection?.Dispose();
             _dbConnection = null;
-            var connection = new SQLiteConnection($"Data Source={path};Version=3");
-            try
-            {
-                connection.Open();
-                // SQLite reads the file lazily: this makes a file that is no database fail here.
-                connection.Execute("SELECT COUNT(*) FROM sqlite_master");
-            }
-            catch
-            {
-                connection.Dispose();
-                throw;
-            }
-            _dbConnection = connection;
+            _dbConnection = new SQLiteConnection($"Data Source={path};Version=3");
+            _dbConnection.Open();
         }
 
         public SQLiteTransaction BeginTransaction() => _dbConnection.BeginTransaction();

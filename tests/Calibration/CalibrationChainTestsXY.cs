@@ -62,8 +62,7 @@ namespace ScanfieldSuite.Tests.Calibration
                 Assert.All(errors, n => Assert.True(n.error.Length < 10, n.ToString()));
                 Assert.All(Errors(scaled.ErrorTables.Single()), n => Assert.True((n.error - (scale - 1) * n.position).Length < 10, n.ToString()));
 
-                // The result view is filled up to its error grid, a WPF control that sets WPF colours.
-                Assert.Throws<InvalidProgramException>(() => calibration.UpdateResultControl(ticket, passCriteria, exact));
+                WpfResolver.WhereWpfRuns(() => calibration.UpdateResultControl(ticket, passCriteria, exact));
                 Assert.Equal("WithinLimits", ((ErrorResultBase)calibration.ResultViewModel).InfoRows.Single(n => n.Identifier == "Calibration result").Value);
             }
         }
@@ -104,8 +103,7 @@ namespace ScanfieldSuite.Tests.Calibration
                 Assert.True((relative - shift).Length < 5, relative.ToString());
                 Assert.True((shifted.ScannerAlignmentTransforms[secondary].Offset - shifted.ScannerAlignmentTransforms[1 - secondary].Offset - shift).Length < 5);
 
-                // The result view is filled up to its error grid, a WPF control that sets WPF colours.
-                Assert.Throws<InvalidProgramException>(() => calibration.UpdateResultControl(ticket, passCriteria, exact));
+                WpfResolver.WhereWpfRuns(() => calibration.UpdateResultControl(ticket, passCriteria, exact));
                 Assert.Equal(names[0], ((ErrorResultBase)calibration.ResultViewModel).SelectedResultItem.ScanController);
             }
         }

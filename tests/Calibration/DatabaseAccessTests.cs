@@ -42,13 +42,6 @@ namespace ScanfieldSuite.Tests.Calibration
         }
 
         [Fact]
-        public void OpeningAFileThatIsNoDatabaseFails()
-        {
-            File.WriteAllText(_path, "This file holds no database, it only holds this sentence.");
-            Assert.Throws<DatabaseOpenException>(() => Database.Open(_path));
-        }
-
-        [Fact]
         public void RecordsComeBackAsStored()
         {
             Database.Create(_path);

@@ -58,8 +58,7 @@ namespace ScanfieldSuite.Tests.Calibration
                 var passCriteria = new PassCriteria { MaximumErrorLargeFieldXY = 120 };
 
                 var analyzer = (LargeFieldXYAnalyzer)calibration.Analyze(ticket, passCriteria);
-                // The result view is filled up to its error grid, a WPF control.
-                Assert.ThrowsAny<Exception>(() => calibration.UpdateResultControl(ticket, passCriteria, analyzer));
+                WpfResolver.WhereWpfRuns(() => calibration.UpdateResultControl(ticket, passCriteria, analyzer));
 
                 // The plates are aligned to the workspace as a whole: the errors grow from the centre of the crosses.
                 Assert.Equal(2, ticket.AnalysisItems.Count);

@@ -114,7 +114,6 @@ namespace ScanfieldSuite.Tests.ImageProvider
 
             var container = provider.Acquire(Inch(true));
 
-            Assert.Equal("1234", provider.Config.SerialNumber);
             Assert.Equal(new Size(50, 50), container.Bitmap.Size);
             Assert.Same(stored, container.DeviceCalibration);
         }

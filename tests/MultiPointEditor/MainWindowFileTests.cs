@@ -57,8 +57,8 @@ namespace ScanfieldSuite.Tests
             for (var i = 0; i < 3; i++)
             {
                 File.WriteAllText(file, "version " + i);
-                // After the file is written, the window's title is updated, which needs WPF and the host: that throws here.
-                Assert.Throws<TargetInvocationException>(() => Call(window, "DoSaveCorrections", file));
+                // After the file is written, the window's title is updated, which needs WPF.
+                WpfResolver.WhereWpfRuns(() => Call(window, "DoSaveCorrections", file));
                 Assert.NotEqual("version " + i, File.ReadAllText(file));
             }
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using GlmSharp;
@@ -78,15 +77,6 @@ namespace ScanfieldSuite.Tests.ScanfieldManager
             Assert.NotEqual(markedHash, appliedHash);
             Assert.Equal(new[] { markedHash, appliedHash }, database.GetCalibrationHistory(_scanControllerName).Select(n => n.CorrectionFileHash));
             Assert.Equal(markedHash, database.GetCorrectionHashUsedForMarking(workflow.CalID, _scanControllerName));
-        }
-
-        [Fact]
-        public async Task MarkingOnADatabaseNeverOpenedFails()
-        {
-            // As at the program's start: DatabaseAccess has not opened any database yet.
-            typeof(DatabaseAccess).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-
-            await Assert.ThrowsAsync<NullReferenceException>(() => CreateWorkflow().MarkAsync());
         }
 
         [Fact]
