@@ -32,6 +32,12 @@ static const BoardInfo emulator = { RTC6, PCI, 1, 0 };
 static unsigned list_size[2] = { LIST_MEMORY / 2, LIST_MEMORY / 2 };
 static BoardProvider providers[RTC_TYPES] = { { RTC4 }, { RTC5 }, { RTC6 }, { RTC4_ETH } };
 static char *log_path;
+/* Extension 1's outputs are wired back to its inputs (a loop-back plug), so readIOPort reads what was last written. */
+static unsigned ext1_out;
+/* StartStopInfo flags: INTERNAL_LIST_EXECUTION_STARTED, INTERNAL_LIST_STOP_HAPPENED. The emulated board has no external
+ * start input, so an external start is never reported. */
+enum { INTERNAL_LIST_EXECUTION_STARTED = 1, INTERNAL_LIST_STOP_HAPPENED = 4 };
+static int start_stop_info;
 
 static void (*raise_callback)(int code, const char *message);
 
@@ -195,7 +201,25 @@ void IRTC_setInputPointer(IRTC *self, unsigned pos)
 }
 
 void IRTC_loadSub(IRTC *self, unsigned index) { COMMAND(self, "loadSub", index); }
-void IRTC_executeAtPointer(IRTC *self, unsigned pos) { COMMAND(self, "executeAtPointer", pos); }
+void IRTC_executeAtPointer(IRTC *self, unsigned pos) { COMMAND(self, "executeAtPointer", pos); start_stop_info = INTERNAL_LIST_EXECUTION_STARTED; }
+void IRTC_stopExecution(IRTC *self) { COMMAND(self, "stopExecution"); start_stop_info |= INTERNAL_LIST_STOP_HAPPENED; }
+
+int IRTC_getStartstopInfo(IRTC *self)
+{
+  if (!self) { raise_error(RTC_DLL_CALL, "getStartstopInfo: no device access"); return 0; }
+  return start_stop_info;
+}
+
+unsigned IRTC_getSerialNumber(IRTC *self)
+{
+  if (!self) { raise_error(RTC_DLL_CALL, "getSerialNumber: no device access"); return 0; }
+  return self->board->serial_number;
+}
+
+/* The head's field transformation: head number, matrix (M11, M12, M21, M22) or offset (mm), then the apply mode. */
+void IRTC_setMatrix(IRTC *self, int head, double m11, double m12, double m21, double m22, int mode) { COMMAND(self, "setMatrix", head, m11, m12, m21, m22, mode); }
+void IRTC_setOffset(IRTC *self, int head, double x, double y, int mode) { COMMAND(self, "setOffset", head, x, y, mode); }
+
 /* The emulated board executes a list at once, so it is idle whenever asked. */
 void IRTC_waitForRTCIdle(IRTC *self)
 {
@@ -213,7 +237,18 @@ void IRTC_loadCorrectionFile(IRTC *self, const char *file, unsigned no, unsigned
 }
 
 void IRTC_setLaserPinOut__SWIG_1(IRTC *self, unsigned pins) { COMMAND(self, "setLaserPinOut", pins); }
-void IRTC_writeIOPortMask(IRTC *self, unsigned value, unsigned mask) { COMMAND(self, "writeIOPortMask", value, mask); }
+void IRTC_writeIOPortMask(IRTC *self, unsigned value, unsigned mask)
+{
+  COMMAND(self, "writeIOPortMask", value, mask);
+  ext1_out = ((ext1_out & ~mask) | (value & mask)) & 0xFFFF;
+}
+
+unsigned IRTC_readIOPort(IRTC *self)
+{
+  if (!self) { raise_error(RTC_DLL_CALL, "readIOPort: no device access"); return 0; }
+  return ext1_out;
+}
+
 void IRTC_write8bitPort(IRTC *self, unsigned value) { COMMAND(self, "write8bitPort", value); }
 void IRTC_listSetLaserPulses(IRTC *self, double half_period, double pulse_length) { COMMAND(self, "listSetLaserPulses", half_period, pulse_length); }
 void IRTC_listSetLaserDelays(IRTC *self, double on_delay, double off_delay) { COMMAND(self, "listSetLaserDelays", on_delay, off_delay); }
