@@ -66,6 +66,18 @@ namespace OBNELIN.Marker.RtcPlugin
 					_rtcInst.loadCorrectionFile(ScanHeads[i].CorrectionFile, (uint) i + 1, 2);
 		}
 
+		/// <summary>The serial number of the connected card; none while disconnected.</summary>
+		public override string SerialNumber => _rtcInst?.getSerialNumber().ToString() ?? base.SerialNumber;
+
+		/// <summary>Stops the list the card is running; with <paramref name="wait"/>, returns once the card is idle.</summary>
+		public override void AbortExecution(bool wait)
+		{
+			base.AbortExecution(wait);
+			_rtcInst?.stopExecution();
+			if (wait)
+				_rtcInst?.waitForRTCIdle();
+		}
+
 		/// <summary>Switches the board library's log, written to <see cref="BaseScanController.LogPath"/>.</summary>
 		public override bool EnableLogging
 		{

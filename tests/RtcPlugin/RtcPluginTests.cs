@@ -75,10 +75,23 @@ namespace ScanfieldSuite.Tests
             Assert.True(_scanController.IsConnected);
             Assert.True(_scanController.IOController.IsConnected);
             Assert.Equal(new[] { "setLaserControl 0", "setLaserPinOut 0", "configList 2000 0", "setStartList 1", "loadCorrectionFile 1 2" }, BoardLog());
+            Assert.Equal("1", _scanController.SerialNumber); // the board's, not the "Emulator" entry's 0
 
             _scanController.Disconnect();
             Assert.False(_scanController.IsConnected);
             Assert.False(_scanController.IOController.IsConnected);
+            Assert.Equal("", _scanController.SerialNumber);
+        }
+
+        [Fact]
+        public void AbortStopsTheBoard()
+        {
+            var skip = ConnectBoard();
+
+            _scanController.AbortExecution(false); // the Multi Point Editor's Abort button
+
+            Assert.True(_scanController.AbortRequested);
+            Assert.Equal(new[] { "stopExecution" }, BoardLog().Skip(skip));
         }
 
         [Fact]
