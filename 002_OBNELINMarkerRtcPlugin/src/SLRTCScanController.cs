@@ -64,6 +64,22 @@ namespace OBNELIN.Marker.RtcPlugin
 			for (int i = 0; i < ScanHeads.Count; i++)
 				if (ScanHeads[i]?.CorrectionFile != null)
 					_rtcInst.loadCorrectionFile(ScanHeads[i].CorrectionFile, (uint) i + 1, 2);
+			SendFieldTransformations();
+		}
+
+		/// <summary>Sends each assigned head's active field transformation to the card, as matrix and offset of head 1, 2.</summary>
+		private void SendFieldTransformations()
+		{
+			for (int i = 0; i < ScanHeads.Count; i++)
+			{
+				if (ScanHeads[i] == null)
+					continue;
+				var trafo = GetActiveFieldTransformation(i);
+				var matrix = Utilities.ConvertRGTrafoToSLMatrix(trafo);
+				var (offsetX, offsetY) = Utilities.ConvertRGTrafoToSLOffset(trafo);
+				_rtcInst.setMatrix((ScanHead) (i + 1), matrix.m00, matrix.m10, matrix.m01, matrix.m11, TrafoApplyMode.AT_ONCE);
+				_rtcInst.setOffset((ScanHead) (i + 1), offsetX, offsetY, TrafoApplyMode.AT_ONCE);
+			}
 		}
 
 		/// <summary>The serial number of the connected card; none while disconnected.</summary>
@@ -109,6 +125,7 @@ namespace OBNELIN.Marker.RtcPlugin
 		/// </summary>
 		public override void ExecuteMetafile(PenSet penSet, dmat4 trafo, IList<BaseMetafileCommand> commands)
 		{
+			SendFieldTransformations();
 			_processor.UsedPenSet = penSet;
 			_processor.CurrentPenIndex = 0;
 			var list = _listManager.AddList();

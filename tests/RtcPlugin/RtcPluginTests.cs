@@ -74,7 +74,11 @@ namespace ScanfieldSuite.Tests
 
             Assert.True(_scanController.IsConnected);
             Assert.True(_scanController.IOController.IsConnected);
-            Assert.Equal(new[] { "setLaserControl 0", "setLaserPinOut 0", "configList 2000 0", "setStartList 1", "loadCorrectionFile 1 2" }, BoardLog());
+            Assert.Equal(new[]
+            {
+                "setLaserControl 0", "setLaserPinOut 0", "configList 2000 0", "setStartList 1", "loadCorrectionFile 1 2",
+                "setMatrix 1 0 -1 1 0 3", "setOffset 1 0 0 3",
+            }, BoardLog());
             Assert.Equal("1", _scanController.SerialNumber); // the board's, not the "Emulator" entry's 0
 
             _scanController.Disconnect();
@@ -92,6 +96,22 @@ namespace ScanfieldSuite.Tests
 
             Assert.True(_scanController.AbortRequested);
             Assert.Equal(new[] { "stopExecution" }, BoardLog().Skip(skip));
+        }
+
+        [Fact]
+        public async Task JobStartSendsTheHeadsRotatedFieldTransformation()
+        {
+            _scanController.AssignScanHead(new OBNELIN.Marker.Device.ScanHead.BaseScanHead());
+            var skip = ConnectBoard();
+            // A quarter turn and a shift (µm) of the field, set after the controller was initialised.
+            _scanController.SetProcessTransformation(new dmat4(0, 1, 0, 0, -1, 0, 0, 0, 0, 0, 1, 0, 5000, -2000, 0, 1));
+            var job = _marker.JobManager.CreateNewJob("rotated");
+            job.ScanControllers.Add(_scanController);
+
+            await _marker.JobManager.RunAsync(job);
+
+            // The board's axes are a quarter turn from the host's, so the turned field reaches it as the identity.
+            Assert.Equal(new[] { "setMatrix 1 1 0 0 1 3", "setOffset 1 5 -2 3", "loadSub 0" }, BoardLog().Skip(skip).Take(3));
         }
 
         [Fact]
