@@ -5,7 +5,9 @@ using OBNELIN.Shared;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using System.Windows.Controls;
 
 namespace OBNELIN.Marker.RtcPlugin
@@ -18,6 +20,7 @@ namespace OBNELIN.Marker.RtcPlugin
         /// </summary>
         private IRTC _devAccess = null;
         private uint _outLaser = 0;
+        private uint _outExt1 = 0;
         private uint _outExt2 = 0;
 
         /// <summary>
@@ -94,6 +97,105 @@ namespace OBNELIN.Marker.RtcPlugin
             ReadPortNDelegate = ReadPortN;
             ReadPortDelegate = ReadPort;
             ApplyPortConfigurationDelegate = ApplyPortConfiguration;
+        }
+
+        // The IO instructions below run at once on the board. What an IOPortCondition asks for and which list a
+        // parentListGuid names can't be worked out here: both are taken and left unused. Delay, duration and timeout
+        // are in ms.
+
+        /// <summary>Writes true (1) or false (0) to the logical port.</summary>
+        public Guid WritePortN(PortDefinition port, bool value, int delay, int duration, IOPortCondition condition, Guid? parentListGuid) =>
+            WritePort(port, value ? 1u : 0u, delay, duration, condition, parentListGuid);
+
+        /// <summary>
+        /// After the delay, writes the value to the logical port's bits of its physical port; with a duration, the bits
+        /// are put back as they were once it has passed.
+        /// </summary>
+        public Guid WritePort(PortDefinition port, uint value, int delay, int duration, IOPortCondition condition, Guid? parentListGuid)
+        {
+            var (physicalPort, offset, mask, polarity) = MapPort(port);
+            var bits = value << offset & mask;
+            if (polarity == Polarity.ActiveLow)
+                bits ^= mask;
+            Thread.Sleep(Math.Max(0, delay));
+            var previous = GetOutput(physicalPort);
+            WritePhysicalPort(physicalPort, bits, mask);
+            if (duration > 0)
+            {
+                Thread.Sleep(duration);
+                WritePhysicalPort(physicalPort, previous, mask);
+            }
+            return Guid.NewGuid();
+        }
+
+        /// <summary>Inverts the bits of the logical port that the mask selects.</summary>
+        public Guid TogglePort(PortDefinition port, uint mask, IOPortCondition condition, Guid? parentListGuid)
+        {
+            var (physicalPort, offset, portMask, _) = MapPort(port);
+            var bits = mask << offset & portMask;
+            WritePhysicalPort(physicalPort, GetOutput(physicalPort) ^ bits, bits);
+            return Guid.NewGuid();
+        }
+
+        /// <summary>Waits until the board reports a list started by its external start input.</summary>
+        public (Guid InstructionGuid, bool TimedOut) WaitForExternalStart(double timeout, IOPortCondition condition, Guid? parentListGuid) =>
+            WaitFor(() => (_devAccess.getStartstopInfo() & StartStopInfo.EXTERNAL_LIST_EXECUTION_STARTED) != 0, timeout);
+
+        /// <summary>Waits until the logical port reads the value.</summary>
+        public (Guid InstructionGuid, bool TimedOut) WaitPort(PortDefinition port, uint value, double timeout, IOPortCondition condition, Guid? parentListGuid) =>
+            WaitFor(() => ReadPort(port) == value, timeout);
+
+        public bool ReadPortN(PortDefinition port) => ReadPort(port) != 0;
+
+        /// <summary>Reads the logical port's bits of the board's input port (extension 1).</summary>
+        public uint ReadPort(PortDefinition port)
+        {
+            var (_, offset, mask, polarity) = MapPort(port);
+            var bits = _devAccess.readIOPort() & mask;
+            return (polarity == Polarity.ActiveLow ? bits ^ mask : bits) >> offset;
+        }
+
+        /// <summary>The physical port that PortMaps gives the logical port, and the port's bits and polarity there.</summary>
+        private (IOPort Port, int Offset, uint Mask, Polarity Polarity) MapPort(PortDefinition port)
+        {
+            var logicalPort = PortMaps.First(n => n.LogicalPort.Name == port.Name);
+            var size = logicalPort.LogicalPort.DataSize;
+            var offset = logicalPort.LogicalPort.StartingBitOffset;
+            return (logicalPort.PhysicalPort, offset, (size >= 32 ? uint.MaxValue : (1u << size) - 1) << offset, logicalPort.LogicalPort.Polarity);
+        }
+
+        private uint GetOutput(IOPort port) => port == IOPort.Laser ? _outLaser : port == IOPort.OutExtension1 ? _outExt1 : _outExt2;
+
+        /// <summary>Writes the masked bits of an output port, by the same board writes SwitchLaserPin makes.</summary>
+        private void WritePhysicalPort(IOPort port, uint value, uint mask)
+        {
+            switch (port)
+            {
+                case IOPort.Laser:
+                    _outLaser = _outLaser & ~mask | value & mask;
+                    _devAccess.setLaserPinOut(_outLaser);
+                    break;
+                case IOPort.OutExtension1:
+                    _outExt1 = _outExt1 & ~mask | value & mask;
+                    _devAccess.writeIOPortMask(value & mask, mask);
+                    break;
+                case IOPort.OutExtension2:
+                    _outExt2 = (_outExt2 & ~mask | value & mask) & 0xFF;
+                    _devAccess.write8bitPort(_outExt2);
+                    break;
+            }
+        }
+
+        private static (Guid InstructionGuid, bool TimedOut) WaitFor(Func<bool> condition, double timeout)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed.TotalMilliseconds >= timeout)
+                    return (Guid.NewGuid(), true);
+                Thread.Sleep(1);
+            }
+            return (Guid.NewGuid(), false);
         }
 
         private void ApplyPortConfiguration(IList<PortMapItem> portMaps, SpecialFunctions specialFunctions, bool assignUnusedIOPins)

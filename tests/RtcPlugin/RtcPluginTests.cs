@@ -115,6 +115,23 @@ namespace ScanfieldSuite.Tests
         }
 
         [Fact]
+        public void PortMappedOnExtension1IsWrittenToggledAndReadBack()
+        {
+            var io = _scanController.IOController;
+            var port = new PortDefinition { Name = "Clamp", Polarity = Polarity.ActiveHigh, DataSize = 4, StartingBitOffset = 4, PortSize = 16 };
+            io.Ports.Add(port);
+            io.PortMaps.Add(new PortMapItem { LogicalPort = port, PhysicalPort = IOPort.OutExtension1 });
+            var skip = ConnectBoard();
+
+            io.WritePort(port, 0b1010, 0, 0, null, null);
+            io.TogglePort(port, 0b0011, null, null);
+
+            Assert.Equal(new[] { "writeIOPortMask 160 240", "writeIOPortMask 16 48" }, BoardLog().Skip(skip));
+            Assert.Equal(0b1001u, io.ReadPort(port)); // the emulated board's extension 1 outputs are looped back to its inputs
+            Assert.False(io.WaitPort(port, 0b1001, 0, null, null).TimedOut);
+        }
+
+        [Fact]
         public void ConnectWithoutAvailableCardFails()
         {
             var error = Assert.Throws<ApplicationException>(() => _scanController.Connect());

@@ -1,5 +1,4 @@
 // Stand-in for the marking host's IO controller device model (OBNELIN.Marker.Device.IOController), as the RTC plug-in uses it.
-using System;
 using System.Collections.Generic;
 
 namespace OBNELIN.Marker.Device
@@ -51,20 +50,9 @@ namespace OBNELIN.Marker.Device.IOController
         public int PortSize { get; set; }
     }
 
-    /// <summary>
-    /// Base of the host's IO controller devices. The host's IO instructions (write, toggle, wait, read a port) are not part of
-    /// this stand-in: they refuse with NotSupportedException.
-    /// </summary>
+    /// <summary>Base of the host's IO controller devices: the logical ports a device offers to the host's IO instructions.</summary>
     public abstract class BaseIOController : BaseDeviceController
     {
         public IList<PortDefinition> Ports { get; } = new List<PortDefinition>();
-
-        public virtual Guid WritePortN(PortDefinition port, bool value, int delay, int duration, IOPortCondition condition, Guid? parentListGuid) => throw new NotSupportedException();
-        public virtual Guid WritePort(PortDefinition port, uint value, int delay, int duration, IOPortCondition condition, Guid? parentListGuid) => throw new NotSupportedException();
-        public virtual Guid TogglePort(PortDefinition port, uint mask, IOPortCondition condition, Guid? parentListGuid) => throw new NotSupportedException();
-        public virtual (Guid InstructionGuid, bool TimedOut) WaitForExternalStart(double timeout, IOPortCondition condition, Guid? parentListGuid) => throw new NotSupportedException();
-        public virtual (Guid InstructionGuid, bool TimedOut) WaitPort(PortDefinition port, uint value, double timeout, IOPortCondition condition, Guid? parentListGuid) => throw new NotSupportedException();
-        public virtual bool ReadPortN(PortDefinition port) => throw new NotSupportedException();
-        public virtual uint ReadPort(PortDefinition port) => throw new NotSupportedException();
     }
 }
