@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows;
 using System.Windows.Controls;
 using GlmSharp;
 using OBNELIN.Marker.Common;
+using OBNELIN.Marker.Device;
 using OBNELIN.Marker.Device.IOController;
+using OBNELIN.Marker.Device.LaserController;
 using OBNELIN.Marker.Device.ScanController;
+using OBNELIN.Marker.Device.ScanHead;
+using OBNELIN.Marker.Plugin;
 using OBNELIN.Marker.Plugin.GUI;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 using OBNELIN.Shared;
@@ -168,7 +173,46 @@ namespace OBNELIN.Marker.RtcPlugin
 			view.ScanHead0 = ScanHeads.Count > 0 ? ScanHeads[0] : null;
 			view.ScanHead1 = ScanHeads.Count > 1 ? ScanHeads[1] : null;
 			view.IOController = IOController;
+			view.LaserTypes.AddRange(GetDeviceTypes(typeof(BaseLaserController)));
+			view.ScanHeadTypes.AddRange(GetDeviceTypes(typeof(BaseScanHead)));
+			// The heads and the laser already chosen are handed to the add delegates as well; a new device is made
+			// without them.
+			view.AddLaser = (type, scanHead0, scanHead1) => view.Laser = AddDevice(type, view.Lasers);
+			view.AddScanHead = (index, type, laser, otherScanHead) =>
+			{
+				var scanHead = AddDevice(type, view.ScanHeads);
+				if (index == 0)
+					view.ScanHead0 = scanHead;
+				else
+					view.ScanHead1 = scanHead;
+			};
+			view.ShowDevice = ShowDevice;
 			return view;
+		}
+
+		/// <summary>The host's device types that derive from the given base, as the settings view's "+" menus offer them.</summary>
+		public List<Metadata> GetDeviceTypes(Type baseType) =>
+			Marker.PluginManager.GetPluginMap().TryGetValue(baseType, out var types) ? types.Values.ToList() : new List<Metadata>();
+
+		/// <summary>Has the host create a device of the given type, under a name not yet taken, and adds it to the devices.</summary>
+		public T AddDevice<T>(Metadata type, ICollection<T> devices) where T : BaseDeviceController
+		{
+			var pluginType = Marker.PluginManager.GetPluginMap()[typeof(T)].First(n => n.Value == type).Key;
+			var name = Enumerable.Range(1, int.MaxValue).Select(n => $"{type.ShortLabel} {n}").First(n => Marker.DeviceManager.GetDevice(n) == null);
+			var device = (T) Marker.DeviceManager.AddDevice(name, pluginType);
+			devices.Add(device);
+			return device;
+		}
+
+		/// <summary>Shows the device's own settings in a dialog, takes them back when it closes, and lets the view update.</summary>
+		private static void ShowDevice(BaseDeviceController device, Action updated)
+		{
+			if (device == null) // Edit with no device chosen
+				return;
+			var settingsView = device.ShowUI("settings");
+			new Window { Title = device.Name, Content = settingsView, SizeToContent = SizeToContent.WidthAndHeight }.ShowDialog();
+			device.ShowUICallback(settingsView);
+			updated?.Invoke();
 		}
 
 		protected override void DoShowUICallback(PluginSettingsView settingsView)

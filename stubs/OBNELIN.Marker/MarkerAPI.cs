@@ -18,7 +18,7 @@ namespace OBNELIN.Marker
             Logger = LoggerFactory.GetLogger("Marker");
             ConfigurationManager = new ConfigurationManager(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "OBNELIN", "Marker"));
             PluginManager = new PluginManager();
-            DeviceManager = new DeviceManager(Logger);
+            DeviceManager = new DeviceManager(Logger) { Marker = this };
             JobManager = new JobManager();
             LicenseManager = new LicenseManager();
         }

@@ -16,6 +16,8 @@ namespace OBNELIN.Marker.Device
     {
         public string Name { get; set; }
         public ILogger Logger { get; set; }
+        /// <summary>The host that created the device, with its plug-in and device managers.</summary>
+        public MarkerAPI Marker { get; internal set; }
         public bool IsConnected { get; protected set; }
 
         public event EventHandler Connected;
@@ -48,6 +50,8 @@ namespace OBNELIN.Marker.Device
         private readonly ILogger _logger;
         private readonly Dictionary<string, BaseDeviceController> _devices = new Dictionary<string, BaseDeviceController>();
 
+        internal MarkerAPI Marker { get; set; }
+
         public DeviceManager(ILogger logger)
         {
             _logger = logger;
@@ -61,6 +65,7 @@ namespace OBNELIN.Marker.Device
             device.Name = name;
             device.PluginMetadata.ShortLabel = name;
             device.Logger = _logger;
+            device.Marker = Marker;
             _devices[name] = device;
             return device;
         }
