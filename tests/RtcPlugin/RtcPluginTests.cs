@@ -1,10 +1,12 @@
 using System;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using GlmSharp;
 using OBNELIN.Marker;
 using OBNELIN.Marker.Device.IOController;
+using OBNELIN.Marker.Device.LaserController;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.RtcPlugin;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
@@ -74,11 +76,75 @@ namespace ScanfieldSuite.Tests
 
             Assert.True(_scanController.IsConnected);
             Assert.True(_scanController.IOController.IsConnected);
-            Assert.Equal(new[] { "setLaserControl 0", "setLaserPinOut 0", "configList 2000 0", "setStartList 1", "loadCorrectionFile 1 2" }, BoardLog());
+            Assert.Equal(new[]
+            {
+                "setLaserControl 0", "setLaserPinOut 0", "configList 2000 0", "setStartList 1", "loadCorrectionFile 1 2",
+                "setMatrix 1 0 -1 1 0 3", "setOffset 1 0 0 3",
+            }, BoardLog());
+            Assert.Equal("1", _scanController.SerialNumber); // the board's, not the "Emulator" entry's 0
 
             _scanController.Disconnect();
             Assert.False(_scanController.IsConnected);
             Assert.False(_scanController.IOController.IsConnected);
+            Assert.Equal("", _scanController.SerialNumber);
+        }
+
+        [Fact]
+        public void AbortStopsTheBoard()
+        {
+            var skip = ConnectBoard();
+
+            _scanController.AbortExecution(false); // the Multi Point Editor's Abort button
+
+            Assert.True(_scanController.AbortRequested);
+            Assert.Equal(new[] { "stopExecution" }, BoardLog().Skip(skip));
+        }
+
+        [Fact]
+        public async Task JobStartSendsTheHeadsRotatedFieldTransformation()
+        {
+            _scanController.AssignScanHead(new OBNELIN.Marker.Device.ScanHead.BaseScanHead());
+            var skip = ConnectBoard();
+            // A quarter turn and a shift (µm) of the field, set after the controller was initialised.
+            _scanController.SetProcessTransformation(new dmat4(0, 1, 0, 0, -1, 0, 0, 0, 0, 0, 1, 0, 5000, -2000, 0, 1));
+            var job = _marker.JobManager.CreateNewJob("rotated");
+            job.ScanControllers.Add(_scanController);
+
+            await _marker.JobManager.RunAsync(job);
+
+            // The board's axes are a quarter turn from the host's, so the turned field reaches it as the identity.
+            Assert.Equal(new[] { "setMatrix 1 1 0 0 1 3", "setOffset 1 5 -2 3", "loadSub 0" }, BoardLog().Skip(skip).Take(3));
+        }
+
+        [Fact]
+        public void PortMappedOnExtension1IsWrittenToggledAndReadBack()
+        {
+            var io = _scanController.IOController;
+            var port = new PortDefinition { Name = "Clamp", Polarity = Polarity.ActiveHigh, DataSize = 4, StartingBitOffset = 4, PortSize = 16 };
+            io.Ports.Add(port);
+            io.PortMaps.Add(new PortMapItem { LogicalPort = port, PhysicalPort = IOPort.OutExtension1 });
+            var skip = ConnectBoard();
+
+            io.WritePort(port, 0b1010, 0, 0, null, null);
+            io.TogglePort(port, 0b0011, null, null);
+
+            Assert.Equal(new[] { "writeIOPortMask 160 240", "writeIOPortMask 16 48" }, BoardLog().Skip(skip));
+            Assert.Equal(0b1001u, io.ReadPort(port)); // the emulated board's extension 1 outputs are looped back to its inputs
+            Assert.False(io.WaitPort(port, 0b1001, 0, null, null).TimedOut);
+        }
+
+        [Fact]
+        public void SettingsViewAddsALaserOfTheHostsTypes()
+        {
+            // The settings view's "+" menu lists the host's laser types; choosing one has the host create the device.
+            var type = _scanController.GetDeviceTypes(typeof(BaseLaserController)).Single(n => n.ShortLabel == nameof(CO2LaserDevice));
+            var lasers = new ObservableCollection<BaseLaserController>();
+
+            var laser = _scanController.AddDevice(type, lasers);
+
+            Assert.IsType<CO2LaserDevice>(laser);
+            Assert.Same(laser, _marker.DeviceManager.GetDevice(laser.Name));
+            Assert.Equal(new[] { laser }, lasers);
         }
 
         [Fact]
