@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using OBNELIN.Marker.Configuration;
 using OBNELIN.Marker.Corrections;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.ScanfieldManager.Calibration;
 using OBNELIN.ScanfieldManager.ImageAnalyzer;
+using OBNELIN.ScanfieldManager.ImageProvider;
 
 namespace OBNELIN.ScanfieldManager
 {
@@ -54,6 +56,70 @@ namespace OBNELIN.ScanfieldManager
                 ? workspaceConfiguration.ScanControllers.FirstOrDefault(n => n.IsEnabled)?.Name
                 : null;
             return CalibrationBase.ToWorkspaceSetupWithoutCorrection(workspaceConfiguration, scanControllerName);
+        }
+
+        /// <summary>The image providers the database holds, then a new one of each provider type of the image provider assembly.</summary>
+        public static IEnumerable<IImageProvider> GetImageProviders()
+        {
+            return Database.LoadImageProviders().Concat(typeof(WidetekProvider).Assembly.GetTypes()
+                .Where(n => typeof(IImageProvider).IsAssignableFrom(n))
+                .Select(n => (IImageProvider)Activator.CreateInstance(n))).ToList();
+        }
+
+        /// <summary>
+        /// Calibrates the image provider's device: scans a calibration grid plate (the grid its QR code names), fits the
+        /// device calibration to the plate's crosses with DeviceCalibrator and stores it under the provider's label. A
+        /// device with no stored calibration is scanned with a plain one. Returns the crosses' errors before and after.
+        /// </summary>
+        public static (ErrorResultItem Before, ErrorResultItem After) CalibrateDevice(IImageProvider imageProvider)
+        {
+            try
+            {
+                Database.RetrieveDeviceCalibration(imageProvider.Label);
+            }
+            catch (ArgumentNullException)
+            {
+                Database.StoreDeviceCalibration(new DeviceCalibration(), imageProvider.Label);
+            }
+            var imageContainer = imageProvider.Acquire(new AcquisitionConfig { UseMaximumArea = true });
+            var (grid, crosses, before) = MeasureCalibrationGrid(imageContainer);
+            // A table entry every two grid pitches (in pixels), so that each cell holds two rows or columns of crosses to
+            // fit, across the image and one more for the last cell.
+            var spacing = (float)(ImageProcessor.ToPixelPerMicron(imageContainer.Metadata.DpiX) * 2 * grid.Pitch.x);
+            var deviceCalibration = new DeviceCalibration((int)(imageContainer.Bitmap.Width / spacing) + 2, (int)(imageContainer.Bitmap.Height / spacing) + 2, spacing, spacing);
+            new DeviceCalibrator(deviceCalibration).Calibrate(new[] { crosses.Select(n => (n.ActualImagePosition, n.ExpectedWorkspacePosition)) }, CancellationToken.None);
+            Database.StoreDeviceCalibration(deviceCalibration, imageProvider.Label);
+            var after = MeasureCalibrationGrid(new ImageContainer(imageContainer.Bitmap, deviceCalibration, imageContainer.Metadata, false)).Errors;
+            return (before, after);
+        }
+
+        /// <summary>
+        /// Finds the grid plate's crosses and their grid positions: the fiducials place the plate, then all crosses refit
+        /// the rigid transform. The errors are the crosses' workspace positions less their grid positions.
+        /// </summary>
+        private static (GridDefinition Grid, List<FeatureResult> Crosses, ErrorResultItem Errors) MeasureCalibrationGrid(ImageContainer imageContainer)
+        {
+            using (var processor = new ImageProcessor())
+            {
+                processor.Open(imageContainer);
+                var grid = CalGridDefinitions.GetCalGridDefinition(processor.FindQRCode().Text);
+                processor.RemoveQRCode();
+                var fiducials = processor.FindFiducials(grid.FiducialDiameter, grid.CrossWidth).ToArray();
+                processor.MapExpectedPositions(fiducials, grid.FiducialPositions, false);
+                processor.UpdateRigidTransformation(fiducials, grid.Pitch.x, true);
+                var crosses = processor.FindCrosses(grid.CrossLength, grid.CrossWidth).ToList();
+                processor.ConvertToWorkspace(crosses);
+                crosses = FeatureMapper.MapAndAssignExpectedWorkspacePositions(crosses, grid).AssignedFeatures;
+                processor.ResetTransform();
+                processor.UpdateRigidTransformation(crosses, grid.Pitch.x);
+                processor.ConvertToWorkspace(crosses);
+                var errors = crosses.Select(n =>
+                {
+                    var (column, row) = FeatureMapper.MapToColumnRow(n.ExpectedWorkspacePosition, grid.Feature0, grid.Pitch);
+                    return new LocationValue2D { Column = column, Row = row, Value = n.ActualWorkspacePosition - n.ExpectedWorkspacePosition };
+                }).ToList();
+                return (grid, crosses, new ErrorResultItem { Grid = grid, LocationValues2D = errors, ActualMeasurementCount = errors.Count, ExpectedMeasurementCount = grid.Columns * grid.Rows });
+            }
         }
 
         /// <summary>

@@ -29,6 +29,11 @@ namespace ScanfieldSuite.Tests.ImageAnalyzer
         public static readonly dvec2[] Fiducials = { new dvec2(12500, -12500), new dvec2(12500, 12500), new dvec2(-12500, 12500) };
         public static readonly dvec2 QrCodePosition = new dvec2(-12500, -12500);
 
+        public GridDefinition PlateGrid { get; set; } = Grid;
+        public IEnumerable<dvec2> PlateFiducials { get; set; } = Fiducials;
+        public dvec2 QrPosition { get; set; } = QrCodePosition;
+        /// <summary>The scanner's device error: where it shows a true pixel.</summary>
+        public Func<PointF, PointF> Distortion { get; set; } = p => p;
         public double Rotation { get; set; }
         public dvec2 Shift { get; set; } = new dvec2(17000, 16500);
         public bool DrawFiducials { get; set; } = true;
@@ -36,13 +41,13 @@ namespace ScanfieldSuite.Tests.ImageAnalyzer
         public string QrText { get; set; }
         public List<(dvec2 Position, double Diameter)> Dots { get; } = new List<(dvec2, double)>();
 
-        public IEnumerable<dvec2> Crosses => Enumerable.Range(0, Grid.Columns * Grid.Rows).Select(i => Grid.ToPosition(i));
+        public IEnumerable<dvec2> Crosses => Enumerable.Range(0, PlateGrid.Columns * PlateGrid.Rows).Select(i => PlateGrid.ToPosition(i));
 
         public PointF ToPixel(dvec2 workspace)
         {
             dvec2 camera = new dvec2(Math.Cos(Rotation) * workspace.x - Math.Sin(Rotation) * workspace.y,
                                      Math.Sin(Rotation) * workspace.x + Math.Cos(Rotation) * workspace.y) + Shift;
-            return new PointF((float)(camera.y * PixelPerMicron), (float)(camera.x * PixelPerMicron));
+            return Distortion(new PointF((float)(camera.y * PixelPerMicron), (float)(camera.x * PixelPerMicron)));
         }
 
         private static float Px(double micron) => (float)(micron * PixelPerMicron);
@@ -60,8 +65,8 @@ namespace ScanfieldSuite.Tests.ImageAnalyzer
                     // The fiducial ImageProcessor's template describes: a disc of the fiducial
                     // diameter plus one mark width, of which two opposite quarters are filled, each
                     // reaching half a mark width past the centre.
-                    float r = Px(0.5 * Grid.FiducialDiameter + MarkWidth), h = Px(0.5 * MarkWidth);
-                    foreach (dvec2 fiducial in Fiducials)
+                    float r = Px(0.5 * PlateGrid.FiducialDiameter + MarkWidth), h = Px(0.5 * MarkWidth);
+                    foreach (dvec2 fiducial in PlateFiducials)
                     {
                         PointF c = ToPixel(fiducial);
                         GraphicsState state = g.Save();
@@ -74,7 +79,7 @@ namespace ScanfieldSuite.Tests.ImageAnalyzer
                 }
                 if (DrawCrosses)
                 {
-                    double half = 0.5 * Grid.CrossLength;
+                    double half = 0.5 * PlateGrid.CrossLength;
                     foreach (dvec2 cross in Crosses)
                     {
                         g.DrawLine(pen, ToPixel(cross - new dvec2(half, 0)), ToPixel(cross + new dvec2(half, 0)));
@@ -96,7 +101,7 @@ namespace ScanfieldSuite.Tests.ImageAnalyzer
                     };
                     using (Bitmap qr = writer.Write(QrText))
                     {
-                        PointF c = ToPixel(QrCodePosition);
+                        PointF c = ToPixel(QrPosition);
                         g.SmoothingMode = SmoothingMode.None;
                         g.InterpolationMode = InterpolationMode.NearestNeighbor;
                         g.DrawImage(qr, (int)(c.X - 0.5f * qr.Width), (int)(c.Y - 0.5f * qr.Height), qr.Width, qr.Height);

@@ -1,4 +1,7 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -9,8 +12,10 @@ using GlmSharp;
 using OBNELIN.Marker.Corrections;
 using OBNELIN.ScanfieldManager;
 using OBNELIN.ScanfieldManager.Calibration;
+using OBNELIN.ScanfieldManager.ImageAnalyzer;
 using OBNELIN.ScanfieldManager.ImageProvider;
 using ScanfieldSuite.Tests.Calibration;
+using ScanfieldSuite.Tests.ImageAnalyzer;
 using WidetekScanner;
 using Xunit;
 
@@ -49,6 +54,48 @@ namespace ScanfieldSuite.Tests.ScanfieldManager
             return scanner;
         }
 
+        private static WidetekProvider CreateProvider(ScannerServer scanner)
+        {
+            // The provider's constructor builds its WPF setup control, which Mono cannot.
+            var provider = (WidetekProvider)FormatterServices.GetUninitializedObject(typeof(WidetekProvider));
+            provider.SetConfig("{\"Label\":\"Scanner\",\"Hostname\":\"127.0.0.1:" + scanner.Port + "\"}");
+            return provider;
+        }
+
+        [Fact]
+        public void ScannerCalibrationFromAGridPlateStoresACalibrationThatLessensTheResidual()
+        {
+            // A Cal270 grid plate as a scanner with a device error shows it: 0.3 % long along the image's y, waved along x.
+            var grid = CalGridDefinitions.CalGrid270;
+            PointF Distortion(PointF p) => new PointF(p.X + (float)(2 * Math.Sin(p.Y / 500)), 1.003f * p.Y);
+            var plate = new PlateImage
+            {
+                PlateGrid = grid, PlateFiducials = grid.FiducialPositions, Shift = new dvec2(145000, 145000), Distortion = Distortion,
+                QrPosition = new dvec2(0, -141000), QrText = "{\"Ver\":\"1\",\"Model\":\"Cal270\",\"SN\":\"0042\"}",
+            };
+            var bed = Path.Combine(_chain.Directory, "bed.png");
+            using (var bitmap = plate.Draw(6900))
+                bitmap.Save(bed, ImageFormat.Png);
+            // GDI+ under Mono writes no resolution into the PNG.
+            using (var png = PngSerializer.Deserialize(bed))
+            {
+                png.Metadata.DpiX = png.Metadata.DpiY = PlateImage.Dpi;
+                PngSerializer.Serialize(bed, png);
+            }
+
+            (ErrorResultItem Before, ErrorResultItem After) result;
+            using (var scanner = StartScanner(bed))
+                result = CalibrationWorkflow.CalibrateDevice(CreateProvider(scanner));
+
+            // The stored calibration undoes the device error between two true pixels far apart along y.
+            var stored = _chain.Database.RetrieveDeviceCalibration("Scanner");
+            PointF a = stored.Correct(Distortion(new PointF(3000, 1000))), b = stored.Correct(Distortion(new PointF(3000, 6000)));
+            Assert.InRange(Math.Sqrt(Math.Pow(b.X - a.X, 2) + Math.Pow(b.Y - a.Y, 2)), 4999, 5001);
+            double Residual(ErrorResultItem item) => item.LocationValues2D.Max(n => n.Value.Length);
+            Assert.Equal(grid.Columns * grid.Rows, result.After.LocationValues2D.Count);
+            Assert.True(Residual(result.After) < 0.2 * Residual(result.Before), $"residual {Residual(result.After):F1} µm after, {Residual(result.Before):F1} µm before");
+        }
+
         [Fact]
         public async Task MarkAcquireAnalyzeAndApplyRecordTheRunAndChangeTheCorrection()
         {
@@ -62,10 +109,7 @@ namespace ScanfieldSuite.Tests.ScanfieldManager
             var plate = _chain.Render(CalibrationChain.Jobs(workflow.MarkingTicket).Single(), "plate", workflow.MarkSettings.MarkWidth);
             using (var scanner = StartScanner(plate))
             {
-                // The provider's constructor builds its WPF setup control, which Mono cannot.
-                var provider = (WidetekProvider)FormatterServices.GetUninitializedObject(typeof(WidetekProvider));
-                provider.SetConfig("{\"Label\":\"Scanner\",\"Hostname\":\"127.0.0.1:" + scanner.Port + "\"}");
-                workflow.Acquire(provider);
+                workflow.Acquire(CreateProvider(scanner));
             }
             workflow.Analyze();
             workflow.Apply();
