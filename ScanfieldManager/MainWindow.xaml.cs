@@ -17,7 +17,8 @@ namespace OBNELIN.ScanfieldManager
 {
     /// <summary>
     /// Opens the calibration database, lists the licensed calibrations in the MarkControl with the workspace, and runs
-    /// the selected calibration's <see cref="CalibrationWorkflow"/> from its buttons.
+    /// the selected calibration's <see cref="CalibrationWorkflow"/> from its buttons. The DeviceCalibrationControl chooses,
+    /// sets up and stores the image provider the steps acquire with, and calibrates its scanner.
     /// </summary>
     public partial class MainWindow : MetroWindow
     {
@@ -25,6 +26,9 @@ namespace OBNELIN.ScanfieldManager
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OBNELIN", "ScanfieldManager", "database.txt");
 
         private readonly ListBox _calibrationList;
+        private readonly ComboBox _imageProviderList;
+        private readonly ContentControl _imageProviderSetup;
+        private IImageProvider _initializedImageProvider;
         private readonly WorkspaceViewModel _workspaceViewModel = new WorkspaceViewModel();
         private readonly MarkSettings _markSettings = new MarkSettings();
         private WorkspaceConfiguration _workspaceConfiguration;
@@ -38,6 +42,11 @@ namespace OBNELIN.ScanfieldManager
             _calibrationList.DisplayMemberPath = nameof(ICalibration.Name);
             _calibrationList.SelectionChanged += (sender, e) => Run(SelectCalibration);
             ((FrameworkElement)MarkControl.FindName("WorkspaceView")).DataContext = _workspaceViewModel;
+            _imageProviderList = (ComboBox)DeviceCalibrationControl.FindName("cmbImageProviders");
+            _imageProviderList.SelectionChanged += (sender, e) => Run(ShowImageProviderSetup);
+            _imageProviderSetup = (ContentControl)DeviceCalibrationControl.FindName("ImageProviderSetup");
+            ((Button)DeviceCalibrationControl.FindName("btnStoreImageProvider")).Click += OnStoreImageProvider;
+            ((Button)DeviceCalibrationControl.FindName("btnCalibrateScanner")).Click += OnCalibrateScanner;
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)
@@ -66,6 +75,7 @@ namespace OBNELIN.ScanfieldManager
                 _workspaceConfiguration = Calibrations.MarkerAPI.ConfigurationManager
                     .LoadConfiguration<List<WorkspaceConfiguration>>("WorkspaceConfiguration").First();
             });
+            Run(() => _imageProviderList.ItemsSource = CalibrationWorkflow.GetImageProviders());
             ShowCalibrations();
         }
 
@@ -124,12 +134,7 @@ namespace OBNELIN.ScanfieldManager
             }
         }
 
-        private void OnAcquire(object sender, RoutedEventArgs e) => RunStep(workflow =>
-        {
-            var imageProvider = DatabaseAccess.Instance.LoadImageProviders().FirstOrDefault()
-                                ?? throw new InvalidOperationException("The database holds no image provider.");
-            workflow.Acquire(imageProvider);
-        });
+        private void OnAcquire(object sender, RoutedEventArgs e) => RunStep(workflow => workflow.Acquire(InitializedImageProvider()));
 
         private void OnAnalyze(object sender, RoutedEventArgs e) => RunStep(workflow =>
         {
@@ -139,6 +144,44 @@ namespace OBNELIN.ScanfieldManager
         });
 
         private void OnApply(object sender, RoutedEventArgs e) => RunStep(workflow => workflow.Apply());
+
+        /// <summary>Shows the chosen image provider's setup control (Label and Hostname) bound to its configuration.</summary>
+        private void ShowImageProviderSetup()
+        {
+            var imageProvider = _imageProviderList.SelectedItem;
+            var setupControl = imageProvider?.GetType().GetProperty("SetupControl").GetValue(imageProvider) as UserControl;
+            _imageProviderSetup.Content = setupControl;
+            if (setupControl == null)
+                return;
+            // SetConfig replaced the configuration the control was bound to when the provider was made.
+            setupControl.DataContext = null;
+            setupControl.DataContext = imageProvider;
+        }
+
+        private void OnStoreImageProvider(object sender, RoutedEventArgs e) => Run(() => DatabaseAccess.Instance.UpdateImageProvider(SelectedImageProvider()));
+
+        /// <summary>Calibrates the chosen image provider's scanner from a calibration grid plate and shows the remaining errors.</summary>
+        private void OnCalibrateScanner(object sender, RoutedEventArgs e) => Run(() =>
+        {
+            var viewModel = new DeviceCalibrationResultViewModel { IsCalibration = true };
+            viewModel.SetData(CalibrationWorkflow.CalibrateDevice(InitializedImageProvider()).After);
+            CalibrationView.Content = new DeviceCalibrationResultControl { DataContext = viewModel };
+        });
+
+        private IImageProvider SelectedImageProvider() =>
+            _imageProviderList.SelectedItem as IImageProvider ?? throw new InvalidOperationException("No image provider is chosen.");
+
+        /// <summary>The chosen image provider, initialized before its first acquisition.</summary>
+        private IImageProvider InitializedImageProvider()
+        {
+            var imageProvider = SelectedImageProvider();
+            if (imageProvider != _initializedImageProvider)
+            {
+                imageProvider.Init();
+                _initializedImageProvider = imageProvider;
+            }
+            return imageProvider;
+        }
 
         /// <summary>A step runs only once a calibration is selected.</summary>
         private void RunStep(Action<CalibrationWorkflow> step) => Run(() =>
