@@ -221,8 +221,8 @@ namespace OBNELIN.Marker.Corrections
 
         /// <summary>
         /// As <see cref="ApplyErrors"/>, for errors in board bits. The table's layers and magnifications go to the given
-        /// ones of this correction (null: one to one, or a single table layer to all); without interpolation each node
-        /// takes its nearest cell.
+        /// ones of this correction (null or empty: one to one, or a single table layer to all); without interpolation
+        /// each node takes its nearest cell.
         /// </summary>
         public void ApplyBitErrors(double?[,,,,] bitErrors, int[] layers, int[] magnifications, dvec2 leftBottom, dvec2 rightTop, bool interpolate) =>
             Apply(bitErrors, layers, magnifications, leftBottom, rightTop, interpolate, a => a < 2 ? BitsPerMicron : BitsPerMicronZ);
@@ -248,8 +248,8 @@ namespace OBNELIN.Marker.Corrections
             var pitch = new dvec2(tableColumns < 2 ? 1 : (rightTop.x - leftBottom.x) / (tableColumns - 1),
                                   tableRows < 2 ? 1 : (rightTop.y - leftBottom.y) / (tableRows - 1));
             var tolerance = 1e-9 * Math.Max(FieldSizeX, FieldSizeY); // rounding of the node positions
-            var targetMagnifications = magnifications ?? Enumerable.Range(0, tableMagnifications == 1 ? Magnifications : tableMagnifications).ToArray();
-            var targetLayers = layers ?? Enumerable.Range(0, tableLayers == 1 ? Layers : tableLayers).ToArray();
+            var targetMagnifications = magnifications?.Length > 0 ? magnifications : Enumerable.Range(0, tableMagnifications == 1 ? Magnifications : tableMagnifications).ToArray();
+            var targetLayers = layers?.Length > 0 ? layers : Enumerable.Range(0, tableLayers == 1 ? Layers : tableLayers).ToArray();
             for (int m = 0; m < targetMagnifications.Length; m++)
                 for (int l = 0; l < targetLayers.Length; l++)
                     for (int r = 0; r < Rows; r++)

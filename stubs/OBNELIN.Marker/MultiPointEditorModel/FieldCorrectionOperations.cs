@@ -242,17 +242,17 @@ namespace OBNELIN.Marker.Corrections
         }
 
         /// <summary>
-        /// Cuts out the box of the given size (µm) around offset and samples it on a new grid. A calibrated table keeps
-        /// its commands; otherwise they are taken relative to the new field (its centre and size become the full range).
+        /// Cuts out the box of the given size (µm) around offset (from the table's centre) and samples it on a new grid. A
+        /// calibrated table keeps its commands; otherwise they are taken relative to the new field (its centre and size
+        /// become the full range).
         /// </summary>
         public void ChangeSize(dvec3 size, dvec3 offset, int columns, int rows, int layers, bool isCalibrated)
         {
             double Position(int index, int count, double length, double center, double oldLength, int oldCount) =>
                 oldCount < 2 || oldLength == 0 ? 0 : ((count < 2 ? center : center - length / 2 + index * length / (count - 1)) + oldLength / 2) / oldLength * (oldCount - 1);
             var oldSize = new dvec3(FieldSizeX, FieldSizeY, FieldSizeZ);
-            var centerZ = offset.z + OpticalParam.FieldOffset.Z;
             Values = Resample(Values, Magnifications, layers, rows, columns, (m, l, r, c) => (m,
-                Position(l, layers, size.z, centerZ, oldSize.z, Layers), Position(r, rows, size.y, offset.y, oldSize.y, Rows), Position(c, columns, size.x, offset.x, oldSize.x, Columns)));
+                Position(l, layers, size.z, offset.z, oldSize.z, Layers), Position(r, rows, size.y, offset.y, oldSize.y, Rows), Position(c, columns, size.x, offset.x, oldSize.x, Columns)));
             if (!isCalibrated)
                 ForEachXY(p => new dvec2((p.x - offset.x * FullScale / oldSize.x) * oldSize.x / size.x, (p.y - offset.y * FullScale / oldSize.y) * oldSize.y / size.y));
             FieldSizeX = size.x;
@@ -285,7 +285,7 @@ namespace OBNELIN.Marker.Corrections
         }
 
         private double BitsPerMicronXY => FullScale / FieldSizeX;
-        private double BitsPerMicronLensTravel => (FullScale - 1) / MaxLensTravel;
+        private double BitsPerMicronLensTravel => double.IsNaN(MaxLensTravel) ? 1 : (FullScale - 1) / MaxLensTravel;
 
         private void Init(CorrectionType correctionType, OpticalParameters opticalParameters, int rows, int columns, int layers, int magnifications)
         {
