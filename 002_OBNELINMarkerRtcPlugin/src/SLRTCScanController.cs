@@ -58,6 +58,12 @@ namespace OBNELIN.Marker.RtcPlugin
 			UpdateScanHeadConfiguration();
 		}
 
+		/// <summary>The card at the IP address, or with none the first card that discovery finds (the emulator if none).</summary>
+		public override void SelectCard(string address) => SelectedCard = !string.IsNullOrWhiteSpace(address)
+			? new RTCConfig { Connection = ConnectionType.IpAddress, IpAddress = NetUtilities.ConvIPStrToInt(address.Trim()) }
+			: new[] { RtcType.RTC5, RtcType.RTC6 }.SelectMany(n => RtcBoardProvider.Instance.GetBoardProvider(Logger, n).getAllControllerBoardInfos())
+				.Select(n => new RTCConfig(n)).FirstOrDefault() ?? new RTCConfig();
+
 		/// <summary>Loads the correction file of each assigned scan head into the card's table for that head (1, 2).</summary>
 		public override void UpdateScanHeadConfiguration()
 		{

@@ -161,7 +161,8 @@ static IRTC *access_board(BoardProvider *self, int found)
 
 IRTC *BoardProvider_getDevAccessOfFirst(BoardProvider *self) { return access_board(self, 1); }
 IRTC *BoardProvider_getDevAccessBySerialNumber(BoardProvider *self, unsigned serial_number) { return access_board(self, serial_number == emulator.serial_number); }
-IRTC *BoardProvider_getDevAccessByIpAddress(BoardProvider *self, unsigned ip) { return access_board(self, emulator.connection == IP_ADDRESS && ip == emulator.ip_address); }
+/* The emulated board also answers at the loopback address, as a board on the network answers at its own. */
+IRTC *BoardProvider_getDevAccessByIpAddress(BoardProvider *self, unsigned ip) { return access_board(self, ip == htonl(INADDR_LOOPBACK) || (emulator.connection == IP_ADDRESS && ip == emulator.ip_address)); }
 void delete_IRTC(IRTC *self) { free(self); }
 
 /* IRTC */

@@ -47,19 +47,22 @@ namespace MultiPointEditor.Common.Controls
             }
         }
 
+        /// <summary>As the plug-in's own settings view: the card (at the address, or the one found), then Connect, then Initialize.</summary>
         public void Connect(string ip)
         {
-            _tbIp.Text = ip;
             if (Settings != null)
                 Settings.IP = ip;
             try
             {
+                _controller.SelectCard(ip);
                 _controller.Connect();
+                _controller.Initialize();
             }
             catch (Exception e)
             {
                 MessageBox.Show(e.Message, "Connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+            _tbIp.Text = ip;
         }
 
         private void UpdateState()

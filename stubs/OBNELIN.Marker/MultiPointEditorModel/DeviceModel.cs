@@ -156,5 +156,12 @@ namespace OBNELIN.Marker.Device.ScanController
                 UpdateScanHeadConfiguration();
         }
 
+        /// <summary>
+        /// Chooses the card to connect by its address; an empty address takes the card that discovery finds. A controller
+        /// with no card to choose has nothing to do here.
+        /// </summary>
+        public virtual void SelectCard(string address)
+        {
+        }
     }
 }
