@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GlmSharp;
 using OBNELIN.Marker.Common;
+using OBNELIN.Marker.Corrections;
 using OBNELIN.Marker.Profile.Model;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
 
@@ -150,7 +151,8 @@ namespace OBNELIN.CalibrationPlugin.JobElements
 
     /// <summary>
     /// Focus pattern: at each node GridPoints.z parallel lines LineSpacing apart, line i marked DeltaZ × (i − centre)
-    /// above ZPosition, so the sharpest line shows the focus. A ramping pen (SetRampingPen) marks each line when given.
+    /// above ZPosition, so the sharpest line shows the focus. DeltaZ is in Z bits of the correction file, turned into µm
+    /// with the table's bits per µm at ZPosition. A ramping pen (SetRampingPen) marks each line when given.
     /// </summary>
     public class MarkableCalibrationPattern3D : MarkableCalibrationPatternBase
     {
@@ -162,6 +164,7 @@ namespace OBNELIN.CalibrationPlugin.JobElements
         public bool Horizontal { get; set; }
         public double BiasDelay { get; set; }
         public Func<double, int> SetRampingPen { get; set; }
+        private double _deltaZMicrons;
         protected override ivec2 Nodes => new ivec2(GridPoints.x, GridPoints.y);
 
         protected override IEnumerable<(dvec3, dvec3)> MarkNode(dvec3 node)
@@ -171,7 +174,7 @@ namespace OBNELIN.CalibrationPlugin.JobElements
             {
                 var offset = (i - (GridPoints.z - 1) / 2.0) * LineSpacing;
                 var center = node + (Horizontal ? new dvec3(0, offset, 0) : new dvec3(offset, 0, 0));
-                center.z += (i - (GridPoints.z - 1) / 2.0) * DeltaZ;
+                center.z += (i - (GridPoints.z - 1) / 2.0) * _deltaZMicrons;
                 var half = Horizontal ? new dvec3(length / 2, 0, 0) : new dvec3(0, length / 2, 0);
                 yield return (center - half, center + half);
             }
@@ -179,6 +182,8 @@ namespace OBNELIN.CalibrationPlugin.JobElements
 
         public override IList<BaseMetafileCommand> CreateMetafile()
         {
+            var table = new FieldCorrection(CorrectionFile);
+            _deltaZMicrons = DeltaZ / table.GetApproximateConversionFactorZ(ZPosition + table.OpticalParam.FieldOffset.Z);
             if (SetRampingPen == null)
                 return base.CreateMetafile();
             var commands = new List<BaseMetafileCommand>();
