@@ -283,6 +283,12 @@ namespace MultiPointEditor.Common
             CreateMeasureTable(MeasurementTable.MeasurementType.FieldCorrection, 3, 3, 1);
             measureGrid.VisibilityAxes = new[] { true, true, false };
             measureGrid.ValueChanged = OnMeasureGridValueChanged;
+            slCorrectionLayer.ValueChanged += (s, e) => ShowCorrection(layer: (int) e.NewValue);
+            slGraphLayer.ValueChanged += (s, e) => ShowCorrection(layer: (int) e.NewValue);
+            slCorrectionMagnification.ValueChanged += (s, e) => ShowCorrection(magnification: (int) e.NewValue);
+            slGraphMagnification.ValueChanged += (s, e) => ShowCorrection(magnification: (int) e.NewValue);
+            slMesureLayer.ValueChanged += (s, e) => ShowMeasurement(layer: (int) e.NewValue);
+            slMesureMagnification.ValueChanged += (s, e) => ShowMeasurement(magnification: (int) e.NewValue);
 
             tabDataView.SelectedIndex = 0;
             cvErrorVector.Measurements = _measurementTable;
@@ -2367,6 +2373,23 @@ namespace MultiPointEditor.Common
             IsConnected = false;
             OnPropertyChanged("IsConnected");
             usrCorrectionPattern.IsEnabled = IsConnected;
+        }
+
+        /// <summary>The correction grid and graph show the given layer and magnification (by default the active ones).</summary>
+        private void ShowCorrection(int? layer = null, int? magnification = null)
+        {
+            FieldCorrection.ActiveLayer = layer ?? FieldCorrection.ActiveLayer;
+            FieldCorrection.ActiveMagnification = magnification ?? FieldCorrection.ActiveMagnification;
+            FieldCorrection = _fieldCorrection;
+        }
+
+        /// <summary>The measurement grid, its values kept in the table first, shows the given layer and magnification.</summary>
+        private void ShowMeasurement(int? layer = null, int? magnification = null)
+        {
+            UpdateMeasurementTable();
+            _measurementTable.ActiveLayer = layer ?? _measurementTable.ActiveLayer;
+            _measurementTable.ActiveMagnification = magnification ?? _measurementTable.ActiveMagnification;
+            UpdateMainView();
         }
 
         private void SlVectorScale_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)

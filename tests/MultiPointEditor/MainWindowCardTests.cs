@@ -19,7 +19,7 @@ using Xunit;
 namespace ScanfieldSuite.Tests
 {
     /// <summary>
-    /// MainWindow's card jobs as far as they run without WPF, on the emulated board of the RTC plug-in. The
+    /// MainWindow's card and view jobs as far as they run without WPF, on the emulated board of the RTC plug-in. The
     /// window and its connection panel are made without their constructors, which need WPF; the controls those would
     /// build are missing, so under Mono the step that reaches one may fail, and only that step.
     /// </summary>
@@ -112,6 +112,20 @@ namespace ScanfieldSuite.Tests
             Assert.Equal(27, marks.Count);
             // ΔZ of 14298.75 bits is 0.15 mm of the table's 11 mm lens travel over 2^20 - 1 bits.
             Assert.Equal(new[] { -0.15, 0, 0.15 }, marks.Select(n => Math.Round(double.Parse(n[3], CultureInfo.InvariantCulture), 3)).Distinct().OrderBy(n => n));
+        }
+
+        [Fact]
+        public void LayerSelectorChangesTheLayerTheCorrectionGridShows()
+        {
+            var window = FormatterServices.GetUninitializedObject(typeof(MainWindow));
+            var correction = FieldCorrection.Create(CorrectionType.Xml2D, 3, 3, 3);
+            correction[2, 0, 2, 1, 1] = 500;
+            Set(window, "_fieldCorrection", correction);
+
+            // What the layer selectors' ValueChanged calls; the grid it then fills needs WPF.
+            UntilWpf(() => Call(window, "ShowCorrection", 2, null));
+
+            Assert.Equal(500, correction.ToArray(2)[1, 1]);
         }
     }
 }
