@@ -484,7 +484,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
             double px = thickness * _pixelPerMicron;
             int height = (int)(2 * px + 0.5);
 
-            float[,] template = new float[width, height];
+            float[,] template = vertical ? new float[height, width] : new float[width, height];
             DrawLine(template, 0.5 * height, px, vertical);
 
             // debug
@@ -509,7 +509,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
             // middle.
             int height = (int)(px + py + 0.5);
 
-            float[,] template = new float[width, height];
+            float[,] template = vertical ? new float[height, width] : new float[width, height];
             DrawLine(template, 0.5 * (height - py), px, vertical);
             DrawLine(template, 0.5 * (height + py), px, vertical);
 

@@ -102,6 +102,24 @@ namespace ScanfieldSuite.Tests.ImageAnalyzer
         }
 
         [Fact]
+        public void FindsAVerticalLineAsTheSameLineDrawnHorizontally()
+        {
+            // Workspace y runs along pixel x, so the first line is drawn horizontally and the second vertically.
+            foreach (var direction in new[] { dvec2.UnitY, dvec2.UnitX })
+            {
+                var plate = new PlateImage { DrawFiducials = false, DrawCrosses = false };
+                plate.Lines.Add((-1500 * direction, 1500 * direction, 400));
+                using (var processor = new ImageProcessor())
+                {
+                    processor.Open(PlateImage.Contain(plate.Draw()));
+                    var lines = processor.FindLines(3000, 400).ToArray();
+
+                    AssertEachNear(new[] { plate.ToPixel(dvec2.Zero) }, lines.Select(n => n.ActualImagePosition).ToArray(), 1.0);
+                }
+            }
+        }
+
+        [Fact]
         public void AnImageWithoutMarksYieldsNoFeaturesAndNoQrCode()
         {
             var plate = new PlateImage { DrawFiducials = false, DrawCrosses = false };

@@ -35,6 +35,7 @@ namespace ScanfieldSuite.Tests.ImageAnalyzer
         public bool DrawCrosses { get; set; } = true;
         public string QrText { get; set; }
         public List<(dvec2 Position, double Diameter)> Dots { get; } = new List<(dvec2, double)>();
+        public List<(dvec2 Start, dvec2 End, double Width)> Lines { get; } = new List<(dvec2, dvec2, double)>();
 
         public IEnumerable<dvec2> Crosses => Enumerable.Range(0, Grid.Columns * Grid.Rows).Select(i => Grid.ToPosition(i));
 
@@ -81,6 +82,9 @@ namespace ScanfieldSuite.Tests.ImageAnalyzer
                         g.DrawLine(pen, ToPixel(cross - new dvec2(0, half)), ToPixel(cross + new dvec2(0, half)));
                     }
                 }
+                foreach (var (start, end, width) in Lines)
+                    using (var linePen = new Pen(Color.Black, Px(width)))
+                        g.DrawLine(linePen, ToPixel(start), ToPixel(end));
                 foreach (var (position, diameter) in Dots)
                 {
                     PointF c = ToPixel(position);
