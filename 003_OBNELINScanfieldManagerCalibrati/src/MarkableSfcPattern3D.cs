@@ -10,9 +10,10 @@ namespace OBNELIN.ScanfieldManager.JobElementsPlugin
     /// <summary>
     /// The line groups of the Z calibration: in each included group of the plate grid, GridPoints.z parallel lines
     /// of LineLength, LineSpacing apart and centred on the group, line i marked at the height
-    /// ZPosition + (i - centre) * DeltaZ [bit]. A line that, extended by ExtensionDistance at both ends, leaves the
-    /// field of the scan head (its correction file, placed at ScanHeadOffset and turned by ScanHeadRotation) is
-    /// skipped and listed in SkippedLines as (group column, group row, line index).
+    /// ZPosition + (i - centre) * DeltaZ [bit] / (the correction's marking bits per µm at ZPosition) [µm]. A line that,
+    /// extended by ExtensionDistance at both ends, leaves the field of the scan head (its correction file, placed at
+    /// ScanHeadOffset and turned by ScanHeadRotation) is skipped and listed in SkippedLines as (group column, group row,
+    /// line index).
     /// </summary>
     public class MarkableSfcPattern3D : MarkableVectorGraphic
     {
@@ -51,7 +52,7 @@ namespace OBNELIN.ScanfieldManager.JobElementsPlugin
                         SkippedLines.Add((group.x, group.y, line));
                         continue;
                     }
-                    var z = ZPosition + (line - center) * DeltaZ;
+                    var z = ZPosition + (line - center) * DeltaZ / correction.GetMarkingBitsPerMicron(ZPosition);
                     var path = layer.AddPath(new dvec3(start, z));
                     path.LineTo(new dvec3(end, z));
                 }

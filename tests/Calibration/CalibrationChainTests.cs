@@ -52,11 +52,11 @@ namespace ScanfieldSuite.Tests.Calibration
         public void Dispose() => System.IO.Directory.Delete(Directory, true);
 
         /// <summary>Adds a scan controller of the given field to the host and the workspace; its head's correction is a fresh table.</summary>
-        public string AddScanController(dvec3 fieldSize, dvec3 offset)
+        public string AddScanController(dvec3 fieldSize, dvec3 offset, double bitsPerMicronZ = 1)
         {
             var name = "SC " + Guid.NewGuid().ToString("N");
             var file = Path.Combine(Directory, name + CorrectionTypesManager.GetFileExtension(CorrectionType.Field));
-            new FieldCorrection(fieldSize, 9, 9, 1, 1, 1, 1e6).Save(file);
+            new FieldCorrection(fieldSize, 9, 9, 1, 1, bitsPerMicronZ, 1e6).Save(file);
             var device = (BaseScanController)Calibrations.MarkerAPI.DeviceManager.AddDevice(name, typeof(ScanController));
             device.AssignScanHead(new BaseScanHead { CorrectionFile = file });
             CorrectionFiles[name] = file;

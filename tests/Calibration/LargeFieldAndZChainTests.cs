@@ -79,6 +79,22 @@ namespace ScanfieldSuite.Tests.Calibration
             }
         }
 
+        [Fact]
+        public void ZMarksItsLinesAtTheDeltaZBitsConvertedToMicrons()
+        {
+            using (var chain = new CalibrationChain(new dvec3(80e3, 60e3, 0)))
+            {
+                // With 2 bits per µm in Z, the lines lie half as many µm apart as the pattern's DeltaZ has bits.
+                var scanController = chain.AddScanController(new dvec3(100e3, 100e3, 0), dvec3.Zero, bitsPerMicronZ: 2);
+                var workspace = CalibrationBase.ToWorkspaceSetupWithoutCorrection(chain.WorkspaceConfiguration, scanController);
+                var job = CalibrationChain.Jobs(new ZCalibration().PreparePattern(workspace, new MarkSettings())).Single();
+                var pattern = job.PatternTicket.JobDefinition.JobElements.Select(n => n.JobElement).OfType<MarkableSfcPattern3D>().Single();
+                var heights = pattern.CreateMetafile().OfType<PolyLineMetafileCommand>().Select(n => n.Points.Last().z).Distinct().OrderBy(n => n).ToList();
+
+                Assert.Equal(pattern.DeltaZ / 2, heights[1] - heights[0], 6);
+            }
+        }
+
         [Theory]
         [InlineData(0)]
         [InlineData(2)]
