@@ -58,7 +58,8 @@ namespace OBNELIN.ScanfieldManager.ImageProvider
         /// </summary>
         public ImageContainer Acquire(AcquisitionConfig config)
         {
-            var image = new Bitmap((int)Math.Round(config.SizeX / 25400.0 * config.Dpi), (int)Math.Round(config.SizeY / 25400.0 * config.Dpi));
+            // SizeX runs along the image's y, as ImageProcessor reads a scan's position.
+            var image = new Bitmap((int)Math.Round(config.SizeY / 25400.0 * config.Dpi), (int)Math.Round(config.SizeX / 25400.0 * config.Dpi));
             using (var graphics = Graphics.FromImage(image))
                 graphics.Clear(Color.White);
             image.SetResolution(config.Dpi, config.Dpi);

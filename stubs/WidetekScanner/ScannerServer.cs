@@ -133,12 +133,13 @@ namespace WidetekScanner
 
         /// <summary>
         /// Cuts user_x/y/w/h (mil) out of the bed, or takes the whole bed for docsize "maxl", and draws it at the
-        /// requested dpi on white. Returns an error text, or null when the image is ready.
+        /// requested dpi on white. Returns an error text, or null when the image is ready. The scanner's x runs along
+        /// the image's y and its y along the image's x, as ImageProcessor reads a scan's position.
         /// </summary>
         private string Scan(Session session)
         {
             var s = session.Settings;
-            double dpi, x = 0, y = 0, w = _bed.Width * 1000.0 / _bed.HorizontalResolution, h = _bed.Height * 1000.0 / _bed.VerticalResolution;
+            double dpi, x = 0, y = 0, w = _bed.Height * 1000.0 / _bed.VerticalResolution, h = _bed.Width * 1000.0 / _bed.HorizontalResolution;
             if (!s.TryGetValue("dpi", out var value) || !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out dpi) || dpi <= 0)
                 return "Bad parameter 'dpi'";
             if (!s.TryGetValue("docsize", out var docsize) || (docsize != "maxl" && docsize != "user"))
@@ -146,14 +147,14 @@ namespace WidetekScanner
             if (docsize == "user" && !(Mil(s, "user_x", out x) && Mil(s, "user_y", out y) && Mil(s, "user_w", out w) && Mil(s, "user_h", out h) && w > 0 && h > 0))
                 return "Bad user area";
 
-            using (var image = new Bitmap((int)Math.Round(w * dpi / 1000), (int)Math.Round(h * dpi / 1000), PixelFormat.Format24bppRgb))
+            using (var image = new Bitmap((int)Math.Round(h * dpi / 1000), (int)Math.Round(w * dpi / 1000), PixelFormat.Format24bppRgb))
             using (var graphics = Graphics.FromImage(image))
             using (var stream = new MemoryStream())
             {
                 graphics.Clear(Color.White);
                 graphics.DrawImage(_bed, new Rectangle(0, 0, image.Width, image.Height),
-                    (float)(x * _bed.HorizontalResolution / 1000), (float)(y * _bed.VerticalResolution / 1000),
-                    (float)(w * _bed.HorizontalResolution / 1000), (float)(h * _bed.VerticalResolution / 1000), GraphicsUnit.Pixel);
+                    (float)(y * _bed.HorizontalResolution / 1000), (float)(x * _bed.VerticalResolution / 1000),
+                    (float)(h * _bed.HorizontalResolution / 1000), (float)(w * _bed.VerticalResolution / 1000), GraphicsUnit.Pixel);
                 image.SetResolution((float)dpi, (float)dpi);
                 image.Save(stream, ImageFormat.Png);
                 session.Image = stream.ToArray();

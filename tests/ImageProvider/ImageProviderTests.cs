@@ -1,15 +1,18 @@
 using Newtonsoft.Json;
 using OBNELIN.ScanfieldManager;
 using OBNELIN.ScanfieldManager.Calibration;
+using OBNELIN.ScanfieldManager.ImageAnalyzer;
 using OBNELIN.ScanfieldManager.ImageProvider;
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Runtime.Serialization;
+using ScanfieldSuite.Tests.ImageAnalyzer;
 using WidetekScanner;
 using Xunit;
 
@@ -44,16 +47,33 @@ namespace ScanfieldSuite.Tests.ImageProvider
             return calibration;
         }
 
-        /// <summary>A 1 inch square at x 1..2 inch (96 dpi bed) on white; a requested inch there at 50 dpi is 50 px of red.</summary>
-        private ScannerServer StartScanner()
+        /// <summary>
+        /// A 1 inch square at scanner x 1..2 inch, which is image y (96 dpi bed), on white; a requested inch there at
+        /// 50 dpi is 50 px of red.
+        /// </summary>
+        private static Bitmap RedSquare()
         {
-            var bed = Path.Combine(_directory, "bed.png");
-            using (var bitmap = new Bitmap(400, 200))
+            var bitmap = new Bitmap(400, 200);
             using (var graphics = Graphics.FromImage(bitmap))
             {
                 graphics.Clear(Color.White);
-                graphics.FillRectangle(Brushes.Red, 96, 0, 96, 96);
+                graphics.FillRectangle(Brushes.Red, 0, 96, 96, 96);
+            }
+            return bitmap;
+        }
+
+        private ScannerServer StartScanner(Bitmap bitmap)
+        {
+            var bed = Path.Combine(_directory, "bed.png");
+            using (bitmap)
+            {
                 bitmap.Save(bed, ImageFormat.Png);
+                // Mono's GDI+ writes no resolution into the PNG.
+                using (var png = PngSerializer.Deserialize(bed))
+                {
+                    png.Metadata.DpiX = png.Metadata.DpiY = bitmap.HorizontalResolution;
+                    PngSerializer.Serialize(bed, png);
+                }
             }
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -73,7 +93,7 @@ namespace ScanfieldSuite.Tests.ImageProvider
         public void Widetek_ScansTheRequestedAreaInColourOrGrey()
         {
             var stored = StoreCalibration("Scanner");
-            using (var server = StartScanner())
+            using (var server = StartScanner(RedSquare()))
             {
                 var provider = Create<WidetekProvider>("{\"Label\":\"Scanner\",\"Hostname\":\"127.0.0.1:" + server.Port + "\"}");
 
@@ -93,11 +113,33 @@ namespace ScanfieldSuite.Tests.ImageProvider
         }
 
         [Fact]
+        public void Widetek_AScanWithUnequalStartsFindsThePlateWhereOneWithEqualStartsDoes()
+        {
+            DatabaseAccess.Instance.StoreDeviceCalibration(new DeviceCalibration(), "Scanner");
+            var plate = new PlateImage();
+            using (var server = StartScanner(plate.Draw()))
+            {
+                var provider = Create<WidetekProvider>("{\"Label\":\"Scanner\",\"Hostname\":\"127.0.0.1:" + server.Port + "\"}");
+                foreach (var startY in new[] { 1270.0, 2540.0 })
+                    using (var processor = new ImageProcessor())
+                    {
+                        processor.Open(provider.Acquire(new AcquisitionConfig { Dpi = 600, StartX = 1270, StartY = startY, SizeX = 30000, SizeY = 30000 }));
+                        var fiducials = processor.FindFiducials(PlateImage.Grid.FiducialDiameter, PlateImage.MarkWidth, 0.9, 1.1).ToArray();
+
+                        // The plate lies at camera position workspace + shift on the bed, however the scan was cut.
+                        Assert.Equal(PlateImage.Fiducials.Length, fiducials.Length);
+                        foreach (var fiducial in PlateImage.Fiducials)
+                            Assert.Contains(fiducials, n => (n.ActualCameraPosition - (fiducial + plate.Shift)).Length < 50);
+                    }
+            }
+        }
+
+        [Fact]
         public void Widetek_FailsWhenTheScannerIsStopped()
         {
             StoreCalibration("Scanner");
             int port;
-            using (var server = StartScanner())
+            using (var server = StartScanner(RedSquare()))
                 port = server.Port;
             var provider = Create<WidetekProvider>("{\"Label\":\"Scanner\",\"Hostname\":\"127.0.0.1:" + port + "\"}");
 
