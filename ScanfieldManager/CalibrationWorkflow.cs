@@ -24,6 +24,8 @@ namespace OBNELIN.ScanfieldManager
         public MarkSettings MarkSettings { get; }
         public string CalID { get; private set; }
         public MarkingTicket MarkingTicket { get; private set; }
+        /// <summary>The index of the plate of <see cref="MarkingTicket"/> that the next Mark marks; 0 starts a new job.</summary>
+        public int NextPlate { get; private set; }
         public AnalysisTicket AnalysisTicket { get; private set; }
         public PassCriteria PassCriteria { get; private set; }
         public Analyzer Analyzer { get; private set; }
@@ -57,11 +59,33 @@ namespace OBNELIN.ScanfieldManager
         }
 
         /// <summary>
-        /// Designs the pattern, records the job, its plates, the correction files marked with and the Mark workflow,
-        /// then has the host mark the QR code, fiducials and pattern of each plate on the workspace's scan controllers.
-        /// A marking that fails leaves the job aborted.
+        /// Has the host mark the QR code, fiducials and pattern of the next plate on the workspace's scan controllers:
+        /// one plate a Mark, as a job's plates need not fit on the bed together. The first plate starts a new job; the
+        /// last one leaves the job marked. A marking that fails leaves the job aborted, and the next Mark starts anew.
         /// </summary>
         public async Task MarkAsync()
+        {
+            if (NextPlate == 0)
+                StartJob();
+            var calibrationJob = MarkingTicket.Jobs[NextPlate];
+            try
+            {
+                foreach (var jobTicket in new[] { calibrationJob.QRTicket, calibrationJob.FiducialsTicket, calibrationJob.PatternTicket })
+                    await Calibrations.MarkerAPI.JobManager.RunAsync(jobTicket.JobDefinition);
+            }
+            catch
+            {
+                NextPlate = 0;
+                Database.SetJobStatus(CalID, JobStatus.Aborted);
+                throw;
+            }
+            NextPlate = (NextPlate + 1) % MarkingTicket.Jobs.Count;
+            if (NextPlate == 0)
+                Database.SetJobStatus(CalID, JobStatus.Marked);
+        }
+
+        /// <summary>Designs the pattern and records the job, its plates, the correction files marked with and the Mark workflow.</summary>
+        private void StartJob()
         {
             MarkingTicket = Calibration.PreparePattern(WorkspaceSetup, MarkSettings);
             CalID = Guid.NewGuid().ToString();
@@ -88,19 +112,6 @@ namespace OBNELIN.ScanfieldManager
                 Database.InsertCorrectionFile(path);
                 Database.UpdateCalibrationHistory(workflowID, scanController.Name, new Correction(path).GetHash());
             }
-
-            try
-            {
-                foreach (var calibrationJob in MarkingTicket.Jobs)
-                    foreach (var jobTicket in new[] { calibrationJob.QRTicket, calibrationJob.FiducialsTicket, calibrationJob.PatternTicket })
-                        await Calibrations.MarkerAPI.JobManager.RunAsync(jobTicket.JobDefinition);
-            }
-            catch
-            {
-                Database.SetJobStatus(CalID, JobStatus.Aborted);
-                throw;
-            }
-            Database.SetJobStatus(CalID, JobStatus.Marked);
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace OBNELIN.ScanfieldManager
             InitializeComponent();
             _calibrationList = (ListBox)MarkControl.FindName("lstCalibrations");
             _calibrationList.DisplayMemberPath = nameof(ICalibration.Name);
-            _calibrationList.SelectionChanged += (sender, e) => Run(SelectCalibration);
+            _calibrationList.SelectionChanged += (sender, e) => { Run(SelectCalibration); ShowNextPlate(); };
             ((FrameworkElement)MarkControl.FindName("WorkspaceView")).DataContext = _workspaceViewModel;
         }
 
@@ -122,7 +122,13 @@ namespace OBNELIN.ScanfieldManager
             {
                 Report(error);
             }
+            ShowNextPlate();
         }
+
+        /// <summary>Says which plate the next Mark marks; the first one starts a new job.</summary>
+        private void ShowNextPlate() => NextPlateText.Text = _workflow == null ? ""
+            : _workflow.NextPlate == 0 ? "Next plate: 1 of a new job"
+            : $"Next plate: {_workflow.NextPlate + 1} of {_workflow.MarkingTicket.Jobs.Count}";
 
         private void OnAcquire(object sender, RoutedEventArgs e) => RunStep(workflow =>
         {

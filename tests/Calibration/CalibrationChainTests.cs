@@ -31,14 +31,15 @@ namespace ScanfieldSuite.Tests.Calibration
         public WorkspaceConfiguration WorkspaceConfiguration { get; } = new WorkspaceConfiguration { Name = "Workspace" };
         public Dictionary<string, string> CorrectionFiles { get; } = new Dictionary<string, string>();
 
-        /// <summary>A scan controller device that marks nothing.</summary>
-        private class ScanController : BaseScanController
+        /// <summary>A scan controller device that marks nothing and counts the jobs it is handed.</summary>
+        internal class ScanController : BaseScanController
         {
+            public int Runs { get; private set; }
             public override void Initialize() { }
             public override void Connect() { }
             public override void Disconnect() { }
             public override void UpdateScanHeadConfiguration() { }
-            public override void ExecuteMetafile(PenSet penSet, dmat4 modelMatrix, IList<BaseMetafileCommand> commands) { }
+            public override void ExecuteMetafile(PenSet penSet, dmat4 modelMatrix, IList<BaseMetafileCommand> commands) => Runs++;
         }
 
         public CalibrationChain(dvec3 workspaceSize)

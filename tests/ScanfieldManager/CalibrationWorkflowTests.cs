@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -7,6 +8,7 @@ using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using GlmSharp;
 using OBNELIN.Marker.Corrections;
+using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.ScanfieldManager;
 using OBNELIN.ScanfieldManager.Calibration;
 using OBNELIN.ScanfieldManager.ImageProvider;
@@ -78,6 +80,26 @@ namespace ScanfieldSuite.Tests.ScanfieldManager
             Assert.NotEqual(markedHash, appliedHash);
             Assert.Equal(new[] { markedHash, appliedHash }, database.GetCalibrationHistory(_scanControllerName).Select(n => n.CorrectionFileHash));
             Assert.Equal(markedHash, database.GetCorrectionHashUsedForMarking(workflow.CalID, _scanControllerName));
+        }
+
+        [Fact]
+        public async Task LargeFieldXYMarksOnePlatePerMark()
+        {
+            var calibration = new LargeFieldXYCalibration();
+            calibration.LargeFieldSettings.PlateSizeX = calibration.LargeFieldSettings.PlateSizeY = 60e3;
+            var workflow = new CalibrationWorkflow(calibration, CalibrationWorkflow.CreateWorkspaceSetup(calibration, _chain.WorkspaceConfiguration), new MarkSettings());
+            var device = (CalibrationChain.ScanController)Calibrations.MarkerAPI.DeviceManager.GetDevice(typeof(BaseScanController), _scanControllerName);
+            var marked = new List<(int, JobStatus)>();
+
+            do
+            {
+                await workflow.MarkAsync();
+                marked.Add((device.Runs, _chain.Database.LoadJob(workflow.CalID).Status));
+            } while (workflow.NextPlate != 0);
+
+            // 2 × 2 plates: each Mark hands the device one plate's QR code, fiducials and pattern; the last completes the job.
+            Assert.Equal(new[] { (3, JobStatus.Marking), (6, JobStatus.Marking), (9, JobStatus.Marking), (12, JobStatus.Marked) }, marked);
+            Assert.Equal(4, _chain.Database.GetAssociatedPlateIDs(workflow.CalID).Count());
         }
 
         [Fact]
