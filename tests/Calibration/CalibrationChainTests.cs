@@ -31,14 +31,15 @@ namespace ScanfieldSuite.Tests.Calibration
         public WorkspaceConfiguration WorkspaceConfiguration { get; } = new WorkspaceConfiguration { Name = "Workspace" };
         public Dictionary<string, string> CorrectionFiles { get; } = new Dictionary<string, string>();
 
-        /// <summary>A scan controller device that marks nothing.</summary>
-        private class ScanController : BaseScanController
+        /// <summary>A scan controller device that marks nothing and counts the jobs it is handed.</summary>
+        internal class ScanController : BaseScanController
         {
+            public int Runs { get; private set; }
             public override void Initialize() { }
             public override void Connect() { }
             public override void Disconnect() { }
             public override void UpdateScanHeadConfiguration() { }
-            public override void ExecuteMetafile(PenSet penSet, dmat4 modelMatrix, IList<BaseMetafileCommand> commands) { }
+            public override void ExecuteMetafile(PenSet penSet, dmat4 modelMatrix, IList<BaseMetafileCommand> commands) => Runs++;
         }
 
         public CalibrationChain(dvec3 workspaceSize)
@@ -52,11 +53,11 @@ namespace ScanfieldSuite.Tests.Calibration
         public void Dispose() => System.IO.Directory.Delete(Directory, true);
 
         /// <summary>Adds a scan controller of the given field to the host and the workspace; its head's correction is a fresh table.</summary>
-        public string AddScanController(dvec3 fieldSize, dvec3 offset)
+        public string AddScanController(dvec3 fieldSize, dvec3 offset, double bitsPerMicronZ = 1)
         {
             var name = "SC " + Guid.NewGuid().ToString("N");
             var file = Path.Combine(Directory, name + CorrectionTypesManager.GetFileExtension(CorrectionType.Field));
-            new FieldCorrection(fieldSize, 9, 9, 1, 1, 1, 1e6).Save(file);
+            new FieldCorrection(fieldSize, 9, 9, 1, 1, bitsPerMicronZ, 1e6).Save(file);
             var device = (BaseScanController)Calibrations.MarkerAPI.DeviceManager.AddDevice(name, typeof(ScanController));
             device.AssignScanHead(new BaseScanHead { CorrectionFile = file });
             CorrectionFiles[name] = file;
