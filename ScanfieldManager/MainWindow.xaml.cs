@@ -171,6 +171,9 @@ namespace OBNELIN.ScanfieldManager
         {
             var viewModel = new DeviceCalibrationResultViewModel { IsCalibration = true };
             viewModel.SetData(CalibrationWorkflow.CalibrateDevice(InitializedImageProvider()).After);
+            // The view model builds the plot of its tab index (surface 2, vector 3); the control shows both.
+            viewModel.TabIndex = 2;
+            viewModel.TabIndex = 3;
             CalibrationView.Content = new DeviceCalibrationResultControl { DataContext = viewModel };
         });
 
