@@ -15,6 +15,7 @@ using OBNELIN.Marker.Corrections;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.Device.ScanHead;
 using Xunit;
+using static ScanfieldSuite.Tests.MainWindowFileTests;
 
 namespace ScanfieldSuite.Tests
 {
@@ -27,12 +28,6 @@ namespace ScanfieldSuite.Tests
     {
         private static object Get(object window, string field) =>
             typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
-
-        private static void Set(object window, string field, object value) =>
-            typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, value);
-
-        private static object Call(object window, string method, params object[] args) =>
-            typeof(MainWindow).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, args);
 
         /// <summary>Runs a job up to the step that reaches a control, which only fails under Mono, where WPF is missing.</summary>
         private static void UntilWpf(Action action)

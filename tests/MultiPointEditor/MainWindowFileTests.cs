@@ -16,10 +16,10 @@ namespace ScanfieldSuite.Tests
     /// </summary>
     public class MainWindowFileTests
     {
-        private static object Call(object window, string method, params object[] args) =>
+        internal static object Call(object window, string method, params object[] args) =>
             typeof(MainWindow).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, args);
 
-        private static void Set(object window, string field, object value) =>
+        internal static void Set(object window, string field, object value) =>
             typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, value);
 
         [Fact]
