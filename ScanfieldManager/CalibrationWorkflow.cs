@@ -75,6 +75,7 @@ namespace OBNELIN.ScanfieldManager
         /// </summary>
         public static (ErrorResultItem Before, ErrorResultItem After) CalibrateDevice(IImageProvider imageProvider)
         {
+            var plainStored = false;
             try
             {
                 Database.RetrieveDeviceCalibration(imageProvider.Label);
@@ -82,17 +83,27 @@ namespace OBNELIN.ScanfieldManager
             catch (ArgumentNullException)
             {
                 Database.StoreDeviceCalibration(new DeviceCalibration(), imageProvider.Label);
+                plainStored = true;
             }
-            var imageContainer = imageProvider.Acquire(new AcquisitionConfig { UseMaximumArea = true });
-            var (grid, crosses, before) = MeasureCalibrationGrid(imageContainer);
-            // A table entry every two grid pitches (in pixels), so that each cell holds two rows or columns of crosses to
-            // fit, across the image and one more for the last cell.
-            var spacing = (float)(ImageProcessor.ToPixelPerMicron(imageContainer.Metadata.DpiX) * 2 * grid.Pitch.x);
-            var deviceCalibration = new DeviceCalibration((int)(imageContainer.Bitmap.Width / spacing) + 2, (int)(imageContainer.Bitmap.Height / spacing) + 2, spacing, spacing);
-            new DeviceCalibrator(deviceCalibration).Calibrate(new[] { crosses.Select(n => (n.ActualImagePosition, n.ExpectedWorkspacePosition)) }, CancellationToken.None);
-            Database.StoreDeviceCalibration(deviceCalibration, imageProvider.Label);
-            var after = MeasureCalibrationGrid(new ImageContainer(imageContainer.Bitmap, deviceCalibration, imageContainer.Metadata, false)).Errors;
-            return (before, after);
+            try
+            {
+                var imageContainer = imageProvider.Acquire(new AcquisitionConfig { UseMaximumArea = true });
+                var (grid, crosses, before) = MeasureCalibrationGrid(imageContainer);
+                // A table entry every two grid pitches (in pixels), so that each cell holds two rows or columns of crosses to
+                // fit, across the image and one more for the last cell.
+                var spacing = (float)(ImageProcessor.ToPixelPerMicron(imageContainer.Metadata.DpiX) * 2 * grid.Pitch.x);
+                var deviceCalibration = new DeviceCalibration((int)(imageContainer.Bitmap.Width / spacing) + 2, (int)(imageContainer.Bitmap.Height / spacing) + 2, spacing, spacing);
+                new DeviceCalibrator(deviceCalibration).Calibrate(new[] { crosses.Select(n => (n.ActualImagePosition, n.ExpectedWorkspacePosition)) }, CancellationToken.None);
+                Database.StoreDeviceCalibration(deviceCalibration, imageProvider.Label);
+                var after = MeasureCalibrationGrid(new ImageContainer(imageContainer.Bitmap, deviceCalibration, imageContainer.Metadata, false)).Errors;
+                return (before, after);
+            }
+            catch when (plainStored)
+            {
+                // A provider that had no calibration is left with none.
+                Database.DeleteDeviceCalibration(imageProvider.Label);
+                throw;
+            }
         }
 
         /// <summary>

@@ -2373,7 +2373,9 @@ namespace MultiPointEditor.Common
             usrCorrectionPattern.IsEnabled = IsConnected;
         }
 
-        /// <summary>The correction grid and graph show the given layer and magnification (by default the active ones).</summary>
+        /// <summary>
+        /// The correction grid and graph show the given layer and magnification (by default the active ones).
+        /// </summary>
         private void ShowCorrection(int? layer = null, int? magnification = null)
         {
             FieldCorrection.ActiveLayer = layer ?? FieldCorrection.ActiveLayer;
@@ -2381,7 +2383,9 @@ namespace MultiPointEditor.Common
             FieldCorrection = _fieldCorrection;
         }
 
-        /// <summary>The measurement grid, its values kept in the table first, shows the given layer and magnification.</summary>
+        /// <summary>
+        /// The measurement grid, its values kept in the table first, shows the given layer and magnification.
+        /// </summary>
         private void ShowMeasurement(int? layer = null, int? magnification = null)
         {
             UpdateMeasurementTable();

@@ -103,7 +103,9 @@ namespace OBNELIN.Marker.RtcPlugin
         // parentListGuid names can't be worked out here: both are taken and left unused. Delay, duration and timeout
         // are in ms.
 
-        /// <summary>Writes true (1) or false (0) to the logical port.</summary>
+        /// <summary>
+        /// Writes true (1) or false (0) to the logical port.
+        /// </summary>
         public Guid WritePortN(PortDefinition port, bool value, int delay, int duration, IOPortCondition condition, Guid? parentListGuid) =>
             WritePort(port, value ? 1u : 0u, delay, duration, condition, parentListGuid);
 
@@ -128,7 +130,9 @@ namespace OBNELIN.Marker.RtcPlugin
             return Guid.NewGuid();
         }
 
-        /// <summary>Inverts the bits of the logical port that the mask selects.</summary>
+        /// <summary>
+        /// Inverts the bits of the logical port that the mask selects.
+        /// </summary>
         public Guid TogglePort(PortDefinition port, uint mask, IOPortCondition condition, Guid? parentListGuid)
         {
             var (physicalPort, offset, portMask, _) = MapPort(port);
@@ -137,17 +141,23 @@ namespace OBNELIN.Marker.RtcPlugin
             return Guid.NewGuid();
         }
 
-        /// <summary>Waits until the board reports a list started by its external start input.</summary>
+        /// <summary>
+        /// Waits until the board reports a list started by its external start input.
+        /// </summary>
         public (Guid InstructionGuid, bool TimedOut) WaitForExternalStart(double timeout, IOPortCondition condition, Guid? parentListGuid) =>
             WaitFor(() => (_devAccess.getStartstopInfo() & StartStopInfo.EXTERNAL_LIST_EXECUTION_STARTED) != 0, timeout);
 
-        /// <summary>Waits until the logical port reads the value.</summary>
+        /// <summary>
+        /// Waits until the logical port reads the value.
+        /// </summary>
         public (Guid InstructionGuid, bool TimedOut) WaitPort(PortDefinition port, uint value, double timeout, IOPortCondition condition, Guid? parentListGuid) =>
             WaitFor(() => ReadPort(port) == value, timeout);
 
         public bool ReadPortN(PortDefinition port) => ReadPort(port) != 0;
 
-        /// <summary>Reads the logical port's bits of the board's input port (extension 1).</summary>
+        /// <summary>
+        /// Reads the logical port's bits of the board's input port (extension 1).
+        /// </summary>
         public uint ReadPort(PortDefinition port)
         {
             var (_, offset, mask, polarity) = MapPort(port);
@@ -155,7 +165,9 @@ namespace OBNELIN.Marker.RtcPlugin
             return (polarity == Polarity.ActiveLow ? bits ^ mask : bits) >> offset;
         }
 
-        /// <summary>The physical port that PortMaps gives the logical port, and the port's bits and polarity there.</summary>
+        /// <summary>
+        /// The physical port that PortMaps gives the logical port, and the port's bits and polarity there.
+        /// </summary>
         private (IOPort Port, int Offset, uint Mask, Polarity Polarity) MapPort(PortDefinition port)
         {
             var logicalPort = PortMaps.First(n => n.LogicalPort.Name == port.Name);
@@ -166,7 +178,9 @@ namespace OBNELIN.Marker.RtcPlugin
 
         private uint GetOutput(IOPort port) => port == IOPort.Laser ? _outLaser : port == IOPort.OutExtension1 ? _outExt1 : _outExt2;
 
-        /// <summary>Writes the masked bits of an output port, by the same board writes SwitchLaserPin makes.</summary>
+        /// <summary>
+        /// Writes the masked bits of an output port, by the same board writes SwitchLaserPin makes.
+        /// </summary>
         private void WritePhysicalPort(IOPort port, uint value, uint mask)
         {
             switch (port)

@@ -197,11 +197,11 @@ namespace OBNELIN.Marker.RtcPlugin
 		}
 
 		/// <summary>The host's device types that derive from the given base, as the settings view's "+" menus offer them.</summary>
-		public List<Metadata> GetDeviceTypes(Type baseType) =>
+		private List<Metadata> GetDeviceTypes(Type baseType) =>
 			Marker.PluginManager.GetPluginMap().TryGetValue(baseType, out var types) ? types.Values.ToList() : new List<Metadata>();
 
 		/// <summary>Has the host create a device of the given type, under a name not yet taken, and adds it to the devices.</summary>
-		public T AddDevice<T>(Metadata type, ICollection<T> devices) where T : BaseDeviceController
+		private T AddDevice<T>(Metadata type, ICollection<T> devices) where T : BaseDeviceController
 		{
 			var pluginType = Marker.PluginManager.GetPluginMap()[typeof(T)].First(n => n.Value == type).Key;
 			var name = Enumerable.Range(1, int.MaxValue).Select(n => $"{type.ShortLabel} {n}").First(n => Marker.DeviceManager.GetDevice(n) == null);

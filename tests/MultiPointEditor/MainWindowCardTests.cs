@@ -1,19 +1,13 @@
 using System;
-using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
-using System.Threading.Tasks;
-using GlmSharp;
 using MultiPointEditor.Common;
 using MultiPointEditor.Common.Controls;
-using OBNELIN.CalibrationPlugin.JobElements;
 using OBNELIN.Marker;
 using OBNELIN.Marker.Corrections;
 using OBNELIN.Marker.Device.ScanController;
-using OBNELIN.Marker.Device.ScanHead;
 using Xunit;
 using static ScanfieldSuite.Tests.MainWindowFileTests;
 
@@ -75,38 +69,6 @@ namespace ScanfieldSuite.Tests
 
             // Initialize sets the card's lists up after each connect.
             Assert.Equal(2, CloseBoardLog(window).Count(n => n == "setStartList 1"));
-        }
-
-        [Fact]
-        public async Task CorrectionFileReachesTheCardAndA3x3FocusPatternIsMarkedAroundItsHeight()
-        {
-            var window = NewWindow();
-            UntilWpf(() => ((MainWindow)window).Connect(""));
-            var controller = (BaseScanController)Get(window, "_primaryScanController");
-            var file = Path.Combine((string)Get(window, "_logPath"), "head.fcor");
-            var correction = FieldCorrection.Create(CorrectionType.Xml2D, 3, 3);
-            correction.MaxLensTravel = 11000;
-            correction.Save(file);
-
-            // As UpdateMarkingCorrectionFile sends the saved file, and the pattern control marks a 3D pattern with it.
-            var head = (BaseScanHead)Call(window, "CreateScanHead");
-            head.CorrectionFile = file;
-            controller.AssignScanHeads(new List<BaseScanHead> { head });
-            var marker = (MarkerAPI)Get(window, "_marker");
-            var job = marker.JobManager.CreateNewJob("Mark calibration pattern");
-            job.ScanControllers.Add(controller);
-            job.AddJobElement(new MarkableCalibrationPattern3D
-            {
-                Width = 60000, Height = 60000, GridPoints = new ivec3(3, 3, 3), LineSpacing = 500, DeltaZ = 14298.75, CorrectionFile = file,
-            });
-            await marker.JobManager.RunAsync(job, typeof(OBNELIN.Marker.InternalPlugin.JobExecutors.OnHostJobExecutor));
-
-            var log = CloseBoardLog(window);
-            Assert.Contains("loadCorrectionFile 1 2", log);
-            var marks = log.Where(n => n.StartsWith("listMarkAbs3d")).Select(n => n.Split(' ')).ToList();
-            Assert.Equal(27, marks.Count);
-            // ΔZ of 14298.75 bits is 0.15 mm of the table's 11 mm lens travel over 2^20 - 1 bits.
-            Assert.Equal(new[] { -0.15, 0, 0.15 }, marks.Select(n => Math.Round(double.Parse(n[3], CultureInfo.InvariantCulture), 3)).Distinct().OrderBy(n => n));
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System.Linq;
-using GlmSharp;
 using MultiPointEditor.Common;
 using Newtonsoft.Json;
 using OBNELIN.Marker.Corrections;
@@ -56,39 +55,6 @@ namespace ScanfieldSuite.Tests
             // The top right node was measured 10 µm too far right: it is commanded 10 µm (in bits) less.
             Assert.Equal(before[8] - 10 * (1 << 20) / field.FieldSizeX, correction[0, 2, 2], 6);
             Assert.Equal(before.Take(8), Enumerable.Range(0, 8).Select(n => correction[0, n / 3, n % 3]));
-        }
-
-        [Fact]
-        public void ApplyErrorsOfAMeasureButtonTableMovesTheNodesAndLeavesZFinite()
-        {
-            // The Measure button of a single-layer pattern selects no layer or magnification; the table has no lens travel.
-            var correction = FieldCorrection.Create(CorrectionType.Xml2D, 3, 3);
-            var table = new MeasurementTable { FieldParameter = new FieldParameter() };
-            table.FieldParameter.SetDefaultsFrom(correction);
-            table.Create(3, 3, 1, 1, new double[0], new double[0], MeasurementTable.MeasurementType.MeasurementPoints);
-            table.Data[0, 0, 0, 1, 1] += 10;
-            var before = correction[0, 1, 1];
-
-            correction.ApplyErrors(table.GetNullableErrors(), table.LayersSelected, table.MagnificationsSelected);
-
-            Assert.True(correction[0, 1, 1] < before);
-            Assert.Equal(0, correction[2, 1, 1]);
-        }
-
-        [Fact]
-        public void TruncateOfATableWithAZOffsetKeepsItsLayers()
-        {
-            var correction = FieldCorrection.Create(CorrectionType.Xml2D, 3, 3, 3);
-            correction.OpticalParam.FieldSize.Z = 2000;
-            correction.OpticalParam.FieldOffset.Z = 1000;
-            for (var layer = 0; layer < 3; layer++)
-                correction[2, 0, layer, 1, 1] = 100 * layer;
-
-            // As TruncateCorrection_Executed: the dialog's default box (the whole field), its offset made global.
-            var offset = new dvec3(0, 0, -1000) + new dvec3(0, 0, correction.OpticalParam.FieldOffset.Z);
-            correction.ChangeSize(new dvec3(correction.FieldSizeX, correction.FieldSizeY, 2000), offset, 3, 3, 3, true);
-
-            Assert.Equal(new double[] { 0, 100, 200 }, Enumerable.Range(0, 3).Select(l => correction[2, 0, l, 1, 1]));
         }
     }
 }

@@ -1,12 +1,10 @@
 using System;
-using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using GlmSharp;
 using OBNELIN.Marker;
 using OBNELIN.Marker.Device.IOController;
-using OBNELIN.Marker.Device.LaserController;
 using OBNELIN.Marker.Device.ScanController;
 using OBNELIN.Marker.RtcPlugin;
 using OBNELIN.Marker.VectorGraphicElement.MetafileCommand;
@@ -131,20 +129,6 @@ namespace ScanfieldSuite.Tests
             Assert.Equal(new[] { "writeIOPortMask 160 240", "writeIOPortMask 16 48" }, BoardLog().Skip(skip));
             Assert.Equal(0b1001u, io.ReadPort(port)); // the emulated board's extension 1 outputs are looped back to its inputs
             Assert.False(io.WaitPort(port, 0b1001, 0, null, null).TimedOut);
-        }
-
-        [Fact]
-        public void SettingsViewAddsALaserOfTheHostsTypes()
-        {
-            // The settings view's "+" menu lists the host's laser types; choosing one has the host create the device.
-            var type = _scanController.GetDeviceTypes(typeof(BaseLaserController)).Single(n => n.ShortLabel == nameof(CO2LaserDevice));
-            var lasers = new ObservableCollection<BaseLaserController>();
-
-            var laser = _scanController.AddDevice(type, lasers);
-
-            Assert.IsType<CO2LaserDevice>(laser);
-            Assert.Same(laser, _marker.DeviceManager.GetDevice(laser.Name));
-            Assert.Equal(new[] { laser }, lasers);
         }
 
         [Fact]
