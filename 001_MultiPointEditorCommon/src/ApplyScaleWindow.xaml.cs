@@ -109,7 +109,7 @@ namespace MultiPointEditor.Common {
 
         private void Window_Closing(object sender, CancelEventArgs e) {
             // Cancelling or closing without OK skips the check.
-            if(false == DialogResult)
+            if(DialogResult != true)
                 return;
             e.Cancel = double.IsNaN(ScaleFactorX) || double.IsNaN(ScaleFactorY);
             if (e.Cancel)
