@@ -548,6 +548,11 @@ namespace MultiPointEditor.Common
                 MessageBox.Show("Number of columns/rows must be at least two.", "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 return;
             }
+            if (CorrectionFile == null && GridType == "3d")
+            {
+                MessageBox.Show("A correction file must be loaded to generate the correction pattern.", "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                return;
+            }
             generatePattern(z, m, true);
         }
 
@@ -571,7 +576,7 @@ namespace MultiPointEditor.Common
 
         private void generatePattern(double z, double m, bool updateUi)
         {
-            if (CorrectionFile == null) { throw new InvalidOperationException("A correction file must be loaded to generate the correction pattern."); }
+            if (CorrectionFile == null && GridType == "3d") { throw new InvalidOperationException("A correction file must be loaded to generate the correction pattern."); }
             // The cursor is set through the dispatcher because marking calls this from a
             // background thread.
             Application.Current.Dispatcher.Invoke(() => { Cursor = Cursors.Wait; });
@@ -848,6 +853,12 @@ namespace MultiPointEditor.Common
             if (Rows < 2 || Columns < 2)
             {
                 MessageBox.Show("Number of columns/rows must be at least two.", "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                return;
+            }
+
+            if (CorrectionFile == null && GridType == "3d")
+            {
+                MessageBox.Show("A correction file must be loaded to generate the correction pattern.", "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 return;
             }
 
