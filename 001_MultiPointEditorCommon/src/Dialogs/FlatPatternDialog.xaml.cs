@@ -199,7 +199,7 @@ namespace MultiPointEditor.Common.Dialogs
                 dvec3 p = -0.5 * mainAxe - (OffsetSecondary / _fieldSize.x) * secondaryAxe + new dvec3(0, 0, (OffsetZ + _fieldOffset.z) / _fieldSize.x);
                 dvec3 n = mainAxe;
 
-                dmat4 m = dmat4.RotateZ(Azimuth) * dmat4.Rotate(-Elevation, secondaryAxe);
+                dmat4 m = dmat4.RotateZ(Azimuth * Math.PI / 180) * dmat4.Rotate(-Elevation * Math.PI / 180, secondaryAxe);
 
                 p = Utils.TransformPoint(p, m);
                 n = Utils.TransformPoint(n, m);
@@ -209,8 +209,8 @@ namespace MultiPointEditor.Common.Dialogs
             }
             else
             {
-                dvec3 rotationAxe = new dvec3(new dvec2(0, -1).Rotated(Azimuth), 0);
-                dmat4 m = dmat4.Rotate(-Elevation, rotationAxe);
+                dvec3 rotationAxe = new dvec3(new dvec2(0, -1).Rotated(Azimuth * Math.PI / 180), 0);
+                dmat4 m = dmat4.Rotate(-Elevation * Math.PI / 180, rotationAxe);
                 double z = (_fieldOffset.z + OffsetZ) / _fieldSize.x;
                 dvec3 p0 = Utils.TransformPoint(new dvec3(0.5, 0.5, z), m, true);
                 dvec3 p1 = Utils.TransformPoint(new dvec3(0.5, -0.5, z), m, true);
