@@ -62,7 +62,7 @@ namespace MultiPointEditor.Common
 
         private void UpdateReduction()
         {
-            if (_reduced && _measurements.Rows >= 65 && _measurements.Columns >= 65)
+            if (_reduced && _measurements != null && _measurements.Rows >= 65 && _measurements.Columns >= 65)
             {
                 // Keeps roughly 65 points along the shorter axis. For 129 x 129, the step is 128 /
                 // 64 = 2. Grids below 65 in either direction are never thinned.
