@@ -129,7 +129,7 @@ namespace MultiPointEditor.Common
         {
             // Axes 0 and 1 are X and Y. The Z range arrays start at axis 2, hence the offset of 2.
             // Without max contrast, the full signed 20-bit range is reported.
-            ZRangeChanged?.Invoke(Tuple.Create(_maxContrast ? _zmin[AxisColorIndex - 2] : -524288d, _maxContrast ? _zmax[AxisColorIndex - 2] : 524287d));
+            ZRangeChanged?.Invoke(Tuple.Create(_maxContrast && _zmin != null ? _zmin[AxisColorIndex - 2] : -524288d, _maxContrast && _zmax != null ? _zmax[AxisColorIndex - 2] : 524287d));
         }
 
         private void UpdateReduction()
@@ -137,7 +137,7 @@ namespace MultiPointEditor.Common
             var oldStepSize = _stepSize;
             // Reduction applies only to tables of at least 65 by 65. The step keeps about 64
             // intervals along the shorter dimension. For example, 257 rows give a step of 4.
-            if (!_reduced || _FieldCorrection.Rows < 65 || _FieldCorrection.Columns < 65) _stepSize = 1;
+            if (!_reduced || _FieldCorrection == null || _FieldCorrection.Rows < 65 || _FieldCorrection.Columns < 65) _stepSize = 1;
             else _stepSize = Math.Min((_FieldCorrection.Rows-1) / 64, (_FieldCorrection.Columns-1) / 64);
             if (oldStepSize != _stepSize) UpdatePlotColor();
         }
@@ -147,6 +147,13 @@ namespace MultiPointEditor.Common
             UpdateReduction();
 
             _isValid = false;
+            if (_FieldCorrection == null)
+            {
+                _zmin = null;
+                _zmax = null;
+                InvalidateVisual();
+                return;
+            }
 
             // Needs at least 2 axes. With exactly 2 the arrays are empty and any Z lookup throws.
             _zmin = new double[_FieldCorrection.Axes - 2];
