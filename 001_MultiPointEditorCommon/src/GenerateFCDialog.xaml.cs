@@ -49,7 +49,8 @@ namespace MultiPointEditor.Common
       }
 
       private static bool IsTextAllowed(string text) =>
-          !System.Text.RegularExpressions.Regex.IsMatch(text, "[^0-9.,-]+");
+          !System.Text.RegularExpressions.Regex.IsMatch(text, "[^0-9.,-]+")
+          && (text.IndexOf('.') < 0 || CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".");
 
       private void PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
       {
@@ -60,23 +61,31 @@ namespace MultiPointEditor.Common
       {
          // Millimetre entries are scaled by 1000 and degree entries converted to radians, e.g.
          // 22.5° becomes about 0.3927 rad and 300 mm becomes 300000.
-         OpticalParameter = new OpticalParameters
+         try
          {
-            FieldSize = new Point3D(Convert.ToDouble(tbFieldX.Text) * 1000d, Convert.ToDouble(tbFieldY.Text) * 1000d, Convert.ToDouble(tbFieldZ.Text) * 1000d),
-            MaxAngleX = Convert.ToDouble(tbmaxAngleX.Text) * System.Math.PI / 180.0,
-            MaxAngleY = Convert.ToDouble(tbmaxAngleY.Text) * System.Math.PI / 180.0,
-            MaxLensTravel = Convert.ToDouble(tbMaxLensTravel.Text) * 1000d,
-            O2X = Convert.ToDouble(tbO2X.Text) * 1000d,
-            X2Y = Convert.ToDouble(tbX2Y.Text)  * 1000d,
-            Y2Z0 = Convert.ToDouble(tbY2Z0.Text) * 1000d,
-            FocalLength = Convert.ToDouble(tbFocalLength.Text) * 1000d,
-            XLayers = tbLayersX.GetLayers(),
-            YLayers = tbLayersY.GetLayers(),
-            ZLayers = tbLayersZ.GetLayers(),
-            Aperture = tbAperture.Text != "" ? Convert.ToDouble(tbAperture.Text) * 1000d : double.NaN,
-            WorkingDistance = tbWorkingDistance.Text != "" ? Convert.ToDouble(tbWorkingDistance.Text) * 1000d : double.NaN,
-            FieldOffset = new Point3D(0d, 0d, tbZOffset.Text != "" ? Convert.ToDouble(tbZOffset.Text) * 1000d : 0.0)
-         };
+            OpticalParameter = new OpticalParameters
+            {
+               FieldSize = new Point3D(Convert.ToDouble(tbFieldX.Text) * 1000d, Convert.ToDouble(tbFieldY.Text) * 1000d, Convert.ToDouble(tbFieldZ.Text) * 1000d),
+               MaxAngleX = Convert.ToDouble(tbmaxAngleX.Text) * System.Math.PI / 180.0,
+               MaxAngleY = Convert.ToDouble(tbmaxAngleY.Text) * System.Math.PI / 180.0,
+               MaxLensTravel = Convert.ToDouble(tbMaxLensTravel.Text) * 1000d,
+               O2X = Convert.ToDouble(tbO2X.Text) * 1000d,
+               X2Y = Convert.ToDouble(tbX2Y.Text)  * 1000d,
+               Y2Z0 = Convert.ToDouble(tbY2Z0.Text) * 1000d,
+               FocalLength = Convert.ToDouble(tbFocalLength.Text) * 1000d,
+               XLayers = tbLayersX.GetLayers(),
+               YLayers = tbLayersY.GetLayers(),
+               ZLayers = tbLayersZ.GetLayers(),
+               Aperture = tbAperture.Text != "" ? Convert.ToDouble(tbAperture.Text) * 1000d : double.NaN,
+               WorkingDistance = tbWorkingDistance.Text != "" ? Convert.ToDouble(tbWorkingDistance.Text) * 1000d : double.NaN,
+               FieldOffset = new Point3D(0d, 0d, tbZOffset.Text != "" ? Convert.ToDouble(tbZOffset.Text) * 1000d : 0.0)
+            };
+         }
+         catch (FormatException ex)
+         {
+            MessageBox.Show(ex.Message);
+            return;
+         }
 
          // Setting DialogResult on a modally shown window closes it; Close follows for the
          // non-modal case.
