@@ -45,14 +45,22 @@ namespace MultiPointEditor.Common
 
       private void BtGenerate_Click(object sender, RoutedEventArgs e)
       {
-         FocusShifterParameter = new FocusShifterParameter(tbZLayers.Text.ToLayer(), 
-             Convert.ToDouble(tbXZGainFactor.Text),
-             Convert.ToDouble(tbYZGainFactor.Text),
-             Convert.ToDouble(tbAFactor.Text),
-             Convert.ToDouble(tbBFactor.Text),
-             Convert.ToDouble(tbCFactor.Text),
-             Convert.ToDouble(tbZMin.Text) * 1000d,
-             Convert.ToDouble(tbZMax.Text) * 1000d);
+         try
+         {
+            FocusShifterParameter = new FocusShifterParameter(tbZLayers.Text.ToLayer(), 
+                Convert.ToDouble(tbXZGainFactor.Text),
+                Convert.ToDouble(tbYZGainFactor.Text),
+                Convert.ToDouble(tbAFactor.Text),
+                Convert.ToDouble(tbBFactor.Text),
+                Convert.ToDouble(tbCFactor.Text),
+                Convert.ToDouble(tbZMin.Text) * 1000d,
+                Convert.ToDouble(tbZMax.Text) * 1000d);
+         }
+         catch (FormatException ex)
+         {
+            MessageBox.Show(ex.Message);
+            return;
+         }
          this.DialogResult = true;
          this.Close();
       }
