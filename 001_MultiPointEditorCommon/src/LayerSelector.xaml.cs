@@ -43,6 +43,7 @@ namespace MultiPointEditor.Common
                 _zMax = _selectorConfig.FieldSizeZ / 2 - _selectorConfig.FieldOffsetZ;
                 _dZ = _selectorConfig.FieldSizeZ / (_selectorConfig.Layers - 1);
                 _selectedLayersCount = (_selectorConfig.LayersSelected != null) ? _selectorConfig.LayersSelected.Length : _selectorConfig.Layers;
+                LabelBrush = (_selectorConfig.Type == SelectorType.Layer) ? Brushes.White : Brushes.Black;
 
                 // The selector is only shown when there is more than one position to choose from.
                 // Otherwise it is hidden and the labels are not rebuilt.
@@ -55,8 +56,8 @@ namespace MultiPointEditor.Common
                     this.Visibility = Visibility.Hidden;
 
                 BrushConverter bc = new BrushConverter();
-                // LabelBrush is set only in Layer mode, and labels built earlier keep the brush
-                // they were created with.
+                // LabelBrush is chosen above, before the labels are built, so they match the
+                // background for the current mode.
                 if (_selectorConfig.Type == SelectorType.Layer)
                 {
                     this.Background = (Brush)Application.Current.FindResource("MahApps.Brushes.Accent2");
