@@ -56,12 +56,20 @@ namespace MultiPointEditor.Common
 
         private void btOk_Click(object sender, RoutedEventArgs e)
         {
-            this.XOffset = Convert.ToDouble(tbXOffset.Text);
-            this.YOffset = Convert.ToDouble(tbYOffset.Text);
-            this.Z1Offset = Convert.ToDouble(tbZ1Offset.Text);
-            this.Z2Offset = Convert.ToDouble(tbZ2Offset.Text);
-            this.ZCameraOffset = Convert.ToDouble(tbCameraOffset.Text);
-            this.ZMiscOffset = Convert.ToDouble(tbMiscOffset.Text);
+            try
+            {
+                this.XOffset = Convert.ToDouble(tbXOffset.Text);
+                this.YOffset = Convert.ToDouble(tbYOffset.Text);
+                this.Z1Offset = Convert.ToDouble(tbZ1Offset.Text);
+                this.Z2Offset = Convert.ToDouble(tbZ2Offset.Text);
+                this.ZCameraOffset = Convert.ToDouble(tbCameraOffset.Text);
+                this.ZMiscOffset = Convert.ToDouble(tbMiscOffset.Text);
+            }
+            catch (FormatException ex)
+            {
+                MessageBox.Show(ex.Message);
+                return;
+            }
             this.UnitMm = cbiMm.IsSelected;
             // Percent gives 10485.75, Bit (20) gives 1, and both mm and Bit (16) fall through to
             // 16.
