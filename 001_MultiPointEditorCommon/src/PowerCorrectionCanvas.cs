@@ -21,6 +21,7 @@ namespace MultiPointEditor.Common {
             {
                 _FieldCorrection = value;
                 _IsValid = false;
+                UpdateReduction();
                 this.InvalidateVisual();
                 if (this.Parent is FrameworkElement p) {
                     var w = p.Width - this.Margin.Right - this.Margin.Left;
@@ -93,7 +94,7 @@ namespace MultiPointEditor.Common {
         /// 129 columns give a step of 2.
         /// </summary>
         private void UpdateReduction() {
-            if (!_reduced || _FieldCorrection.Rows < 65 || _FieldCorrection.Columns < 65)
+            if (!_reduced || _FieldCorrection == null || _FieldCorrection.Rows < 65 || _FieldCorrection.Columns < 65)
                 _stepSize = 1;
             else 
                 _stepSize = Math.Min((_FieldCorrection.Rows-1) / 64, (_FieldCorrection.Columns-1) / 64 );
@@ -102,6 +103,7 @@ namespace MultiPointEditor.Common {
         protected override void OnRender(DrawingContext dc) {
             if (_FieldCorrection == null || _IsValid) return;
             var width = _FieldCorrection.FieldSizeX / (_FieldCorrection.Columns - 1.0) * _stepSize;
+            var height = _FieldCorrection.FieldSizeY / (_FieldCorrection.Rows - 1.0) * _stepSize;
             for (int row = 0; row < _FieldCorrection.Rows; row += _stepSize) {
                 for (int column = 0; column < _FieldCorrection.Columns; column += _stepSize) {
                     var pos = _FieldCorrection.ToPosition(row, column);
@@ -111,9 +113,9 @@ namespace MultiPointEditor.Common {
                     // Edge cells are half width and begin at the point itself, so the cells
                     // exactly cover the field.
                     var sizex = width / (0 == column || (_FieldCorrection.Columns - 1) == column ? 2 : 1);
-                    var sizey = width / (0 == row || (_FieldCorrection.Rows - 1) == row ? 2 : 1);
+                    var sizey = height / (0 == row || (_FieldCorrection.Rows - 1) == row ? 2 : 1);
                     dc.DrawRectangle(_PowerBrush[myBrush], null, new Rect(
-                                    new Point(pos[0]- (0 == column ? 0: width/2), pos[1] - (0 == row ? 0: width/2)),
+                                    new Point(pos[0]- (0 == column ? 0: width/2), pos[1] - (0 == row ? 0: height/2)),
                                     new Vector(sizex, sizey)
                                     ));
                 }
