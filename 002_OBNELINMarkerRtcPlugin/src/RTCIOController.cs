@@ -217,6 +217,7 @@ namespace OBNELIN.Marker.RtcPlugin
             // The configuration arguments are not used. Applying a configuration only puts the
             // laser control and laser pins back to their default, off state.
             _devAccess.setLaserControl(LaserControl.DISABLE_LASER);        //set all laser IO bits to default state
+            _outLaser = 0;
             _devAccess.setLaserPinOut(0);
         }
 
