@@ -476,7 +476,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
                                 $"'{date.ToBinary()}', " +
                                 $"'{workflowRecord.User?.Replace("'", "''")}', " +
                                 $"'{EscapeSqlText(workflowRecord.Workflow)}', " +
-                                $"'{workflowRecord.Details.Replace("'", "''")}', '{EscapeSqlText(workflowRecord.Status)}'" +
+                                $"'{EscapeSqlText(workflowRecord.Details)}', '{EscapeSqlText(workflowRecord.Status)}'" +
                                 $")");
                         }
                         DropTable(oldWorkflowTable);
@@ -525,7 +525,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
                                     $"'{date}', " +
                                     $"'{workflowRecord.User?.Replace("'", "''")}', " +
                                     $"'{EscapeSqlText(workflowRecord.Workflow)}', " +
-                                    $"'{workflowRecord.Details.Replace("'", "''")}', '{EscapeSqlText(workflowRecord.Status)}'" +
+                                    $"'{EscapeSqlText(workflowRecord.Details)}', '{EscapeSqlText(workflowRecord.Status)}'" +
                                     $")");
                             }
                         }
@@ -897,10 +897,10 @@ namespace OBNELIN.ScanfieldManager.Calibration
                         }
                         );
 
-                        // Inner join with Markings: a plate without a marking is dropped, and a
-                        // plate with several markings yields several rows for the same PlateID.
+                        // Every plate is kept once; it takes the mark settings of its first
+                        // marking, or none when it has no marking.
                         _dbConnection.Execute( $"INSERT INTO {_plates}(PlateID, CalID, MarkSettings) " +
-                            $"SELECT {oldPlatesTable15}.PlateID, CalID, MarkSettings FROM {oldPlatesTable15} JOIN {_markings} ON {oldPlatesTable15}.PlateID = {_markings}.PlateID " );
+                            $"SELECT {oldPlatesTable15}.PlateID, CalID, (SELECT MarkSettings FROM {_markings} WHERE {_markings}.PlateID = {oldPlatesTable15}.PlateID ORDER BY {_markings}.ID LIMIT 1) FROM {oldPlatesTable15} " );
                         DropTable(oldPlatesTable15);
 
                         var oldJobsTable15 = $"{_jobs}_Old";

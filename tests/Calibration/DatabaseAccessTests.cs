@@ -100,29 +100,43 @@ namespace ScanfieldSuite.Tests.Calibration
             Assert.Throws<InvalidOperationException>(() => Database.GetWorkflowID("cal-1", Workflow.Mark));
         }
 
-        [Fact]
-        public void UpdateBringsAVersion16DatabaseTo17AndKeepsItsRows()
+        /// <summary>Version 15 keeps the mark settings in Markings, one row per scan controller that marked a plate.</summary>
+        [Theory]
+        [InlineData(16)]
+        [InlineData(15)]
+        public void UpdateBringsAVersion15Or16DatabaseTo17AndKeepsItsRows(int version)
         {
-            // The tables and rows of version 16 that the step to 17 reads.
+            // The tables and rows of the version that the steps to 17 read.
             File.WriteAllBytes(_path, new byte[0]);
-            var v16 = new DatabaseSql();
-            v16.Open(_path);
+            var older = new DatabaseSql();
+            older.Open(_path);
             List<ColumnDefinition> Text(params string[] names) => names.Select(n => new ColumnDefinition(n, n == "File" ? ColumnType.Blob : ColumnType.Text, false)).ToList();
-            v16.CreateTable("Version", new List<ColumnDefinition> { new ColumnDefinition("Version", ColumnType.Integer, false) });
-            v16.Insert("Version", 16);
-            v16.CreateTable("Plates", Text("PlateID", "CalID", "DesignParameters", "MarkSettings"));
-            v16.Insert("Plates", "plate-1", "cal-1", null, "{}");
-            v16.CreateTable("ScanControllers", Text("Label"));
-            v16.Insert("ScanControllers", "SC1");
-            v16.CreateTable("Markings", Text("PlateID", "ScanControllerID", "CorrectionFileHash", "FieldTransformation", "MarkSettings"));
-            v16.Insert("Markings", "plate-1", 1, "hash-old", "", "{}");
-            v16.CreateTable("Workflow", Text("ScanControllerID", "PlateID", "Date", "User", "Workflow", "Details", "Status"));
-            v16.Insert("Workflow", 1, "plate-1", "2026-01-02 03:04:05", "user", "Mark", "", "Success");
-            v16.Insert("Workflow", 1, "plate-1", "2026-01-03 03:04:05", "user", "Measure", "", "Success");
-            v16.Insert("Workflow", 1, "plate-1", "2026-01-04 03:04:05", "user", "Apply", "New correction: hash-new", "Success");
-            v16.CreateTable("CorrectionFiles", Text("File", "Hash", "CorrectionType", "CreationDate", "Source", "CreatedBy"));
-            v16.Insert("CorrectionFiles", new byte[] { 1, 2 }, "hash-old", "Field", "2026-01-01", "External", "user");
-            v16.Insert("CorrectionFiles", new byte[] { 3, 4 }, "hash-new", "Field", "2026-01-04", "Apply", "user");
+            older.CreateTable("Version", new List<ColumnDefinition> { new ColumnDefinition("Version", ColumnType.Integer, false) });
+            older.Insert("Version", version);
+            if (version == 15)
+            {
+                older.CreateTable("Plates", Text("PlateID", "CalID"));
+                older.Insert("Plates", "plate-1", "cal-1");
+                older.CreateTable("Jobs", Text("CalID", "User", "CreationDate", "CalibrationType", "Parameters", "Status"));
+            }
+            else
+            {
+                older.CreateTable("Plates", Text("PlateID", "CalID", "DesignParameters", "MarkSettings"));
+                older.Insert("Plates", "plate-1", "cal-1", null, "{}");
+            }
+            older.CreateTable("ScanControllers", Text("Label"));
+            older.Insert("ScanControllers", "SC1");
+            older.Insert("ScanControllers", "SC2");
+            older.CreateTable("Markings", Text("PlateID", "ScanControllerID", "CorrectionFileHash", "FieldTransformation", "MarkSettings"));
+            older.Insert("Markings", "plate-1", 1, "hash-old", "", "{}");
+            older.Insert("Markings", "plate-1", 2, "hash-old", "", "{}");
+            older.CreateTable("Workflow", Text("ScanControllerID", "PlateID", "Date", "User", "Workflow", "Details", "Status"));
+            older.Insert("Workflow", 1, "plate-1", "2026-01-02 03:04:05", "user", "Mark", "", "Success");
+            older.Insert("Workflow", 1, "plate-1", "2026-01-03 03:04:05", "user", "Measure", "", "Success");
+            older.Insert("Workflow", 1, "plate-1", "2026-01-04 03:04:05", "user", "Apply", "New correction: hash-new", "Success");
+            older.CreateTable("CorrectionFiles", Text("File", "Hash", "CorrectionType", "CreationDate", "Source", "CreatedBy"));
+            older.Insert("CorrectionFiles", new byte[] { 1, 2 }, "hash-old", "Field", "2026-01-01", "External", "user");
+            older.Insert("CorrectionFiles", new byte[] { 3, 4 }, "hash-new", "Field", "2026-01-04", "Apply", "user");
             Database.Open(_path);
 
             Database.UpdateDatabase(CancellationToken.None);
@@ -132,6 +146,7 @@ namespace ScanfieldSuite.Tests.Calibration
             Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5), Database.LoadPlate("plate-1").CreationDate);
             Database.GetWorkflowID("cal-1", Workflow.Measure);
             Assert.Equal("hash-old", Database.GetCorrectionHashUsedForMarking("cal-1", "SC1"));
+            Assert.Equal("hash-old", Database.GetCorrectionHashUsedForMarking("cal-1", "SC2"));
             Assert.Equal(new[] { ("hash-old", "External"), ("hash-new", "Apply") },
                 Database.GetCalibrationHistory("SC1").Select(n => (n.CorrectionFileHash, n.Source)).OrderByDescending(n => n.Item1));
             Database.LoadCorrectionFile("hash-new", _path + ".loaded");
