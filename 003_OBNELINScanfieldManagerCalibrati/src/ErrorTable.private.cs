@@ -194,11 +194,12 @@ namespace OBNELIN.ScanfieldManager.Calibration
             while (isDirty)
             {
                 isDirty = false;
+                var frontier = ((int? column, int? row, bool isValid)[,])grid2.Clone();
                 for (int column = 0; column < Columns; ++column)
                 {
                     for (int row = 0; row < Rows; ++row)
                     {
-                        if (grid2[column, row].isValid)
+                        if (frontier[column, row].isValid)
                         {
                             grid2[column, row].isValid = false;
                             isDirty = true;
