@@ -284,7 +284,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
                 }
                 foreach (AlignmentItem fixedAlignmentItem in itemsManager.FixedAlignmentItems)
                 {
-                    fixedAlignmentItemsByScanner[itemsManager.PlateToPrimaryScanner[fixedAlignmentItem.PlateIdx]].Add(fixedAlignmentItem.FeatureResult.ExpectedWorkspacePosition, fixedAlignmentItem);
+                    fixedAlignmentItemsByScanner[fixedAlignmentItem.FeatureResult.ScannerID].Add(fixedAlignmentItem.FeatureResult.ExpectedWorkspacePosition, fixedAlignmentItem);
                 }
                 foreach (int fixedScanner in itemsManager.FixedScanners)
                 {
