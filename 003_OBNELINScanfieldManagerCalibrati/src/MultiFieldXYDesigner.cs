@@ -582,10 +582,10 @@ namespace OBNELIN.ScanfieldManager.Calibration
                         foreach (var plate in scanner0Plates.Concat(scanner1Plates))
                         {
                             assignedGridpositionsByPlate[_platePlacements.IndexOf(plate)][gridposition] = scanner;
-                            // This runs inside the plate loop, so the overlaps are added once per
-                            // plate of both scanners, not once per grid position.
-                            overlapGraph.AddAssignedOverlaps(scanner0, scanner1, assignedOverlaps);
                         }
+                        // The overlaps are added once per grid position, after its plates are
+                        // assigned.
+                        overlapGraph.AddAssignedOverlaps(scanner0, scanner1, assignedOverlaps);
                     }
                     else
                     {
@@ -645,8 +645,8 @@ namespace OBNELIN.ScanfieldManager.Calibration
                     // 2n+1
                     rowBadnessFactor = (scannerCount - 1) / 2;
                 }
-                // This pass runs after the anchors and overwrites every plate entry at every
-                // active position, including the assignments made above.
+                // This pass runs after the anchors and keeps their entries; every other plate entry
+                // at an active position is set here, including the single-scanner assignments above.
                 foreach (var gridposition in designData.ActiveGridpositions)
                 {
                     var controllersAtGridposition = designData.MarkingScanners(gridposition).ToList();
@@ -656,11 +656,14 @@ namespace OBNELIN.ScanfieldManager.Calibration
                     }
 
                     var platesAtGridposition = designData.Plates(gridposition).ToList();
+                    // Only anchors are set where several fixed scanners can mark.
+                    var anchored = designData.GetFixedScannersMarkingGridposition(gridposition).Count > 1;
                     // The index runs over plates, but it is used as an offset into the list of
                     // marking scanners.
                     for (var controllerIndex = 0; controllerIndex < platesAtGridposition.Count; ++controllerIndex)
                     {
                         var plate = platesAtGridposition[controllerIndex];
+                        if (anchored && assignedGridpositionsByPlate[_platePlacements.IndexOf(plate)].ContainsKey(gridposition)) continue;
                         // The modulo is taken twice so that negative columns or rows still give an
                         // index in range. Example: -7 with 3 scanners gives ((-7 % 3) + 3) % 3 =
                         // 2.
