@@ -173,8 +173,8 @@ namespace OBNELIN.ScanfieldManager.Calibration
 			// effective size 100, grid offset 3, pitch 10: (-50-3)/10 = -5.3, so index -5 and
 			// Feature0 = 3 - 50 = -47.
 			_gridPositionFeature0 = (ivec2) dvec2.Ceiling(vector);
-			// PlateMargin is subtracted only on this side.
-			var plateMax = _plate.Offset + 0.5 * effectivePlateSize - PlateMargin;
+			// The effective size already keeps PlateMargin inside both edges.
+			var plateMax = _plate.Offset + 0.5 * effectivePlateSize;
 			dvec2 vector2         = dvec2.Div(plateMax - CommonGridOffset, CommonGridPitch);
 			// Floor keeps the last mark on or inside the upper limit. With the numbers above and
 			// margin 0: (50-3)/10 = 4.7, so index 4 and Columns = 4 - (-5) + 1 = 10.
