@@ -56,6 +56,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
             if (crosses.Count > 0)
                 _processor.ConvertToWorkspace(crosses);
 
+            DeterminePrimaryScanner();
             var scannerPositionsMap = GetScannerPositionsMap(_plate.DesignParameters);
             var expectedPositions = scannerPositionsMap.Where(n => n.ScannerIndex == PrimaryScannerID).SelectMany(n => n.Positions).ToArray();
 
@@ -64,9 +65,6 @@ namespace OBNELIN.ScanfieldManager.Calibration
             var featureMapResult = FeatureMapper.MapAndAssignExpectedWorkspacePositions(crosses, expectedPositions, 0.5 * _plate.DesignParameters.Pitch);
             crosses = featureMapResult.AssignedFeatures;
 
-            // Runs again because this override may be reached without DetectFiducials having run
-            // first; the early return keeps a second call from recomputing the primary scanner.
-            DeterminePrimaryScanner();
             crosses.ForEach(n => n.ScannerID = PrimaryScannerID);
 
             // Cleared on each detection so that repeated analyses do not pile crosses onto an
