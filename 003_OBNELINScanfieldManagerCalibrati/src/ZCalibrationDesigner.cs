@@ -67,7 +67,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
             _plate.Rows = rows;
             // Pitch spreads the groups so the first and last sit on the edges of the grid
             // rectangle.
-            _plate.Pitch = new dvec2(gridSize.x / (columns - 1), gridSize.y / (rows - 1));
+            _plate.Pitch = new dvec2(gridSize.x / Math.Max(columns - 1, 1), gridSize.y / Math.Max(rows - 1, 1));
             // Grid is centred on gridOffset.
             _plate.Feature0 = -0.5 * gridSize + gridOffset;
             SetGroupSize(_plate, _groupSize);
