@@ -74,9 +74,9 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
 
                         // Each pixel coordinate picks a table cell and a linear blend weight; for
                         // example rx = 250 with spacing 100 gives cell 2 and t = 0.5. A point in
-                        // the last cell reads past the table.
+                        // the last cell is extrapolated from the cell before it.
                         double ddx = rx / gridSpacingX;
-                        int dix = (int)ddx;
+                        int dix = Math.Min((int)ddx, columns - 2);
                         double t = ddx - dix;
                         // Corrections are read from the outer coeffs rather than localCoeffs, so
                         // they stay fixed during this stage.
@@ -85,7 +85,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                         double dx2 = (1 - t) * coeffs[coeffIdx + 1] + t * coeffs[coeffIdx + 3];
 
                         double ddy = ry / gridSpacingY;
-                        int diy = (int)ddy;
+                        int diy = Math.Min((int)ddy, DeviceCalibration.Rows - 2);
                         double u = ddy - diy;
                         // Row entries follow all column entries, as 2 values per column, at
                         // 3*imageCount + 2*columns.
@@ -209,14 +209,14 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                         double ry = p.Y;
 
                         double ddx = rx / gridSpacingX;
-                        int dix = (int)ddx;
+                        int dix = Math.Min((int)ddx, columns - 2);
                         double t = ddx - dix;
                         coeffIdx = 3 * imageCount + 2 * dix;
                         double dx1 = (1 - t) * localCoeffs[coeffIdx] + t * localCoeffs[coeffIdx + 2];
                         double dx2 = (1 - t) * localCoeffs[coeffIdx + 1] + t * localCoeffs[coeffIdx + 3];
 
                         double ddy = ry / gridSpacingY;
-                        int diy = (int)ddy;
+                        int diy = Math.Min((int)ddy, DeviceCalibration.Rows - 2);
                         double u = ddy - diy;
                         coeffIdx = 3 * imageCount + 2 * (columns + diy);
                         double dy1 = (1 - u) * localCoeffs[coeffIdx] + u * localCoeffs[coeffIdx + 2];
@@ -382,14 +382,14 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                         double ry = p.Y;
 
                         double ddx = rx / gridSpacingX;
-                        int dix = (int)ddx;
+                        int dix = Math.Min((int)ddx, columns - 2);
                         double t = ddx - dix;
                         coeffIdx = 3 * imageCount + 2 * dix;
                         double dx1 = (1 - t) * localCoeffs[coeffIdx] + t * localCoeffs[coeffIdx + 2];
                         double dx2 = (1 - t) * localCoeffs[coeffIdx + 1] + t * localCoeffs[coeffIdx + 3];
 
                         double ddy = ry / gridSpacingY;
-                        int diy = (int)ddy;
+                        int diy = Math.Min((int)ddy, DeviceCalibration.Rows - 2);
                         double u = ddy - diy;
                         coeffIdx = 3 * imageCount + 2 * (columns + diy);
                         double dy1 = (1 - u) * localCoeffs[coeffIdx] + u * localCoeffs[coeffIdx + 2];

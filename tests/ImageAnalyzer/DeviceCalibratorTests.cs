@@ -33,8 +33,11 @@ namespace ScanfieldSuite.Tests.ImageAnalyzer
             return max;
         }
 
-        [Fact]
-        public void CalibrateFitsCorrectionTablesThatUndoTheDeviceDistortion()
+        /// <summary>With 5 entries a table's last cell holds the grid's last row and column of points.</summary>
+        [Theory]
+        [InlineData(6)]
+        [InlineData(5)]
+        public void CalibrateFitsCorrectionTablesThatUndoTheDeviceDistortion(int entries)
         {
             SystemIO.Instance.LogDirectory = Path.Combine(Path.GetTempPath(), "ImageAnalyzerTests-" + Guid.NewGuid().ToString("N"));
             double micronPerPixel = ImageProcessor.ToMicronPerPixel(600);
@@ -52,7 +55,7 @@ namespace ScanfieldSuite.Tests.ImageAnalyzer
                     return (Pixel: observed, World: world);
                 }).ToList()).ToList();
 
-            var calibration = new DeviceCalibration(6, 6, 100, 100);
+            var calibration = new DeviceCalibration(entries, entries, 100, 100);
             new DeviceCalibrator(calibration).Calibrate(images, CancellationToken.None);
 
             double before = DistanceError(images[0], p => p);
