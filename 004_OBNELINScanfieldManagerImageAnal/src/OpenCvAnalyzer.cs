@@ -874,7 +874,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
         {
             double realArea = CvInvoke.ContourArea(contour);
             RotatedRect rectangle = CvInvoke.MinAreaRect(contour);
-            double boundingArea = rectangle.MinAreaRect().Width * rectangle.MinAreaRect().Height;
+            double boundingArea = (double)rectangle.Size.Width * rectangle.Size.Height;
 
             // Example: a 20x20 rectangle of area 400 and a contour of area 320 differ by 80, below
             // 100, so the contour counts as filled.
