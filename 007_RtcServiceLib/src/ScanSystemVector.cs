@@ -4,8 +4,8 @@ using System.Collections;
 using System.Collections.Generic;
 
 /// <summary>
-/// List-like wrapper over a native vector of ScanSystem. Both the indexer and the copies hand out
-/// wrappers that own their pointers.
+/// List-like wrapper over a native vector of ScanSystem. The copies hand out wrappers that own
+/// their pointers; the indexer hands out wrappers that borrow them from the vector.
 /// </summary>
 public class ScanSystemVector : IDisposable, IEnumerable, IEnumerable<ScanSystem> {
   private HandleRef swigCPtr;
@@ -266,7 +266,7 @@ public class ScanSystemVector : IDisposable, IEnumerable, IEnumerable<ScanSystem
 
   private ScanSystem getitemcopy(int index) {
     IntPtr cPtr = RtcServicePINVOKE.ScanSystemVector_getitemcopy(swigCPtr, index);
-    // Same ownership as getitem. A zero pointer from the native side puts null into the result.
+    // The wrapper owns the copied pointer. A zero pointer from the native side puts null into the result.
     ScanSystem ret = (cPtr == IntPtr.Zero) ? null : new ScanSystem(cPtr, true);
     if (RtcServicePINVOKE.SWIGPendingException.Pending) throw RtcServicePINVOKE.SWIGPendingException.Retrieve();
     return ret;
@@ -274,9 +274,9 @@ public class ScanSystemVector : IDisposable, IEnumerable, IEnumerable<ScanSystem
 
   private ScanSystem getitem(int index) {
     IntPtr cPtr = RtcServicePINVOKE.ScanSystemVector_getitem(swigCPtr, index);
-    // The wrapper is built with cMemoryOwn true. Each indexer read gives a new wrapper that frees
-    // that pointer on disposal or finalization. A zero pointer yields null.
-    ScanSystem ret = (cPtr == IntPtr.Zero) ? null : new ScanSystem(cPtr, true);
+    // The wrapper is built with cMemoryOwn false. Each indexer read gives a new wrapper that leaves
+    // that pointer to the vector on disposal or finalization. A zero pointer yields null.
+    ScanSystem ret = (cPtr == IntPtr.Zero) ? null : new ScanSystem(cPtr, false);
     if (RtcServicePINVOKE.SWIGPendingException.Pending) throw RtcServicePINVOKE.SWIGPendingException.Retrieve();
     return ret;
   }
