@@ -35,7 +35,8 @@ namespace MultiPointEditor.Common
       private static bool IsTextAllowed(string text)
       {
          Regex regex = new Regex("[^0-9.,]+");  // regex that matches disallowed text
-         return !regex.IsMatch(text);
+         return !regex.IsMatch(text)
+            && (text.IndexOf('.') < 0 || CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".");
       }
 
       private void PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)

@@ -143,7 +143,8 @@ namespace MultiPointEditor.Common
             // Lets only digits, '.' and ',' through while typing; pasted text does not pass
             // through this check.
             var regex = new Regex("[^0-9.,]+");
-            return !regex.IsMatch(text);
+            return !regex.IsMatch(text)
+                && (text.IndexOf('.') < 0 || CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".");
         }
 
         private void PreviewTextInput(object sender, TextCompositionEventArgs e)

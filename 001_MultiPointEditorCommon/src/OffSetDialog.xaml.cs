@@ -46,7 +46,8 @@ namespace MultiPointEditor.Common
         private static bool IsTextAllowed(string text)
         {
             var regex = new Regex("[^0-9.,-]+"); //regex that matches disallowed text
-            return !regex.IsMatch(text);
+            return !regex.IsMatch(text)
+                && (text.IndexOf('.') < 0 || System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".");
         }
 
         private void PreviewTextInput(object sender, TextCompositionEventArgs e)
