@@ -416,7 +416,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
         {
             // create helper class with all necessary and precalculated members (tuple doesn't work because it results in the error CS8179
             // predefined type 'System.Runtime.CompilerServices.TupleElementNamesAttribute' is not defined or imported
-            TestHelper testHelper = new TestHelper()
+            ContourSearch contourSearch = new ContourSearch()
             {
                 analyzer = this,
                 templateMat = templateMat,
@@ -430,7 +430,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                 // display the source contour
                 if (DebugConfiguration.Instance.ProduceTemplateContourDebugImage)
                 {
-                    using (Mat debugContourMat = Mat.Zeros(testHelper.templateMat.Rows, testHelper.templateMat.Cols, testHelper.templateMat.Depth, testHelper.templateMat.NumberOfChannels))
+                    using (Mat debugContourMat = Mat.Zeros(contourSearch.templateMat.Rows, contourSearch.templateMat.Cols, contourSearch.templateMat.Depth, contourSearch.templateMat.NumberOfChannels))
                     using (VectorOfVectorOfPoint contours = new VectorOfVectorOfPoint(new[] { templateContour }))
                     {
                         CvInvoke.DrawContours(debugContourMat, contours, -1, new Bgr(Color.White).MCvScalar, 1);
@@ -440,11 +440,11 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                     }
                 }
 
-                foreach ((VectorOfPoint contour, double templateArea) in testHelper.FindFittingContourIndices())
+                foreach ((VectorOfPoint contour, double templateArea) in contourSearch.FindFittingContourIndices())
                 {
                     using (contour)
                     {
-                        Rectangle rectangle = testHelper.GetEnlargedContourRectangle(contour);
+                        Rectangle rectangle = contourSearch.GetEnlargedContourRectangle(contour);
                         Rectangle rectangle00 = new Rectangle(0, 0, rectangle.Width, rectangle.Height);
 
                         // build empty version of mat that's large enough to host contour
@@ -562,7 +562,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
             // - we load the neighborhood of the contour, fill any holes, create a matrix from just the contour, then superimpose it with the stencil/template
 
             // parameters for acceptance of contours as candidates
-            TestHelperB testHelperB = new TestHelperB()
+            CandidateAcceptance candidateAcceptance = new CandidateAcceptance()
             {
                 acceptAllCandidates = acceptAllCandidates // if false, we refuse contours that are "completely off"
             };
@@ -606,7 +606,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                             foreach ((Mat mat, Rectangle rectangle, Point topLeftROI, double templateArea) matContour in matContours)
                             {
                                 // since we can't use ref local variables in iterator methods and lambda expressions, we have to move these variables to a helper class
-                                TestHelperC testHelperC = new TestHelperC();
+                                MatchState matchState = new MatchState();
 
                                 using (Mat resultMat = new Mat())
                                 {
@@ -665,48 +665,48 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
 
                                     // On ties Aggregate keeps the later entry, i.e. the one nearer
                                     // the top-left, because the list was filled backwards.
-                                    testHelperC.peakCandidate = candidates.Aggregate((currMax, n) => (currMax.Correlation > n.Correlation) ? currMax : n);
+                                    matchState.peakCandidate = candidates.Aggregate((currMax, n) => (currMax.Correlation > n.Correlation) ? currMax : n);
 
                                     // previously we had an overall threshold of 0.4; setting it at 0.5 * max (as done in past implementations) still estimates
                                     // the width correctly, but due to pixel noise it tends to be estimated wrongly (and usually too small)
                                     // setting the threshold at 0.75 * max seems to be a good middle ground.
-                                    if (testHelperC.peakCandidate.Correlation < 0.75)
+                                    if (matchState.peakCandidate.Correlation < 0.75)
                                         continue;
 
                                     // instead of using a fixed threshold, we use one that's relative to the peak.
-                                    testHelperC.minThreshold = 0.6667f * testHelperC.peakCandidate.Correlation;
+                                    matchState.minThreshold = 0.6667f * matchState.peakCandidate.Correlation;
 
                                     // we're interested in the points along the column and row of the peak with half as many. these points should give us a good estimate
                                     // for the shape of the peak, so that we can fit this to a 2nd-order polynomial and calculate its offset where it assumes a maximum or minimum.
-                                    testHelperC.profileHalfWidth = 1;
+                                    matchState.profileHalfWidth = 1;
 
                                     // create sets of points
-                                    IEnumerable<(int Column, float Correlation)> xCandidates = candidates.Where(n => Math.Abs(n.Row - testHelperC.peakCandidate.Row) <= testHelperC.profileHalfWidth)
-                                        .GroupBy(n => n.Column - testHelperC.peakCandidate.Column)
+                                    IEnumerable<(int Column, float Correlation)> xCandidates = candidates.Where(n => Math.Abs(n.Row - matchState.peakCandidate.Row) <= matchState.profileHalfWidth)
+                                        .GroupBy(n => n.Column - matchState.peakCandidate.Column)
                                         .Select(g => (Column: g.Key, Correlation: (float)g.Average(n => n.Correlation)));
-                                    IEnumerable<(int Row, float Correlation)> yCandidates = candidates.Where(n => Math.Abs(n.Column - testHelperC.peakCandidate.Column) <= testHelperC.profileHalfWidth)
-                                        .GroupBy(n => n.Row - testHelperC.peakCandidate.Row)
+                                    IEnumerable<(int Row, float Correlation)> yCandidates = candidates.Where(n => Math.Abs(n.Column - matchState.peakCandidate.Column) <= matchState.profileHalfWidth)
+                                        .GroupBy(n => n.Row - matchState.peakCandidate.Row)
                                         .Select(g => (Row: g.Key, Correlation: (float)g.Average(n => n.Correlation)));
 
-                                    testHelperC.isExcessive = false;
-                                    testHelperC.correlation = 0;
+                                    matchState.isExcessive = false;
+                                    matchState.correlation = 0;
 
                                     // by default, the center of the template placed at the peak candidate is assumed to be the shape
                                     PointF position = new PointF(
-                                        testHelperC.peakCandidate.Column + matContour.topLeftROI.X + 0.5f * width,
-                                        testHelperC.peakCandidate.Row + matContour.topLeftROI.Y + 0.5f * height);
+                                        matchState.peakCandidate.Column + matContour.topLeftROI.X + 0.5f * width,
+                                        matchState.peakCandidate.Row + matContour.topLeftROI.Y + 0.5f * height);
 
                                     // Estimates the subpixel offset of the correlation peak along
                                     // one axis from the averaged profile. Only points within 5
                                     // pixels of the peak and at or above minThreshold are used.
-                                    // The value added to testHelperC.correlation is the fitted
+                                    // The value added to matchState.correlation is the fitted
                                     // peak height, so after both axes the match correlation is
                                     // their mean.
                                     float GetShapeOffset(IEnumerable<(int Offset, float Correlation)> items, string axisString)
                                     {
                                         // only use points with a sufficient correlation close to the peak
                                         (int Offset, float Correlation)[] points = items
-                                            .Where(n => n.Correlation >= testHelperC.minThreshold)
+                                            .Where(n => n.Correlation >= matchState.minThreshold)
                                             .Where(n => Math.Abs(n.Offset) <= 5)
                                             .ToArray();
 
@@ -716,7 +716,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                                         // 0.9 + 1 * 0.6) / 1.5 = 0.4.
                                         if (points.Length <= 2)
                                         {
-                                            testHelperC.correlation += points.Average(n => n.Correlation);
+                                            matchState.correlation += points.Average(n => n.Correlation);
                                             return points.Sum(n => n.Offset * n.Correlation) / points.Sum(n => n.Correlation);
                                         }
                                         else
@@ -747,12 +747,12 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                                                 // acceptAllCandidates is set.
                                                 if (Math.Abs(offset) > 1f)
                                                 {
-                                                    testHelperC.isExcessive = true;
+                                                    matchState.isExcessive = true;
 
-                                                    Console.Out.WriteLine($"Warning: excessive offset: axis={axisString}, offset={offset}, accept={testHelperB.acceptAllCandidates}");
+                                                    Console.Out.WriteLine($"Warning: excessive offset: axis={axisString}, offset={offset}, accept={candidateAcceptance.acceptAllCandidates}");
                                                 }
 
-                                                testHelperC.correlation += coeffs[0] + coeffs[1] * offset + coeffs[2] * offset * offset;
+                                                matchState.correlation += coeffs[0] + coeffs[1] * offset + coeffs[2] * offset * offset;
                                                 return offset;
                                             }
                                             else
@@ -763,9 +763,9 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                                                 // mean. A sloped line is also flagged as excessive.
                                                 if (Math.Abs(coeffs[1]) > 1e-12)
                                                 {
-                                                    testHelperC.isExcessive = true;
+                                                    matchState.isExcessive = true;
 
-                                                    Console.Out.WriteLine($"Warning: excessive coeff: axis={axisString}, C1={coeffs[1]}, accept={testHelperB.acceptAllCandidates}");
+                                                    Console.Out.WriteLine($"Warning: excessive coeff: axis={axisString}, C1={coeffs[1]}, accept={candidateAcceptance.acceptAllCandidates}");
                                                 }
 
                                                 return 0.0f;
@@ -780,10 +780,10 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                                     position.X += GetShapeOffset(xCandidates, "X");
                                     position.Y += GetShapeOffset(yCandidates, "Y");
 
-                                    // sometimes a fit will fail by returning an excessive offset; reject the candidate if testHelperC.isExcessive is true,
+                                    // sometimes a fit will fail by returning an excessive offset; reject the candidate if matchState.isExcessive is true,
                                     // unless all candidates are to be accepted.
                                     // Combining the correlation of both curve fittings is rather arbitrary as well.
-                                    if (testHelperC.isExcessive && !testHelperB.acceptAllCandidates)
+                                    if (matchState.isExcessive && !candidateAcceptance.acceptAllCandidates)
                                         continue;
 
                                     if (DebugConfiguration.Instance.ProduceShapesFoundDebugImage)
@@ -806,7 +806,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                                         Position = position,
                                         Orientation = 0.0,
                                         Scale = Math.Sqrt(matContour.templateArea / templateArea),
-                                        Correlation = 0.5 * testHelperC.correlation
+                                        Correlation = 0.5 * matchState.correlation
                                     };
 
                                     yield return match;
@@ -922,7 +922,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
                 // code can be decoded and yielded in several passes.
                 for (int structuringElementExtent = 3; structuringElementExtent <= 18; structuringElementExtent += 3)
                 {
-                    Helper testHelper = new Helper();
+                    SquaresCenter squaresCenter = new SquaresCenter();
                     using (Mat structuringElement = CvInvoke.GetStructuringElement(ElementShape.Rectangle, new Size(structuringElementExtent, structuringElementExtent), new Point(-1, -1)))
                     {
                         // Three closing iterations merge modules into solid blobs; larger kernels
@@ -986,10 +986,10 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
 
                         // Mean of the square centroids. With no squares this is NaN, and the loop
                         // below has nothing to visit.
-                        testHelper.center = new PointF((float)(xSquaresSum / squares.Count()), (float)(ySquaresSum / squares.Count));
+                        squaresCenter.center = new PointF((float)(xSquaresSum / squares.Count()), (float)(ySquaresSum / squares.Count));
 
                         // Squares farthest from the mean center are tried first.
-                        IEnumerable<VectorOfPoint> squaresSorted = squares.Select(n => (dist: (n.point.X - testHelper.center.X) * (n.point.X - testHelper.center.X) + (n.point.Y - testHelper.center.Y) * (n.point.Y - testHelper.center.Y), vectorOfVectorOfPoint: n.contour)).OrderByDescending(m => m.dist)
+                        IEnumerable<VectorOfPoint> squaresSorted = squares.Select(n => (dist: (n.point.X - squaresCenter.center.X) * (n.point.X - squaresCenter.center.X) + (n.point.Y - squaresCenter.center.Y) * (n.point.Y - squaresCenter.center.Y), vectorOfVectorOfPoint: n.contour)).OrderByDescending(m => m.dist)
                             .Select(n => n.vectorOfVectorOfPoint);
                         foreach (VectorOfPoint vectorOfPoint in squaresSorted)
                         {
@@ -1412,7 +1412,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
             }
         }
 
-        private sealed class TestHelper
+        private sealed class ContourSearch
         {
             public Rectangle templateRectangle;
             public OpenCvAnalyzer analyzer;
@@ -1464,7 +1464,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
             }
         }
 
-        private sealed class TestHelperB
+        private sealed class CandidateAcceptance
         {
             public bool acceptAllCandidates;
         }
@@ -1473,7 +1473,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
         /// Holds per-match state so the local function and lambdas inside the iterator can update
         /// it.
         /// </summary>
-        private sealed class TestHelperC
+        private sealed class MatchState
         {
             public Candidate peakCandidate;
             public int profileHalfWidth;
@@ -1485,7 +1485,7 @@ namespace OBNELIN.ScanfieldManager.ImageAnalyzer
         /// <summary>
         /// Holds the mean center for the sort lambda in FindQRCodes.
         /// </summary>
-        private sealed class Helper
+        private sealed class SquaresCenter
         {
             public PointF center;
         }
