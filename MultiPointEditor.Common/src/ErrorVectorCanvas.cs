@@ -96,12 +96,11 @@ namespace MultiPointEditor.Common
         /// <summary>
         /// Drawing is thinned only when both dimensions reach 65, keeping roughly 65 points per
         /// axis. For example, 257 rows and 129 columns give min(256/64, 128/64) = 2, so every
-        /// second point is drawn. This reads _measurements, so Reduced must not be set while
-        /// Measurements is null.
+        /// second point is drawn. Without measurements nothing is thinned.
         /// </summary>
         private void UpdateReduction()
         {
-            if (!_reduced || _measurements.Rows < 65 || _measurements.Columns < 65)
+            if (!_reduced || _measurements == null || _measurements.Rows < 65 || _measurements.Columns < 65)
                 _stepSize = 1;
             else
                 _stepSize = Math.Min((_measurements.Rows - 1) / 64, (_measurements.Columns - 1) / 64);
