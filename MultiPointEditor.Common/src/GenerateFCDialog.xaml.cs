@@ -50,7 +50,7 @@ namespace MultiPointEditor.Common
 
       private static bool IsTextAllowed(string text) =>
           !System.Text.RegularExpressions.Regex.IsMatch(text, "[^0-9.,-]+")
-          && (text.IndexOf('.') < 0 || CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".");
+          && DotAllowed(text);
 
       private void PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
       {

@@ -36,7 +36,7 @@ namespace MultiPointEditor.Common
       {
          Regex regex = new Regex("[^0-9.,]+");  // regex that matches disallowed text
          return !regex.IsMatch(text)
-            && (text.IndexOf('.') < 0 || CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".");
+            && DotAllowed(text);
       }
 
       private void PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)

@@ -144,7 +144,7 @@ namespace MultiPointEditor.Common
             // through this check.
             var regex = new Regex("[^0-9.,]+");
             return !regex.IsMatch(text)
-                && (text.IndexOf('.') < 0 || CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".");
+                && DotAllowed(text);
         }
 
         private void PreviewTextInput(object sender, TextCompositionEventArgs e)

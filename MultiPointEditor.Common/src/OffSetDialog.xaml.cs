@@ -47,7 +47,7 @@ namespace MultiPointEditor.Common
         {
             var regex = new Regex("[^0-9.,-]+"); //regex that matches disallowed text
             return !regex.IsMatch(text)
-                && (text.IndexOf('.') < 0 || System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".");
+                && DotAllowed(text);
         }
 
         private void PreviewTextInput(object sender, TextCompositionEventArgs e)

@@ -1,4 +1,5 @@
 using MahApps.Metro.Controls;
+using System.Globalization;
 using System.Windows;
 
 namespace MultiPointEditor.Common.Controls
@@ -14,5 +15,12 @@ namespace MultiPointEditor.Common.Controls
             ShowInTaskbar = false;
             ResizeMode = ResizeMode.NoResize;
         }
+
+        /// <summary>
+        /// False for typed text with a dot where the culture's decimal separator is another one: there the dot would be
+        /// read as a group separator, so 1.5 would become 15.
+        /// </summary>
+        protected static bool DotAllowed(string text) =>
+            text.IndexOf('.') < 0 || CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".";
     }
 }
