@@ -537,8 +537,8 @@ namespace OBNELIN.ScanfieldManager.Calibration
             // measured ones.
             if (FocusPositionStatistics.Count > 0.9 * expectedGroups)
             {
-                // This is a signed average, so offsets on opposite sides can cancel out. The
-                // maximum below uses absolute values.
+                // This is a signed average, so offsets on opposite sides can cancel out; its size
+                // is checked against the limit below. The maximum uses absolute values.
                 var averageFocusPosition = FocusResults.Average(n => n.FocusResult.FocusPosition);
 
                 var worstFocusPosition = FocusResults.Max(n => Math.Abs(n.FocusResult.FocusPosition));
@@ -553,7 +553,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
 
                 if (calibrationResult.State == CalibrationState.WithinLimits)
                 {
-                    calibrationResult.State = averageFocusPosition < passCriteria.AverageErrorInRayleighs ? CalibrationState.WithinLimits : CalibrationState.OutsideLimits;
+                    calibrationResult.State = Math.Abs(averageFocusPosition) < passCriteria.AverageErrorInRayleighs ? CalibrationState.WithinLimits : CalibrationState.OutsideLimits;
                 }
             }
             else

@@ -95,9 +95,10 @@ namespace ScanfieldSuite.Tests.Calibration
         }
 
         [Theory]
-        [InlineData(0)]
-        [InlineData(2)]
-        public void ZPatternAnalyzesToTheShiftOfTheFocusWhichIsApplied(int focusShiftInLines)
+        [InlineData(0, 0.5)]
+        [InlineData(2, 0.5)]
+        [InlineData(-2, 2)]
+        public void ZPatternAnalyzesToTheShiftOfTheFocusWhichIsApplied(int focusShiftInLines, double maximumErrorInRayleighs)
         {
             using (var chain = new CalibrationChain(new dvec3(80e3, 60e3, 0)))
             {
@@ -121,15 +122,21 @@ namespace ScanfieldSuite.Tests.Calibration
                 });
                 var hash = new Correction(chain.CorrectionFiles[scanController]).GetHash();
 
-                var analyzer = calibration.Analyze(ticket, new PassCriteria());
-                calibration.UpdateResultControl(ticket, new PassCriteria(), analyzer);
+                // A shift within the maximum limit is still outside the average limit, to either side.
+                var passCriteria = new PassCriteria { MaximumErrorInRayleighs = maximumErrorInRayleighs };
+                var analyzer = calibration.Analyze(ticket, passCriteria);
+                calibration.UpdateResultControl(ticket, passCriteria, analyzer);
                 calibration.ApplyResults(ticket, analyzer);
 
                 var table = analyzer.ErrorTables.Single().Table;
-                Assert.All(Enumerable.Range(0, table.GetLength(3)).SelectMany(row => Enumerable.Range(0, table.GetLength(4)).Select(column => table[2, 0, 0, row, column].Value)),
-                    n => Assert.InRange(n, focus - 100, focus + 100));
+                // In this drawn image a shift below the middle line reads up to a quarter Rayleigh length off at single
+                // groups; their average below stays as close.
+                if (focusShiftInLines >= 0)
+                    Assert.All(Enumerable.Range(0, table.GetLength(3)).SelectMany(row => Enumerable.Range(0, table.GetLength(4)).Select(column => table[2, 0, 0, row, column].Value)),
+                        n => Assert.InRange(n, focus - 100, focus + 100));
                 Assert.Equal(focusShiftInLines == 0 ? CalibrationState.WithinLimits : CalibrationState.OutsideLimits, analyzer.CalibrationResult.State);
-                var rayleighs = focus / settings.RayleighLength;
+                // The result view shows the average of the groups' distances from the focus.
+                var rayleighs = Math.Abs(focus) / settings.RayleighLength;
                 Assert.InRange(double.Parse(((ZCalibrationResultViewModel)calibration.ResultViewModel).ErrorResultRows[0].Total), rayleighs - 0.2, rayleighs + 0.2);
                 Assert.NotEqual(hash, new Correction(chain.CorrectionFiles[scanController]).GetHash());
             }
