@@ -403,6 +403,9 @@ namespace OBNELIN.ScanfieldManager.Calibration
                     EndY = mmPerUm * position.y,
                 });
             }
+
+            // Cleared so that UpdatePlot rebuilds the error-table plot from the new data when its tab is shown.
+            ErrorTableVectorPlotViewModel = null;
         }
 
         protected override void UpdatePlot()

@@ -125,7 +125,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
         {
             // Height is taken from the first table, so all axis tables are assumed to have the
             // same size.
-            var height = _data[0].GetLength(1); // get grid height
+            var height = _data?[0].GetLength(1) ?? 0; // get grid height
 
             var selectedCells = fastGrid.GetSelectedModelCells();
             if (!selectedCells.Any())
@@ -172,7 +172,7 @@ namespace OBNELIN.ScanfieldManager.Calibration
             var model = (ResultGrid)fastGrid.Model; // data source
             if (e.Key == Key.C && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control) // ctrl + c
             {
-                var height = _data[0].GetLength(1); // get grid height
+                var height = _data?[0].GetLength(1) ?? 0; // get grid height
 
                 var selectedCells = fastGrid.GetSelectedModelCells();
                 if (!selectedCells.Any())
