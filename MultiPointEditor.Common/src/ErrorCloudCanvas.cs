@@ -20,6 +20,7 @@ namespace MultiPointEditor.Common
             set
             {
                 _measurements = value;
+                UpdateReduction();
                 InvalidateVisual();
             }
         }
@@ -54,7 +55,7 @@ namespace MultiPointEditor.Common
             set
             {
                 _reduced = value;
-                // The step size is recomputed only when this property is set.
+                // The step size is recomputed when this property or the measurements are set.
                 UpdateReduction();
                 InvalidateVisual();
             }

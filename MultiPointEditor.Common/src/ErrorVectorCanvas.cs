@@ -29,6 +29,7 @@ namespace MultiPointEditor.Common
             set
             {
                 _measurements = value;
+                UpdateReduction();
                 InvalidateVisual();
             }
         }
