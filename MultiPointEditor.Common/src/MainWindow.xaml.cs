@@ -950,7 +950,7 @@ namespace MultiPointEditor.Common
 
         private void OpenRecentFC_Executed(object sender, ExecutedRoutedEventArgs e)
         {
-            if (e.Parameter == null)
+            if (e.Parameter == null || !WarnAndSaveIfDirty())
                 return;
             OpenFile(e.Parameter.ToString());
         }
@@ -1321,8 +1321,9 @@ namespace MultiPointEditor.Common
                 if (FieldCorrection.Metadata.TryGetValue("Truncate offset [mm]", out var initialOffsetString))
                 {
                     var parts = initialOffsetString.Split(new[] {','});
-                    if (double.TryParse(parts[0], out var offsetX) && double.TryParse(parts[1], out var offsetY) &&
-                        double.TryParse(parts[2], out var offsetZ))
+                    if (double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var offsetX) &&
+                        double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var offsetY) &&
+                        double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var offsetZ))
                         truncateOffset = new dvec3(offsetX, offsetY, offsetZ);
                 }
 
@@ -1342,7 +1343,7 @@ namespace MultiPointEditor.Common
                     FieldCorrection.OpticalParam.FieldOffset.Y, wdToZ0);
 
                 if (!FieldCorrection.Metadata.TryGetValue("Z0 to working distance [mm]", out var oldZ0ToWdString) ||
-                    !Double.TryParse(oldZ0ToWdString, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out double oldZ0ToWd))
+                    !Double.TryParse(oldZ0ToWdString, NumberStyles.Float, CultureInfo.InvariantCulture, out double oldZ0ToWd))
                     oldZ0ToWd = 0;
                 oldZ0ToWd += (wdToZ0 - z0ToWd) / 1000;
                 FieldCorrection.Metadata["Z0 to working distance [mm]"] = oldZ0ToWd.ToString(CultureInfo.InvariantCulture);
@@ -2426,7 +2427,8 @@ namespace MultiPointEditor.Common
                 // Note that you can have more than one file.
                 string[] files = (string[]) e.Data.GetData(DataFormats.FileDrop);
                 // Only the first dropped file is opened.
-                OpenFile(files[0]);
+                if (WarnAndSaveIfDirty())
+                    OpenFile(files[0]);
             }
         }
 
