@@ -96,9 +96,9 @@ namespace MultiPointEditor.Common
 
             if (e.Key == Key.C && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
-                // Row flip here uses the full data height, not the truncated window, so copy and
-                // paste only line up with the visible cells when no truncation is active.
-                int rowCount = _data[0].GetLength(0);
+                // Model cells are turned into data cells as the grid shows them, through the
+                // truncated window's start row and column. The values are copied as shown, in
+                // displayed units.
                 var selected = fastGrid.GetSelectedModelCells();
                 if (!selected.Any()) return;
                 StringBuilder sb = new StringBuilder();
@@ -111,15 +111,15 @@ namespace MultiPointEditor.Common
                     )
                 {
                     var p = pos;
-                    int row = rowCount - 1 - p.Row.Value;
-                    int column = p.Column.Value;
+                    int row = ToDataRow(p.Row.Value);
+                    int column = _startColumn + p.Column.Value;
                     if (lastRow.HasValue)
                     {
                         if (lastRow.Value != row) sb.Append('\n');
                         else sb.Append('\t');
                     }
                     lastRow = row;
-                    sb.Append(_data[_selectedAxis][row, column]);
+                    sb.Append(_data[_selectedAxis][row, column] * DataScale);
                 }
                 Clipboard.SetText(sb.ToString());
                 e.Handled = true;
@@ -133,6 +133,7 @@ namespace MultiPointEditor.Common
                 double[][] values = new double[lines.Length][];
                 double sum = 0;
                 int count = 0;
+                double last = 0;
                 for (int row = 0; row < lines.Length; row++)
                 {
                     string line = lines[row];
@@ -146,10 +147,10 @@ namespace MultiPointEditor.Common
                         // Words that fail to parse are skipped, but their slot in the row array
                         // keeps its default 0, so a later write puts 0 in that cell.
                         if (!double.TryParse(word, out data)) continue;
-                        // The value is multiplied by DataScale here and divided by it again before
-                        // storing, so the scale cancels out and stored values are in displayed
-                        // units divided by DataScale.
-                        values[row][column] = data * DataScale;
+                        // Pasted values are in displayed units, as typed into a cell, and are
+                        // divided by DataScale before storing.
+                        values[row][column] = data;
+                        last = data;
                         sum += Math.Abs(data);
                         count++;
                     }
@@ -159,7 +160,6 @@ namespace MultiPointEditor.Common
                 // touched.
                 if (sum == 0) return;
 
-                int rowCount = _data[0].GetLength(0);
                 var selected = fastGrid.GetSelectedModelCells();
                 if (!selected.Any()) return;
 
@@ -169,8 +169,8 @@ namespace MultiPointEditor.Common
                 {
                     var first = selected.First();
                     // first selected
-                    int startRow = first.Row.HasValue ? rowCount - 1 - first.Row.Value : 0;
-                    int startColumn = (first.Column.HasValue ? first.Column.Value : 0);
+                    int startRow = first.Row.HasValue ? ToDataRow(first.Row.Value) : 0;
+                    int startColumn = _startColumn + (first.Column.HasValue ? first.Column.Value : 0);
 
                     // Pasted row r lands r data rows below the anchor, because data rows run
                     // opposite to screen rows. Cells that fall outside the table are skipped. For
@@ -192,9 +192,9 @@ namespace MultiPointEditor.Common
                     )
                     {
                         var p = pos;
-                        int row = rowCount - 1 - p.Row.Value;
-                        int column = p.Column.Value;
-                        _data[_selectedAxis][row, column] = values[0][0] / DataScale;
+                        int row = ToDataRow(p.Row.Value);
+                        int column = _startColumn + p.Column.Value;
+                        _data[_selectedAxis][row, column] = last / DataScale;
                     }
                 }
                 NotifyRefresh();
