@@ -86,6 +86,7 @@ namespace MultiPointEditor.Common {
                     double[][] clip = new double[paste.Length][];
                     double clipSum = 0;
                     int clipCount = 0;
+                    double clipLast = 0;
                     for (int i = 0; i < paste.Length; i++) {
                         string clipLine = paste[i];
                         // Blank lines leave a null entry in clip.
@@ -97,6 +98,7 @@ namespace MultiPointEditor.Common {
                             // Unparsable cells stay 0 in the row but are not counted.
                             if (!double.TryParse(clipCell, out double val)) continue;
                             clipRow[j] = val * 1000.0;
+                            clipLast = clipRow[j];
                             clipSum += Math.Abs(val);
                             clipCount++;
                         }
@@ -109,7 +111,7 @@ namespace MultiPointEditor.Common {
                     // GetData commits pending grid edits first, so the pasted values are not
                     // overwritten by stale grid contents.
                     double[][,] data = GetData();
-                    int rowCount = _Data[0].GetLength(0);
+                    int rowCount = RowCount;
                     // Several values are pasted as a block with the selected cell as its top-left
                     // corner; cells falling outside the array are skipped.
                     if (clipCount > 1) {
@@ -123,8 +125,9 @@ namespace MultiPointEditor.Common {
                                 1;
                         int selectedCol = dataGrid.SelectedCells[0].Column.DisplayIndex - 1;
                         for (int i = clip.Length - 1; i >=0; i--) {
+                            if (clip[i] == null) continue;
                             for (int j = 0; j < clip[i].Length; j++) {
-                                if((selectedRow - i < 0)||!(selectedCol + j < data[_SelectedAxis].GetLength(1)))
+                                if((selectedRow - i < 0)||(selectedCol + j < 0)||!(selectedCol + j < data[_SelectedAxis].GetLength(1)))
                                     continue;
                                 data[_SelectedAxis][selectedRow - i, selectedCol + j] = clip[i][j];
                             }
@@ -136,7 +139,9 @@ namespace MultiPointEditor.Common {
                                 GetRowIndex(dataGrid, cell) -
                                 1;
                             int col = cell.Column.DisplayIndex - 1;
-                            data[_SelectedAxis][row, col] = clip[0][0];
+                            // The frozen position column holds no data.
+                            if (col < 0) continue;
+                            data[_SelectedAxis][row, col] = clipLast;
                         }
                     }
 
@@ -149,11 +154,11 @@ namespace MultiPointEditor.Common {
         }
 
         /// <summary>
-        /// Returns -1 when the row has no generated container.
+        /// The item's index in the grid, also for a row scrolled out of view that has no generated
+        /// container.
         /// </summary>
         private static int GetRowIndex(DataGrid dataGrid,DataGridCellInfo dataGridCellInfo) {
-            DataGridRow row = (DataGridRow) dataGrid.ItemContainerGenerator.ContainerFromItem(dataGridCellInfo.Item);
-            return row?.GetIndex() ?? -1;
+            return dataGrid.Items.IndexOf(dataGridCellInfo.Item);
         }
 
         /// <summary>
@@ -217,6 +222,9 @@ namespace MultiPointEditor.Common {
             for (int row = 0; row < RowCount; row++) {
                 for (int column = 0; column < ColumnCount; column++) {
                     var oldValue = _Data[_SelectedAxis][row, column];
+                    // A cell still showing the rounded value updateTarget put there keeps the
+                    // unrounded data.
+                    if (_DataRows[RowCount - 1 - row][column] == DataScale * Math.Round(oldValue, 2)) continue;
                     var newValue = invDataScale * _DataRows[RowCount - 1 - row][column];
                     dirty |= oldValue != newValue;
                     _Data[_SelectedAxis][row, column] = newValue;
