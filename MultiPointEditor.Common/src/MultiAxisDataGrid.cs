@@ -224,7 +224,7 @@ namespace MultiPointEditor.Common {
                     var oldValue = _Data[_SelectedAxis][row, column];
                     // A cell still showing the rounded value updateTarget put there keeps the
                     // unrounded data.
-                    if (_DataRows[RowCount - 1 - row][column] == DataScale * Math.Round(oldValue, 2)) continue;
+                    if (_DataRows[RowCount - 1 - row][column] == toShownValue(oldValue)) continue;
                     var newValue = invDataScale * _DataRows[RowCount - 1 - row][column];
                     dirty |= oldValue != newValue;
                     _Data[_SelectedAxis][row, column] = newValue;
@@ -233,13 +233,18 @@ namespace MultiPointEditor.Common {
             IsDirty |= dirty;
         }
 
+        /// <summary>
+        /// The value a cell shows for a stored value; UpdateSource compares against it to find edited cells.
+        /// </summary>
+        private double toShownValue(double value) => DataScale * Math.Round(value, 2);
+
         private void updateTarget() {
                 // Suspends dispatcher processing while the row list and ItemsSource are replaced.
                 using (Dispatcher.DisableProcessing()) {
                 _DataRows.Clear();
                 for (int row = RowCount - 1; (row >= 0); row--) {
                     FieldDataRow fieldDataRow = new FieldDataRow(this,
-                        Enumerable.Range(0, ColumnCount).Select(column => DataScale*Math.Round(_Data[_SelectedAxis][row, column],2))) {
+                        Enumerable.Range(0, ColumnCount).Select(column => toShownValue(_Data[_SelectedAxis][row, column]))) {
                             LocalPosition = ToLocalPositionY(out var local, row),
                             FieldPosition = local,
                             Row = row
