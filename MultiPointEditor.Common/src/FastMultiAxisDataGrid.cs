@@ -198,6 +198,7 @@ namespace MultiPointEditor.Common
                     }
                 }
                 NotifyRefresh();
+                CellChanged?.Invoke();
                 e.Handled = true;
             }
         }

@@ -27,12 +27,7 @@ namespace MultiPointEditor.Common
             panel.Children.Add(_grid);
             Content = panel;
             _grid.Model = _model;
-            _grid.KeyDown += (s, e) =>
-            {
-                _model.OnKeyDown(s, e);
-                if (e.Handled)
-                    ValueChanged?.Invoke();
-            };
+            _grid.KeyDown += _model.OnKeyDown;
             _model.CellChanged = () => ValueChanged?.Invoke();
             _tabs.SelectionChanged += (s, e) =>
             {

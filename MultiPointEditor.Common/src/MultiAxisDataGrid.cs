@@ -145,6 +145,7 @@ namespace MultiPointEditor.Common {
                         }
                     }
 
+                    IsDirty = true;
                     // Reassigning the data rebuilds columns and rows so the grid shows the pasted
                     // values.
                     SetData(_FieldParameter, data);
